@@ -1,0 +1,116 @@
+using System;
+using static PVControlPointManagedLibrary.NativeMethods;
+
+namespace PVControlPointManagedLibrary
+{
+/// <summary>
+/// Holds one reference on the native renderer event. Both Dispose paths release it at most once.
+/// </summary>
+public unsafe class PVMediaRendererEventM : IDisposable
+{
+  PVMediaRendererEvent* m_pEvent;
+
+  private unsafe PVMediaRendererEventM()
+  {
+    m_pEvent = null;
+  }
+
+  public unsafe PVMediaRendererEventM(PVMediaRendererEvent* pEvent)
+  {
+    m_pEvent = pEvent;
+    if (pEvent != null)
+    {
+      PVMediaRendererEvent_addReference(pEvent);
+    }
+  }
+
+  private unsafe void Free()
+  {
+    if (m_pEvent != null)
+    {
+      PVMediaRendererEvent_release(m_pEvent);
+      m_pEvent = null;
+    }
+  }
+
+  protected unsafe virtual void Dispose(bool disposing)
+  {
+    if (disposing)
+    {
+      PVMediaRendererEvent* pEvent = m_pEvent;
+
+      if (pEvent != null)
+      {
+        PVMediaRendererEvent_release(pEvent);
+        m_pEvent = null;
+      }
+    }
+    else
+    {
+      Free();
+    }
+  }
+
+  public void Dispose()
+  {
+    Dispose(true);
+    GC.SuppressFinalize(this);
+  }
+
+  public unsafe MEDIA_RENDERER_M_EVENT EventType
+  {
+    get
+    {
+      PVMediaRendererEvent* pEvent = m_pEvent;
+
+      return pEvent == null
+	? MEDIA_RENDERER_M_EVENT.UNKNOWN
+	: (MEDIA_RENDERER_M_EVENT)
+	PVMediaRendererEvent_getEventType(pEvent);
+    }
+  }
+
+  /// <summary>
+  /// Returns the existing renderer wrapper from the control point's list, found by its native
+  /// pointer. The reference returned by the getter is then released, and the result is null when no
+  /// renderer is found.
+  /// </summary>
+  public unsafe PVMediaRendererM GetRendererForEvent()
+  {
+    PVMediaRendererM renderer = null;
+    PVMediaRendererEvent* pEvent = m_pEvent;
+
+    if (pEvent != null)
+    {
+      PVMediaRenderer* pRenderer =
+	PVMediaRendererEvent_getRenderer(pEvent);
+
+      if (pRenderer != null)
+      {
+        PVControlPointM controlPoint =
+          PVControlPointM.GetInstance();
+
+        PVMediaRendererListM rendererList =
+          controlPoint.GetRendererList();
+
+        renderer = rendererList.FindRenderer(pRenderer);
+
+        PVMediaRenderer_release(pRenderer);
+      }
+    }
+
+    return renderer;
+  }
+
+  public unsafe UInt32 PercentComplete
+  {
+    get
+    {
+      PVMediaRendererEvent* pEvent = m_pEvent;
+
+      return unchecked((UInt32)(pEvent == null
+	? 0 : PVMediaRendererEvent_getProgress(pEvent)));
+    }
+  }
+}
+}
