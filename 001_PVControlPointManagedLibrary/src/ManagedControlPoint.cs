@@ -41,7 +41,11 @@ namespace PVControlPointManagedLibrary
         PLAYBACK_PROGRESS_UPDATE,
         QUEUE_PROGRESS_UPDATE,
         VOLUME_CHANGED,
-        UNKNOWN
+        UNKNOWN,
+        CURRENT_ITEM_CHANGED,
+        RENDERER_OFFLINE,
+        QUEUE_ITEM_COUNT_CHANGED,
+        ITEM_ADDED_TO_QUEUE
     }
 
     public enum MEDIA_SERVER_M_EVENT : int
@@ -115,7 +119,8 @@ namespace PVControlPointManagedLibrary
         VIDEO,
         CONTAINER,
         PLAYLIST,
-        UNKNOWN
+        UNKNOWN,
+        ALBUM
     }
 
     public enum PLAY_RESULT_M : int

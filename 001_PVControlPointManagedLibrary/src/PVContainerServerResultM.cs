@@ -57,7 +57,7 @@ namespace PVControlPointManagedLibrary
             
                if (null != pResult)
                {
-                  // The container pointer from fr() is wrapped and then released with eg(); each
+                  // The container pointer from fr() is wrapped and then released with Release(); each
                   // read of this property makes a new wrapper and adds it to the static container
                   // list.
                   PVMediaItemContainer *pContainer = pResult->fr();
@@ -66,7 +66,7 @@ namespace PVControlPointManagedLibrary
                   {
                      container = PVMediaItemContainerM.GetContainer(pContainer);
                      
-                     ((PVMediaItem*)pContainer)->eg();
+                     ((PVMediaItem*)pContainer)->Release();
                   }
                }
             }
@@ -115,7 +115,7 @@ namespace PVControlPointManagedLibrary
          { 
             unsafe
             {
-               return null != m_pResult ? m_pResult->ChildType : MEDIA_SERVER_CHILD_TYPE.ALL;
+               return null != m_pResult ? (MEDIA_SERVER_CHILD_TYPE)m_pResult->ChildType : MEDIA_SERVER_CHILD_TYPE.ALL;
             }
          }
       }

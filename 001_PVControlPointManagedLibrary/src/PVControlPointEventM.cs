@@ -115,6 +115,22 @@ unsafe
             return rendererM;
         }
 
+        public unsafe PVMediaServerM GetServerForEvent()
+        {
+            PVMediaServerM serverM = null;
+            PVControlPointEvent * pEvent = m_pEvent;
+            if (null != pEvent)
+            {
+                PVMediaServer * pServer = PVControlPoint_Public.ControlPointEvent_GetServerObject(pEvent);
+                if (null != pServer)
+                {
+                    serverM = PVControlPointM.GetInstance().GetServerList().FindServer(pServer);
+                    NativeMethods.PVMediaServer_release(pServer);
+                }
+            }
+            return serverM;
+        }
+
         #endregion Properties
 
 

@@ -101,6 +101,62 @@ static Encoding unicode = System.Text.Encoding.Unicode;
             return m_pOfflineRendererM;
         }
 
+        #region Shared queues and stationaries
+
+        public unsafe void EnableSharedQueues()
+        {
+            PVControlPoint_Public.CP_EnableSharedQueues(m_pCP);
+        }
+
+        public unsafe void DisableSharedQueues()
+        {
+            PVControlPoint_Public.CP_DisableSharedQueues(m_pCP);
+        }
+
+        /// <summary>
+        /// Index as given at the start of a StationaryList entry.
+        /// </summary>
+        public unsafe void SetMasterStationary(int index)
+        {
+            PVControlPoint_Public.CP_SetMasterStationary(m_pCP, index);
+        }
+
+        public unsafe string NMCState
+        {
+            get { return PVMediaRendererM.ConvertUTF8ToUnicodeString(PVControlPoint_Public.CP_GetNMCState(m_pCP)); }
+        }
+
+        /// <summary>
+        /// '|' separated entries, each "index name".
+        /// </summary>
+        public unsafe string StationaryList
+        {
+            get { return PVMediaRendererM.ConvertUTF8ToUnicodeString(PVControlPoint_Public.CP_GetStationaryList(m_pCP)); }
+        }
+
+        /// <summary>
+        /// URL of the master stationary; empty when there is none.
+        /// </summary>
+        public unsafe string StationaryNMCURL
+        {
+            get { return PVMediaRendererM.ConvertUTF8ToUnicodeString(PVControlPoint_Public.CP_GetStationaryNMCURL(m_pCP)); }
+        }
+
+        public PVMediaServerM GetServerWithBaseURL(string baseURL)
+        {
+            PVMediaServerListM servers = GetServerList();
+            for (int i = 0; i < servers.Count(); i++)
+            {
+                if (string.Equals(servers.GetServer(i).BaseURL, baseURL, StringComparison.OrdinalIgnoreCase))
+                {
+                    return servers.GetServer(i);
+                }
+            }
+            return null;
+        }
+
+        #endregion Shared queues and stationaries
+
         #region External
         /** This is the logging interface to the control point general functionality.  This is not the interface to logging for NMC.  That is selected
       * using the StartNMCLogging interface.
@@ -178,6 +234,80 @@ static Encoding unicode = System.Text.Encoding.Unicode;
             m_initialized = false;
             // Only fetches the native manager; Init, called from GetInstance, finishes the setup.
             m_pCP = PVControlPoint_Public.GetControlPointManagerInstance();
+        }
+
+        /// <summary>
+        /// Registers for the native control point events; from then on the server and renderer
+        /// lists follow the servers and renderers that come and go.
+        /// </summary>
+        private unsafe void Init()
+        {
+            if (null != m_pCP)
+            {
+                ControlPointEventCallbackDelegate callback = ControlPointEventCallback;
+                // just need to hold onto this to avoid garbage collecting the delegate
+                m_hCallbackDelegate = GCHandle.Alloc(callback);
+                PVControlPoint_Public.ControlPointManager_SetCallback(m_pCP, callback, null);
+            }
+            m_initialized = true;
+        }
+
+        private static unsafe bool ControlPointEventCallback(PVControlPointEvent * pEvent, void * pPrivate)
+        {
+            PVControlPointM cp = s_pSingleton;
+            if (null == cp)
+            {
+                return false;
+            }
+            PVControlPointEventM eventM = new PVControlPointEventM(pEvent);
+            switch (eventM.EventType)
+            {
+                case CONTROL_POINT_M_EVENT.SERVER_ADDED:
+                    {
+                        PVMediaServer * pServer = PVControlPoint_Public.ControlPointEvent_GetServerObject(pEvent);
+                        if (null != pServer && null == cp.GetServerList().FindServer(pServer))
+                        {
+                            cp.GetServerList().AddServer(new PVMediaServerM(pServer));
+                        }
+                        NativeMethods.PVMediaServer_release(pServer);
+                    }
+                    break;
+                case CONTROL_POINT_M_EVENT.SERVER_REMOVED:
+                    {
+                        PVMediaServerM serverM = eventM.GetServerForEvent();
+                        if (null != serverM)
+                        {
+                            cp.GetServerList().RemoveServer(serverM);
+                            serverM.Dispose();
+                        }
+                    }
+                    break;
+                case CONTROL_POINT_M_EVENT.RENDERER_ADDED:
+                    {
+                        PVMediaRenderer * pRenderer = PVControlPoint_Public.ControlPointEvent_GetRendererObject(pEvent);
+                        if (null != pRenderer && null == cp.GetRendererList().FindRenderer(pRenderer))
+                        {
+                            cp.GetRendererList().AddRenderer(new PVMediaRendererM(pRenderer));
+                        }
+                        PVControlPoint_Public.CP_ReleaseMediaRenderer(pRenderer);
+                    }
+                    break;
+                case CONTROL_POINT_M_EVENT.RENDERER_REMOVED:
+                    {
+                        PVMediaRendererM rendererM = eventM.GetRendererForEvent();
+                        if (null != rendererM)
+                        {
+                            cp.GetRendererList().RemoveRenderer(rendererM);
+                        }
+                    }
+                    break;
+            }
+            ControlPointEventHandler handler = cp.ControlPointEvent;
+            if (null != handler)
+            {
+                handler(eventM);
+            }
+            return true;
         }
 
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]

@@ -369,7 +369,7 @@ public class PVLazyLoadedMediaItemListM : PVMediaItemListM
 
   void OnServerEvent(PVMediaServerM server, PVMediaServerEventM serverEvent)
   {
-    if (serverEvent.EventType != MEDIA_SERVER_M_EVENT.MEDIA)
+    if (serverEvent.EventType != MEDIA_SERVER_M_EVENT.MEDIA_RESULT_AVAILABLE)
     {
       return;
     }

@@ -36,7 +36,7 @@ namespace PVControlPointManagedLibrary
       public unsafe static PVMediaItemContainerM GetContainer(PVMediaItemContainer* pContainer)
       {
          PVMediaItemContainerM pContainerM;
-         if (((PVMediaItem*)pContainer)->eh() == PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_PLAYLIST)
+         if (((PVMediaItem*)pContainer)->GetType() == PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_PLAYLIST)
             pContainerM = new PVMediaItemPlaylistM((PVMediaItemPlaylist*) pContainer);
          else
             pContainerM = new PVMediaItemContainerM(pContainer);
@@ -164,18 +164,18 @@ namespace PVControlPointManagedLibrary
             // matches a search for "Music Videos". An empty child name matches any name.
             for (int i = 0; i < numContainers && !foundMatch; i++)
             {
-               // Each native child fetched here is released with eg() once it has been checked,
+               // Each native child fetched here is released with Release() once it has been checked,
                // whether or not it matched.
                PVMediaItemContainer* pContainer = ((PVMediaItemContainer*)m_pItem)->gx(i, true);
                if (null != pContainer)
                {
-                  string containerName = new string(((PVMediaItem*)pContainer)->ej());
+                  string containerName = PVMediaItemM.ConvertUTF8ToUnicodeString(((PVMediaItem*)pContainer)->GetName());
                   if (null != containerName && name.StartsWith(containerName))
                   {
                      foundContainerM = PVMediaItemContainerM.GetContainer(pContainer);
                      foundMatch = true;
                   }
-                  ((PVMediaItem*)pContainer)->eg();
+                  ((PVMediaItem*)pContainer)->Release();
                }
             }
          }
@@ -341,6 +341,24 @@ namespace PVControlPointManagedLibrary
          }
       }
 
+      /// <summary>
+      /// Wraps a native container: the parent server is the one in the control point's list that
+      /// holds the container, and the lists start with the children the native side already has.
+      /// </summary>
+      public unsafe PVMediaItemContainerM(PVMediaItemContainer* pContainer) : base((PVMediaItem*)pContainer)
+      {
+         PVMediaServer* pServer = ((PVMediaItem*)pContainer)->GetServer();
+         if (null != pServer)
+         {
+            m_server = PVControlPointM.GetInstance().GetServerList().FindServer(pServer);
+            NativeMethods.PVMediaServer_release(pServer);
+         }
+         m_allChildrenList = new PVLazyLoadedMediaItemListM(m_server, -1);
+         m_containerChildrenList = new PVLazyLoadedMediaItemListM(m_server, -1);
+         m_nonContainerChildrenList = new PVLazyLoadedMediaItemListM(m_server, -1);
+         InitializeListsWithExistingData();
+      }
+
       virtual protected unsafe void OnServerEvent(PVMediaServerM server, PVMediaServerEventM serverEvent)
       {   
          if (serverEvent.EventType == MEDIA_SERVER_M_EVENT.CONTAINER_RESULT_AVAILABLE)
@@ -415,9 +433,9 @@ namespace PVControlPointManagedLibrary
             if (null != pChild)
             {
                pReturnedItem = PVMediaItemM.CreateItem(pChild);
-               // CreateItem is called before the native child is released with eg(), and the
+               // CreateItem is called before the native child is released with Release(), and the
                // returned wrapper is used after that release.
-               pChild->eg();
+               pChild->Release();
             }
          }
 
@@ -438,7 +456,7 @@ namespace PVControlPointManagedLibrary
             {
                // GetContainer also adds the new wrapper to the static list of live containers.
                pReturnedItem = PVMediaItemContainerM.GetContainer(pChild);
-               ((PVMediaItem*)pChild)->eg();
+               ((PVMediaItem*)pChild)->Release();
             }
          }
 
@@ -458,7 +476,7 @@ namespace PVControlPointManagedLibrary
             if (null != pChild)
             {
                pReturnedItem = PVMediaItemM.CreateItem(pChild);
-               pChild->eg();
+               pChild->Release();
             }
          }
 

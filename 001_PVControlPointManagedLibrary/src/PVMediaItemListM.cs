@@ -470,6 +470,11 @@ namespace PVControlPointManagedLibrary
             }
         }
 
+        protected void OnCollectionChanged(System.Collections.Specialized.NotifyCollectionChangedEventArgs args)
+        {
+            raise_CollectionChanged(this, args);
+        }
+
         protected virtual void raise_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs args)
         {
             try

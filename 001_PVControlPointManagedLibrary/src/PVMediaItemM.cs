@@ -32,7 +32,7 @@ namespace PVControlPointManagedLibrary
         /// </summary>
         public static PVMediaItemM CreateItem(PVMediaItem* pItem)
         {
-            if (pItem->GetType() == PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_CONTAINER
+            if (pItem->GetType() == PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_CONTAINER
                 || pItem->GetType() == PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_VIDEO_BROADCAST)
                 return PVMediaItemContainerM.GetContainer((PVMediaItemContainer *)pItem);
             else
@@ -159,7 +159,16 @@ namespace PVControlPointManagedLibrary
                     album = ConvertUTF8ToUnicodeString(m_pItem->GetAlbum());
                 return album;
             }
-            set { Album = value; }
+            set
+            {
+                if (m_pItem != null)
+                {
+                    IntPtr p = Marshal.StringToCoTaskMemUTF8(value);
+                    m_pItem->SetAlbum((sbyte*)p);
+                    Marshal.FreeCoTaskMem(p);
+                    NotifyPropertyChanged("Album");
+                }
+            }
         }
         
         public unsafe string Folder
@@ -173,7 +182,16 @@ namespace PVControlPointManagedLibrary
                     folder = ConvertUTF8ToUnicodeString(m_pItem->GetFolder());
                 return folder;
             }
-            set { Album = value; }
+            set
+            {
+                if (m_pItem != null)
+                {
+                    IntPtr p = Marshal.StringToCoTaskMemUTF8(value);
+                    m_pItem->SetFolder((sbyte*)p);
+                    Marshal.FreeCoTaskMem(p);
+                    NotifyPropertyChanged("Folder");
+                }
+            }
         }
 
         public unsafe string Description
@@ -213,7 +231,16 @@ namespace PVControlPointManagedLibrary
                     creator = ConvertUTF8ToUnicodeString(m_pItem->GetCreator());
                 return creator;
             }
-            set { Creator = value; }
+            set
+            {
+                if (m_pItem != null)
+                {
+                    IntPtr p = Marshal.StringToCoTaskMemUTF8(value);
+                    m_pItem->SetCreator((sbyte*)p);
+                    Marshal.FreeCoTaskMem(p);
+                    NotifyPropertyChanged("Creator");
+                }
+            }
         }
 
         public unsafe string Author
@@ -227,7 +254,16 @@ namespace PVControlPointManagedLibrary
                     author = ConvertUTF8ToUnicodeString(m_pItem->GetAuthor());
                 return author;
             }
-            set { Creator = value; }
+            set
+            {
+                if (m_pItem != null)
+                {
+                    IntPtr p = Marshal.StringToCoTaskMemUTF8(value);
+                    m_pItem->SetAuthor((sbyte*)p);
+                    Marshal.FreeCoTaskMem(p);
+                    NotifyPropertyChanged("Author");
+                }
+            }
         }
 
         public unsafe string Composer
@@ -241,7 +277,16 @@ namespace PVControlPointManagedLibrary
                     composer = ConvertUTF8ToUnicodeString(m_pItem->GetComposer());
                 return composer;
             }
-            set { Creator = value; }
+            set
+            {
+                if (m_pItem != null)
+                {
+                    IntPtr p = Marshal.StringToCoTaskMemUTF8(value);
+                    m_pItem->SetComposer((sbyte*)p);
+                    Marshal.FreeCoTaskMem(p);
+                    NotifyPropertyChanged("Composer");
+                }
+            }
         }
 
         public unsafe string Date
@@ -320,6 +365,14 @@ namespace PVControlPointManagedLibrary
                 else
                     r = m_pItem->GetRating();
                 return r;
+            }
+            set
+            {
+                if (m_pItem != null)
+                {
+                    m_pItem->SetRating(value);
+                    NotifyPropertyChanged("Rating");
+                }
             }
         }
 
@@ -471,6 +524,51 @@ namespace PVControlPointManagedLibrary
                 else
                     id = new string(m_pItem->GetUniqueID());
                 return id;
+            }
+        }
+
+        /// <summary>
+        /// The UniqueId of the server the item comes from.
+        /// </summary>
+        public unsafe string ServerID
+        {
+            get
+            {
+                string id;
+                if (m_pItem == null)
+                    id = "Error";
+                else
+                    id = ConvertUTF8ToUnicodeString(m_pItem->GetServerID());
+                return id;
+            }
+        }
+
+        /// <summary>
+        /// Loaded once from ThumbnailURI; null when the item has no thumbnail.
+        /// </summary>
+        public BitmapSource Thumbnail
+        {
+            get
+            {
+                string uri = ThumbnailURI;
+                if (m_thumbnail == null && !String.IsNullOrEmpty(uri))
+                {
+                    try
+                    {
+                        BitmapImage image = new BitmapImage();
+                        image.BeginInit();
+                        image.UriSource = new Uri(uri);
+                        image.DecodePixelWidth = 160;
+                        image.CacheOption = BitmapCacheOption.OnLoad;
+                        image.EndInit();
+                        image.Freeze();
+                        m_thumbnail = image;
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                return m_thumbnail;
             }
         }
 

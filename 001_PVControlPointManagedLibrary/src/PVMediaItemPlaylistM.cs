@@ -19,6 +19,21 @@ namespace PVControlPointManagedLibrary
     {
     }
 
+    public unsafe PVMediaItemPlaylistM(string name)
+    : this(NewPlaylist(name))
+    {
+      // the wrapper took its own reference; drop the one from creating the playlist
+      m_pItem->Release();
+    }
+
+    private static unsafe PVMediaItemPlaylist* NewPlaylist(string name)
+    {
+      sbyte* pName = (sbyte*)System.Runtime.InteropServices.Marshal.StringToCoTaskMemUTF8(name);
+      PVMediaItemPlaylist* pPlaylist = PVMediaItemPlaylist_create(pName);
+      System.Runtime.InteropServices.Marshal.FreeCoTaskMem((IntPtr)pName);
+      return pPlaylist;
+    }
+
     void Finalize()
     {
     }
@@ -37,7 +52,7 @@ namespace PVControlPointManagedLibrary
       get
       {
         PVMediaItem* pItem = m_pItem;
-        return pItem == null ? false : pItem->m_playlistWritable != 0;
+        return pItem == null ? false : pItem->m_playlistWritable == 0;
       }
     }
 
@@ -54,13 +69,24 @@ namespace PVControlPointManagedLibrary
       }
     }
 
-    public override unsafe string Name
+    public new unsafe string Name
     {
       get
       {
         PVMediaItem* pItem = m_pItem;
         return pItem == null ?
-          "Error" : ConvertUTF8ToUnicodeString(PVMediaItem_getTitle(pItem));
+          "Error" : ConvertUTF8ToUnicodeString(pItem->GetName());
+      }
+      set
+      {
+        PVMediaItem* pItem = m_pItem;
+        if (pItem != null)
+        {
+          sbyte* pName = (sbyte*)System.Runtime.InteropServices.Marshal.StringToCoTaskMemUTF8(value);
+          PVMediaItemPlaylist_setTitle((PVMediaItemPlaylist*)pItem, pName);
+          System.Runtime.InteropServices.Marshal.FreeCoTaskMem((IntPtr)pName);
+          NotifyPropertyChanged("Name");
+        }
       }
     }
 
@@ -86,7 +112,7 @@ namespace PVControlPointManagedLibrary
     public unsafe bool Add(PVMediaItemM item)
     {
       PVMediaItem* pItem = m_pItem;
-      if (pItem != null && PVMediaItemPlaylist_addMediaItem((PVMediaItemPlaylist*)pItem, item.m_pItem))
+      if (pItem != null && PVMediaItemPlaylist_addMediaItem((PVMediaItemPlaylist*)pItem, item.NativeItem))
       {
         m_allChildrenList.Add(item);
         return true;
@@ -107,7 +133,7 @@ namespace PVControlPointManagedLibrary
       if (m_pItem != null) {
         for (int i = 0; i < items.Count; i++) {
           PVMediaItemM mediaItem = (PVMediaItemM)items[i];
-          if (PVMediaItemPlaylist_addMediaItem((PVMediaItemPlaylist*)m_pItem, mediaItem.m_pItem))
+          if (PVMediaItemPlaylist_addMediaItem((PVMediaItemPlaylist*)m_pItem, mediaItem.NativeItem))
           {
             m_allChildrenList.Add(items[i]);
           }
@@ -123,7 +149,7 @@ namespace PVControlPointManagedLibrary
     public unsafe bool Insert(Int32 index, PVMediaItemM item)
     {
       PVMediaItem* pItem = m_pItem;
-      if (pItem != null && PVMediaItemPlaylist_insertMediaItem((PVMediaItemPlaylist*)pItem, index, item.m_pItem))
+      if (pItem != null && PVMediaItemPlaylist_insertMediaItem((PVMediaItemPlaylist*)pItem, index, item.NativeItem))
       {
         m_allChildrenList.Insert(index, item);
         return true;
@@ -142,7 +168,7 @@ namespace PVControlPointManagedLibrary
         // example, inserting C, then B, then A at index 2 gives A, B, C.
         for (int i = items.Count - 1; i >= 0; i--) {
           PVMediaItemM mediaItem = (PVMediaItemM)items[i];
-          if (PVMediaItemPlaylist_insertMediaItem((PVMediaItemPlaylist*)m_pItem, index, mediaItem.m_pItem))
+          if (PVMediaItemPlaylist_insertMediaItem((PVMediaItemPlaylist*)m_pItem, index, mediaItem.NativeItem))
           {
             m_allChildrenList.Insert(index, items[i]);
           }

@@ -66,7 +66,7 @@ public unsafe class PVMediaRendererEventM : IDisposable
       return pEvent == null
 	? MEDIA_RENDERER_M_EVENT.UNKNOWN
 	: (MEDIA_RENDERER_M_EVENT)
-	PVMediaRendererEvent_getEventType(pEvent);
+	PVControlPoint_Public.MediaRendererEvent_GetType(pEvent);
     }
   }
 
@@ -83,7 +83,7 @@ public unsafe class PVMediaRendererEventM : IDisposable
     if (pEvent != null)
     {
       PVMediaRenderer* pRenderer =
-	PVMediaRendererEvent_getRenderer(pEvent);
+	PVControlPoint_Public.MediaRendererEvent_GetRenderer(pEvent);
 
       if (pRenderer != null)
       {
@@ -95,7 +95,7 @@ public unsafe class PVMediaRendererEventM : IDisposable
 
         renderer = rendererList.FindRenderer(pRenderer);
 
-        PVMediaRenderer_release(pRenderer);
+        PVControlPoint_Public.CP_ReleaseMediaRenderer(pRenderer);
       }
     }
 

@@ -1,12 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 
 namespace PVControlPointManagedLibrary
 {
-    public class PVMediaRendererListM : IDisposable
+    public class PVMediaRendererListM : ObservableCollection<PVMediaRendererM>, IDisposable
     {
-        readonly List<PVMediaRendererM> m_Renderers = new List<PVMediaRendererM>();
-
         /// <summary>
         /// Takes a snapshot of the native renderer list; renderers that appear later must be added
         /// through AddRenderer.
@@ -22,9 +21,8 @@ namespace PVControlPointManagedLibrary
                 {
                     PVMediaRenderer * pRenderer = PVControlPoint_Public.MediaRendererList_GetRenderer(pRendererList, i);
                     PVMediaRendererM rendererM = new PVMediaRendererM(pRenderer);
-                    m_Renderers.Add(rendererM);
-            			// Released right after wrapping, so the wrapper's pointer stays valid only
-            			// while the native list keeps its own reference.
+                    Add(rendererM);
+            			// Released right after wrapping; the wrapper keeps its own reference.
             			PVControlPoint_Public.CP_ReleaseMediaRenderer(pRenderer);
 				}
 			}
@@ -37,18 +35,18 @@ namespace PVControlPointManagedLibrary
 			if (disposing)
 			{
 				// dispose ManagedProperty here.
-				m_Renderers.Clear();
+				Clear();
 			}
 			else
 			{
 				// the object user forgot to call Dispose()
-				m_Renderers.Clear();
+				Clear();
 			}
 		}
 
         public void AddRenderer(PVMediaRendererM pRenderer)
         {
-            m_Renderers.Add(pRenderer);
+            Add(pRenderer);
  
         }
 
@@ -59,7 +57,7 @@ namespace PVControlPointManagedLibrary
         {
             if (pRenderer != null)
             {
-                m_Renderers.Remove(pRenderer);
+                Remove(pRenderer);
             }
 
             return true;
@@ -69,11 +67,11 @@ namespace PVControlPointManagedLibrary
         {
              PVMediaRendererM rendererM = null;
            
-            for (int i = 0; i < m_Renderers.Count; i++)
+            for (int i = 0; i < base.Count; i++)
             {
-               if( m_Renderers[i].WrapsNative(pNativeRenderer) )
+               if( this[i].WrapsNative(pNativeRenderer) )
                {
-                   rendererM = m_Renderers[i];
+                   rendererM = this[i];
                    break;
                }
             }
@@ -82,12 +80,12 @@ namespace PVControlPointManagedLibrary
 
         public int Count()
         {
-            return m_Renderers.Count;
+            return base.Count;
         }
 
         public PVMediaRendererM GetRenderer(int nIndex)
         {
-            return m_Renderers[nIndex];
+            return this[nIndex];
         }
 
 

@@ -39,6 +39,43 @@ private IntPtr m_ipForRendererCallback;
 
         #endregion Fields
 
+        #region Constructors
+
+        /// <summary>
+        /// Wraps a native renderer, or null for the offline renderer. The wrapper keeps its own
+        /// reference, mirrors the native queue and registers for the renderer's events.
+        /// </summary>
+        public unsafe PVMediaRendererM(PVMediaRenderer * pRenderer)
+        {
+            m_pRenderer = pRenderer;
+            m_queue = new PVMediaItemListM();
+            if( null == pRenderer )
+            {
+                m_iconIndex = localRalvizaRendererIconIndex;
+                return;
+            }
+            PVControlPoint_Public.CP_RetainMediaRenderer(pRenderer);
+            m_iconIndex = (IsLocal && IsRalvizaRenderer) ? localRalvizaRendererIconIndex : 0;
+
+            int listSize = PVControlPoint_Public.CP_GetNumberOfItemsInMediaRendererQueue(pRenderer);
+            for (int i = 0; i < listSize; i++)
+            {
+                PVMediaItem * nextItem = PVControlPoint_Public.CP_GetItemAtIndexFromMediaRendererQueue(pRenderer, i);
+                if (null != nextItem)
+                {
+                    m_queue.Add(PVMediaItemM.CreateItem(nextItem));
+                    PVMediaItem_Public.DecRefCount(nextItem);
+                }
+            }
+
+            RendererEventCallbackDelegate callback = new RendererEventCallbackDelegate(RendererEventCallback);
+            m_hCallbackDelegate = GCHandle.Alloc(callback);
+            m_ipForRendererCallback = Marshal.GetFunctionPointerForDelegate(callback);
+            PVControlPoint_Public.CP_SetMediaRendererEventCallback(pRenderer, m_ipForRendererCallback, null);
+        }
+
+        #endregion Constructors
+
         #region Destructors
 
         /// <summary>
@@ -69,6 +106,27 @@ unsafe
     {		
         return PVMediaRendererM.ConvertUTF8ToUnicodeString(PVControlPoint_Public.CP_GetMediaRendererFriendlyName(pRenderer));
     }
+}
+            }
+            set
+            {
+unsafe
+{
+    // The name shown for the renderer; the device keeps its own.
+    PVMediaRenderer * pRenderer = m_pRenderer;
+    if( null == pRenderer )
+    {
+        localRalvizaRendererName = value;
+    }
+    else
+    {
+        byte[] utf8Name = utf8.GetBytes((value ?? "") + "\0");
+        fixed (byte * pName = utf8Name)
+        {
+            PVControlPoint_Public.CP_SetMediaRendererFriendlyName(pRenderer, (sbyte *)pName);
+        }
+    }
+    NotifyPropertyChanged("Name");
 }
             }
         }
@@ -356,6 +414,295 @@ unsafe
             }
         }
 
+        public unsafe bool IsLocal
+        {
+            get
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                // The offline renderer stands for the local renderer.
+                if( null == pRenderer )
+                {
+                    return true;
+                }
+                return PVControlPoint_Public.CP_IsMediaRendererLocal(pRenderer);
+            }
+        }
+
+        public unsafe bool IsMediaTypeSupported(MEDIA_ITEM_M_TYPE mediaType)
+        {
+            PVMediaRenderer * pRenderer = m_pRenderer;
+            if( null == pRenderer )
+            {
+                return (MEDIA_ITEM_M_TYPE.MUSIC == mediaType || MEDIA_ITEM_M_TYPE.PHOTO == mediaType || MEDIA_ITEM_M_TYPE.VIDEO == mediaType);
+            }
+            return PVControlPoint_Public.CP_IsMediaTypeSupportedByRenderer(pRenderer, (int)mediaType);
+        }
+
+        public bool CanPlayItem(PVMediaItemM item)
+        {
+            return (null != item) && item.CanPlayItem && IsMediaTypeSupported(item.Type);
+        }
+
+        public unsafe int IconIndex
+        {
+            get
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return localRalvizaRendererIconIndex;
+                }
+                return m_iconIndex;
+            }
+            set
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    localRalvizaRendererIconIndex = value;
+                }
+                m_iconIndex = value;
+                NotifyPropertyChanged("IconIndex");
+            }
+        }
+
+        /// <summary>
+        /// 0 stopped, 1 playing, 2 paused, 3 transitioning, 4 no media; the offline renderer is
+        /// stopped.
+        /// </summary>
+        private unsafe int PlayState
+        {
+            get
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return 0;
+                }
+                return PVControlPoint_Public.CP_GetMediaRendererPlayState(pRenderer);
+            }
+        }
+
+        public bool IsPlaying
+        {
+            get
+            {
+                return (1 == PlayState);
+            }
+        }
+
+        public bool IsPaused
+        {
+            get
+            {
+                return (2 == PlayState);
+            }
+        }
+
+        public bool IsStopped
+        {
+            get
+            {
+                return !IsPlaying && !IsPaused;
+            }
+        }
+
+        public bool CanPlay
+        {
+            get
+            {
+                return HasQueue && !IsPlaying;
+            }
+        }
+
+        public unsafe int CurrentlyPlayingIndexInQueue
+        {
+            get
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return -1;
+                }
+                return PVControlPoint_Public.CP_GetMediaRendererCurrentIndex(pRenderer);
+            }
+        }
+
+        public unsafe PVMediaItemM CurrentlyPlayingItem
+        {
+            get
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return null;
+                }
+                PVMediaItemM item = null;
+                PVMediaItem * pItem = PVControlPoint_Public.CP_GetItemAtIndexFromMediaRendererQueue(pRenderer, PVControlPoint_Public.CP_GetMediaRendererCurrentIndex(pRenderer));
+                if (null != pItem)
+                {
+                    item = PVMediaItemM.CreateItem(pItem);
+                    PVMediaItem_Public.DecRefCount(pItem);
+                }
+                return item;
+            }
+        }
+
+        public int NumItemsStillToBePlayedInQueue
+        {
+            get
+            {
+                // With nothing playing the whole queue is still to be played.
+                return NumItemsInQueue - (CurrentlyPlayingIndexInQueue + 1);
+            }
+        }
+
+        public bool ItemsStillToBePlayedInQueue
+        {
+            get
+            {
+                return (NumItemsStillToBePlayedInQueue > 0);
+            }
+        }
+
+        public bool PreviousItemsAvailableForPlayInQueue
+        {
+            get
+            {
+                return (CurrentlyPlayingIndexInQueue > 0);
+            }
+        }
+
+        /// <summary>
+        /// Position and duration of the current item in milliseconds, as last reported.
+        /// </summary>
+        public unsafe int PlaybackPosition
+        {
+            get
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return 0;
+                }
+                return PVControlPoint_Public.CP_GetMediaRendererPlaybackPosition(pRenderer);
+            }
+        }
+
+        public unsafe int Duration
+        {
+            get
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return 0;
+                }
+                return PVControlPoint_Public.CP_GetMediaRendererDuration(pRenderer);
+            }
+        }
+
+        /// <summary>
+        /// Progress events are raised only while this is on.
+        /// </summary>
+        public bool MonitorPlaybackProgress
+        {
+            set
+            {
+                SendProgressUpdateEvents = value;
+            }
+        }
+
+        /// <summary>
+        /// Volume (0-100) and mute as last reported; setting sends the change, and the renderer's
+        /// answer raises VOLUME_CHANGED.
+        /// </summary>
+        public unsafe int Volume
+        {
+            get
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return 0;
+                }
+                return PVControlPoint_Public.CP_GetMediaRendererVolume(pRenderer);
+            }
+            set
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return;
+                }
+                PVControlPoint_Public.CP_SetMediaRendererVolume(pRenderer, value);
+            }
+        }
+
+        public unsafe bool Muted
+        {
+            get
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return false;
+                }
+                return PVControlPoint_Public.CP_GetMediaRendererMute(pRenderer);
+            }
+            set
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return;
+                }
+                PVControlPoint_Public.CP_SetMediaRendererMute(pRenderer, value);
+            }
+        }
+
+        public unsafe REPEAT_MODE_M RepeatMode
+        {
+            set
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return;
+                }
+                PVControlPoint_Public.CP_SetMediaRendererRepeatMode(pRenderer, (int)value);
+            }
+        }
+
+        public unsafe bool Shuffle
+        {
+            set
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return;
+                }
+                PVControlPoint_Public.CP_SetMediaRendererShuffle(pRenderer, value);
+            }
+        }
+
+        /// <summary>
+        /// Seconds a photo in the queue is shown before the next item plays.
+        /// </summary>
+        public unsafe int PhotoSlideshowTimeout
+        {
+            set
+            {
+                PVMediaRenderer * pRenderer = m_pRenderer;
+                if( null == pRenderer )
+                {
+                    return;
+                }
+                PVControlPoint_Public.CP_SetMediaRendererSlideshowTimeout(pRenderer, value);
+            }
+        }
+
         #endregion Properties
 
         #region Properties Growable
@@ -530,9 +877,104 @@ unsafe
                     pRendererM.HandleEvent(pEvent);
                 }
         
-                // This callback owns the event and destroys it even when no wrapper matched.
-                PVControlPoint_Public.MediaRendererEvent_Destroy(pEvent);
+                // This callback owns the event and releases it even when no wrapper matched.
+                NativeMethods.PVMediaRendererEvent_release(pEvent);
                 return true;
+        }
+
+        public unsafe PLAY_RESULT_M Play(int index)
+        {
+            PVMediaRenderer * pRenderer = m_pRenderer;
+            if( null == pRenderer )
+            {
+                return PLAY_RESULT_M.FAILED_GENERAL;
+            }
+            if (index < 0 || index >= PVControlPoint_Public.CP_GetNumberOfItemsInMediaRendererQueue(pRenderer))
+            {
+                return PLAY_RESULT_M.BAD_ITEM_INDEX;
+            }
+            return PVControlPoint_Public.CP_PlayMediaRendererQueueItem(pRenderer, index) ? PLAY_RESULT_M.SUCCESS : PLAY_RESULT_M.FAILED_GENERAL;
+        }
+
+        public unsafe bool Pause()
+        {
+            PVMediaRenderer * pRenderer = m_pRenderer;
+            if( null == pRenderer )
+            {
+                return false;
+            }
+            return PVControlPoint_Public.CP_PauseMediaRenderer(pRenderer);
+        }
+
+        public unsafe bool Resume()
+        {
+            PVMediaRenderer * pRenderer = m_pRenderer;
+            if( null == pRenderer )
+            {
+                return false;
+            }
+            return PVControlPoint_Public.CP_ResumeMediaRenderer(pRenderer);
+        }
+
+        public unsafe bool Stop()
+        {
+            PVMediaRenderer * pRenderer = m_pRenderer;
+            if( null == pRenderer )
+            {
+                return false;
+            }
+            return PVControlPoint_Public.CP_StopMediaRenderer(pRenderer);
+        }
+
+        public unsafe bool SkipToNextItem()
+        {
+            PVMediaRenderer * pRenderer = m_pRenderer;
+            if( null == pRenderer )
+            {
+                return false;
+            }
+            return PVControlPoint_Public.CP_SkipMediaRendererToNextItem(pRenderer);
+        }
+
+        public unsafe bool SkipToPreviousItem()
+        {
+            PVMediaRenderer * pRenderer = m_pRenderer;
+            if( null == pRenderer )
+            {
+                return false;
+            }
+            return PVControlPoint_Public.CP_SkipMediaRendererToPreviousItem(pRenderer);
+        }
+
+        /// <summary>
+        /// Seeks the current item to a position in milliseconds.
+        /// </summary>
+        public unsafe bool Seek(int milliseconds)
+        {
+            PVMediaRenderer * pRenderer = m_pRenderer;
+            if( null == pRenderer )
+            {
+                return false;
+            }
+            return PVControlPoint_Public.CP_SeekMediaRenderer(pRenderer, milliseconds);
+        }
+
+        /// <summary>
+        /// Unregisters from the renderer's events and drops the wrapper's reference, once.
+        /// </summary>
+        private unsafe void RawDispose()
+        {
+            PVMediaRenderer * pRenderer = m_pRenderer;
+            m_pRenderer = null;
+            if (null != pRenderer)
+            {
+                PVControlPoint_Public.CP_ClearMediaRendererEventCallback(pRenderer, m_ipForRendererCallback);
+                PVControlPoint_Public.CP_ReleaseMediaRenderer(pRenderer);
+            }
+            if (m_hCallbackDelegate.IsAllocated)
+            {
+                m_hCallbackDelegate.Free();
+            }
         }
 
         private void NotifyPropertyChanged(string info)

@@ -127,7 +127,7 @@ public unsafe class PVMediaServerEventM : IDisposable
       if (pResult != null)
       {
 	containerResult = new PVContainerServerResultM(pResult);
-	PVContainerServerResult_release(pResult);
+	pResult->fq();
       }
     }
 

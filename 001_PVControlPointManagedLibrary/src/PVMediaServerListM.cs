@@ -9,12 +9,6 @@ namespace PVControlPointManagedLibrary
     [DefaultMember("Item")]
     public class PVMediaServerListM : System.Collections.ObjectModel.ObservableCollection<PVMediaServerM>, IDisposable
     {
-        #region Fields
-
-        private readonly List<PVMediaServerM> m_Servers;
-
-        #endregion Fields
-
         #region Methods
 
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
@@ -24,25 +18,25 @@ namespace PVControlPointManagedLibrary
             if (disposing)
             {
                 // dispose ManagedProperty here.
-                m_Servers.Clear();
+                Clear();
             }
             else
             {
                 // the object user forgot to call Dispose()
-                m_Servers.Clear();
+                Clear();
             }
         }
 
         public void AddServer(PVMediaServerM pServer)
         {
-            m_Servers.Add(pServer);
+            Add(pServer);
         }
 
         public bool RemoveServer(PVMediaServerM pServer)
         {
             if (pServer != null)
             {
-                m_Servers.Remove(pServer);
+                Remove(pServer);
             }
             // Always returns true, even when the server was not in the list or was null.
             return true;
@@ -51,12 +45,12 @@ namespace PVControlPointManagedLibrary
         public unsafe PVMediaServerM FindServer(PVMediaServer * pNativeServer)
         {
              PVMediaServerM pServerM = null;            
-            for (int i = 0; i < m_Servers.Count; i++)
+            for (int i = 0; i < base.Count; i++)
             {
                // Returns the first match, or null when no wrapper holds that pointer.
-               if( m_Servers[i].WrapsNative(pNativeServer) )
+               if( this[i].WrapsNative(pNativeServer) )
                {
-                   pServerM = m_Servers[i];
+                   pServerM = this[i];
                    break;
                }
             }
@@ -65,12 +59,12 @@ namespace PVControlPointManagedLibrary
 
         public int Count()
         {
-            return m_Servers.Count;
+            return base.Count;
         }
 
         public PVMediaServerM GetServer(int nIndex)
         {
-            return m_Servers[nIndex];
+            return this[nIndex];
         }
 
         public void Dispose()

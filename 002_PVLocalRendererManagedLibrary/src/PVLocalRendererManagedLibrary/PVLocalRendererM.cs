@@ -12,9 +12,6 @@ using PVNMCUtilManagedLibrary;
 
 namespace PVLocalRendererManagedLibrary
 {
-    // delegate needed for event handling
-    public delegate void LocalRendererEventHandler( PVLocalRendererEventM eventArgs);
-
     // note: requires an unsafe context; be sure to mark your project to allow this using the
     // option at build
     public class PVLocalRendererM : INotifyPropertyChanged, IDisposable
@@ -31,7 +28,7 @@ namespace PVLocalRendererManagedLibrary
             Marshal.FreeHGlobal(sbyteBuf);
 
             // hook it up to receive events
-            PVNMCRendererCallback nativeCallbackDelegate = LocalRendererEventCallback;
+            LocalRendererEventCallbackDelegate nativeCallbackDelegate = LocalRendererEventCallback;
             // Pins the delegate against collection for as long as native code can call it; freeing
             // this handle before the callback is cleared would leave native code calling a
             // collected delegate.
@@ -137,6 +134,17 @@ namespace PVLocalRendererManagedLibrary
                 return m_pLR != (PVLocalRenderer*) 0 ?
                    ConvertUTF8ToUnicodeString(NativeMethods.GetPVLocalRendererName(m_pLR))
                    : null;
+            }
+            set
+            {
+                if (m_pLR != (PVLocalRenderer*) 0)
+                {
+                    // the renderer is advertised under the new name
+                    IntPtr sbyteBuf = Marshal.StringToHGlobalAnsi(value);
+                    NativeMethods.SetPVLocalRendererName(m_pLR, (sbyte*)(void*) sbyteBuf);
+                    Marshal.FreeHGlobal(sbyteBuf);
+                    NotifyPropertyChanged("Name");
+                }
             }
         }
 
@@ -526,9 +534,9 @@ namespace PVLocalRendererManagedLibrary
                     SendPlayStateChangedNotifications();
                     break;
                 }
-                case LOCAL_RENDERER_M_EVENT.PAUSE_COMMAND:
-                case LOCAL_RENDERER_M_EVENT.STOP_COMMAND:
-                case LOCAL_RENDERER_M_EVENT.SEEK_COMMAND:
+                case LOCAL_RENDERER_M_EVENT.GET_INFO:
+                case LOCAL_RENDERER_M_EVENT.GET_VOLUME:
+                case LOCAL_RENDERER_M_EVENT.GET_MUTE:
                 {
                     PVLocalRendererEventM commandEvent = new PVLocalRendererEventM(pEvent);
                     handler = LocalRendererEvent;
@@ -536,7 +544,7 @@ namespace PVLocalRendererManagedLibrary
                         handler(commandEvent);
                     break;
                 }
-                case LOCAL_RENDERER_M_EVENT.QUEUE_CHANGED:
+                case LOCAL_RENDERER_M_EVENT.QUEUE_UPDATED:
                 {
                     PVLocalRendererEventM queueEvent = new PVLocalRendererEventM(pEvent);
                     handler = LocalRendererEvent;
@@ -552,8 +560,8 @@ namespace PVLocalRendererManagedLibrary
                     }
                     break;
                 }
-                case LOCAL_RENDERER_M_EVENT.NEXT_COMMAND:
-                case LOCAL_RENDERER_M_EVENT.PREVIOUS_COMMAND:
+                case LOCAL_RENDERER_M_EVENT.QUEUE_PLAYING:
+                case LOCAL_RENDERER_M_EVENT.QUEUE_STOPPED:
                 {
                     PVLocalRendererEventM trackEvent = new PVLocalRendererEventM(pEvent);
                     handler = LocalRendererEvent;

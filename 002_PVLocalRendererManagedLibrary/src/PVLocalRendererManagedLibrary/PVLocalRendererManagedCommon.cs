@@ -61,5 +61,27 @@ namespace PVLocalRendererManagedLibrary
         UNKNOWN = STOP + 1
     }
 
+    /// <summary>
+    /// Flag and level for PVLocalRendererM.WriteLogEntry, with the values of its LOG_FLAG_* and
+    /// MESSAGE_LEVEL_* constants: the controller logs playback status at info level.
+    /// </summary>
+    public enum LoggingLevels : uint
+    {
+        eRdrLogModeController = 0x0002,   // LOG_FLAG_PLAYBACK_STATUS
+        eRdrLogLevelDetailed = 1          // MESSAGE_LEVEL_INFO
+    }
+
+    /// <summary>Log flags (PVLocalRendererM.LOG_FLAG_*).</summary>
+    public enum LogFlags : uint
+    {
+        L_MP = 0x0002                     // LOG_FLAG_PLAYBACK_STATUS
+    }
+
+    /// <summary>Message levels (PVLocalRendererM.MESSAGE_LEVEL_*).</summary>
+    public enum LogLevel : uint
+    {
+        Log_ERROR = 3                     // MESSAGE_LEVEL_ERROR
+    }
+
     public delegate void LocalRendererEventHandler(PVLocalRendererEventM @event);
 }

@@ -18,11 +18,19 @@ namespace PVNMCUtilManagedLibrary
 		/// </summary>
 		private unsafe PVMetadataParser* m_pMetadataParser = (PVMetadataParser*) 0; // native metadata parser
 
-		/// <summary>
-		/// Private and the only constructor, so the native pointer is never assigned here and stays
-		/// zero unless set elsewhere in the class.
-		/// </summary>
 		private PVMetadataParserM() {}
+
+		/// <summary>
+		/// Parses the metadata (a DIDL-Lite item); null metadata gives no native parser.
+		/// </summary>
+		public PVMetadataParserM(String metadata) {
+			if (metadata != null)
+			{
+				IntPtr sbyteBuf = Marshal.StringToCoTaskMemUTF8(metadata);
+				m_pMetadataParser = NativeMethods.CreatePVMetadataParser((sbyte*)(void*) sbyteBuf);
+				Marshal.FreeCoTaskMem(sbyteBuf);
+			}
+		}
 
 		// actual finalizer code; belongs in finalizer, but should be callable from a non-destructor
 		// designated Dispose method (it is up to the caller to be sure that there are no other references
@@ -31,16 +39,18 @@ namespace PVNMCUtilManagedLibrary
 		{
 			if (m_pMetadataParser != (PVMetadataParser*) 0)
 			   NativeMethods.DestroyPVMetadataParser(m_pMetadataParser);
+			m_pMetadataParser = (PVMetadataParser*) 0;
 		}
+
+		~PVMetadataParserM() { DoFinalize(); }
 
 		public unsafe String CurrentTitle
 		{
 			get
 			{
-				// The native result is read as a null-terminated char pointer by the String
-				// constructor, not decoded as UTF-8 like the renderer strings are.
+				// The native result is a null-terminated UTF-8 string, like the renderer strings.
 				return m_pMetadataParser != (PVMetadataParser*)0 ?
-				   new String(NativeMethods.GetPVMetadataParserCurrentTitle(m_pMetadataParser))
+				   Marshal.PtrToStringUTF8((IntPtr)NativeMethods.GetPVMetadataParserCurrentTitle(m_pMetadataParser))
 				   : "";
 			}
 		}
@@ -49,7 +59,7 @@ namespace PVNMCUtilManagedLibrary
 			get
 			{
 				return m_pMetadataParser != (PVMetadataParser*)0 ?
-				   new String(NativeMethods.GetPVMetadataParserCurrentArtist(m_pMetadataParser))
+				   Marshal.PtrToStringUTF8((IntPtr)NativeMethods.GetPVMetadataParserCurrentArtist(m_pMetadataParser))
 				   : "";
 			}
 		}
@@ -58,7 +68,7 @@ namespace PVNMCUtilManagedLibrary
 			get
 			{
 				return m_pMetadataParser != (PVMetadataParser*)0 ?
-				   new String(NativeMethods.GetPVMetadataParserCurrentAlbum(m_pMetadataParser))
+				   Marshal.PtrToStringUTF8((IntPtr)NativeMethods.GetPVMetadataParserCurrentAlbum(m_pMetadataParser))
 				   : "";
 			}
 		}
@@ -67,7 +77,7 @@ namespace PVNMCUtilManagedLibrary
 			get
 			{
 				return m_pMetadataParser != (PVMetadataParser*)0 ?
-				   new String(NativeMethods.GetPVMetadataParserCurrentThumbnailURI(m_pMetadataParser))
+				   Marshal.PtrToStringUTF8((IntPtr)NativeMethods.GetPVMetadataParserCurrentThumbnailURI(m_pMetadataParser))
 				   : "";
 			}
 		}
@@ -81,13 +91,26 @@ namespace PVNMCUtilManagedLibrary
 			}
 		}
 		/// <summary>
-		/// The native parser is destroyed only when disposing is true; the pointer is left as it
-		/// was afterwards, so a second Dispose call passes it to the destroy call again.
+		/// The MIME type of the resource with this URL (from its protocolInfo), or "".
+		/// </summary>
+		public unsafe String GetMimeTypeForURL(String url)
+		{
+			if (m_pMetadataParser == (PVMetadataParser*)0 || url == null)
+				return "";
+			IntPtr sbyteBuf = Marshal.StringToCoTaskMemUTF8(url);
+			String mimeType = Marshal.PtrToStringUTF8((IntPtr)NativeMethods.GetPVMetadataParserMimeTypeForURL(m_pMetadataParser, (sbyte*)(void*) sbyteBuf));
+			Marshal.FreeCoTaskMem(sbyteBuf);
+			return mimeType;
+		}
+		/// <summary>
+		/// The native parser is destroyed only when disposing is true; the pointer is zeroed
+		/// afterwards, so a second Dispose call does nothing.
 		/// </summary>
 		protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
 			if (disposing) {
 				if (m_pMetadataParser != (PVMetadataParser*)0)
 					NativeMethods.DestroyPVMetadataParser(m_pMetadataParser);
+				m_pMetadataParser = (PVMetadataParser*)0;
 			}
 		}
 		public void Dispose() {
