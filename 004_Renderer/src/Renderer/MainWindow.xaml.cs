@@ -12,6 +12,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using Ralviza.Controls;
 using System.Reflection;
+using MethodInvoker = System.Windows.Forms.MethodInvoker;
 using System.IO;
 using Microsoft.Win32;
 
@@ -304,32 +305,32 @@ namespace Renderer
 		{
 			switch (rendererEvent.EventType)
 			{
-				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.LOCAL_RENDERER_M_EVENT_PLAYMEDIA:
+				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.PLAY_INFO_SET:
 					HandlePlayInfoSetEvent(rendererEvent as PVLocalRendererManagedLibrary.PVLocalRendererPlayInfoSetEventM);
 					break;
 
-				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.LOCAL_RENDERER_M_EVENT_PLAYCOMMAND:
+				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.PLAY_COMMAND:
 					HandlePlayCommand(rendererEvent as PVLocalRendererManagedLibrary.PVLocalRendererPlayCommandEventM);
 					break;
 
-				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.LOCAL_RENDERER_M_EVENT_GETINFO:
+				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.GET_INFO:
 					HandleGetInfo(rendererEvent);
 					break;
 
-				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.LOCAL_RENDERER_M_EVENT_GETVOLUME:
+				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.GET_VOLUME:
 					HandleGetVolume(rendererEvent);
 					break;
 
-				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.LOCAL_RENDERER_M_EVENT_GETMUTE:
+				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.GET_MUTE:
 					HandleGetMute(rendererEvent);
 					break;
-				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.LOCAL_RENDERER_M_EVENT_QUEUE_UPDATED:
+				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.QUEUE_UPDATED:
 					HandleQueueUpdated(rendererEvent);
 					break;
-				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.LOCAL_RENDERER_M_EVENT_QUEUE_PLAYING:
+				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.QUEUE_PLAYING:
 					HandleQueuePlaying(rendererEvent);
 					break;
-				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.LOCAL_RENDERER_M_EVENT_QUEUE_STOPPED:
+				case PVLocalRendererManagedLibrary.LOCAL_RENDERER_M_EVENT.QUEUE_STOPPED:
 					HandleQueueStopped(rendererEvent);
 					break;
 			}
@@ -433,16 +434,16 @@ namespace Renderer
 			{
 				switch (localRendererPlayCommandEventM.Command)
 				{
-					case PVLocalRendererManagedLibrary.PLAY_CONTROL_COMMAND_M.PLAY_CONTROL_COMMAND_M_PLAY:
+					case PVLocalRendererManagedLibrary.PLAY_CONTROL_COMMAND_M.PLAY:
 						this.Play();
 						break;
-					case PVLocalRendererManagedLibrary.PLAY_CONTROL_COMMAND_M.PLAY_CONTROL_COMMAND_M_PAUSE:
+					case PVLocalRendererManagedLibrary.PLAY_CONTROL_COMMAND_M.PAUSE:
 						this.Pause();
 						break;
-					case PVLocalRendererManagedLibrary.PLAY_CONTROL_COMMAND_M.PLAY_CONTROL_COMMAND_M_STOP:
+					case PVLocalRendererManagedLibrary.PLAY_CONTROL_COMMAND_M.STOP:
 						this.Stop(true);
 						break;
-					case PVLocalRendererManagedLibrary.PLAY_CONTROL_COMMAND_M.PLAY_CONTROL_COMMAND_M_RESUME:
+					case PVLocalRendererManagedLibrary.PLAY_CONTROL_COMMAND_M.RESUME:
 						this.Play();
 						break;
 					default:
@@ -463,15 +464,15 @@ namespace Renderer
                     Stop(false);
                     m_currentURL = (string)localRendererPlayInfoSetEventM.URL;
                     m_currentMetadata = (string)localRendererPlayInfoSetEventM.Metadata;
-                    m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.PLAY_STATE_M_NO_MEDIA_PRESENT;
+                    m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.NO_MEDIA_PRESENT;
 
                     if (m_renderer != null)
                     {
                         // A null URL leaves no media loaded and allows no actions.
                         if (m_currentURL == null)
                         {
-                            m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.PLAY_STATE_M_NO_MEDIA_PRESENT;
-                            m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.ALLOWED_ACTIONS_M_NONE;
+                            m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.NO_MEDIA_PRESENT;
+                            m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.NONE;
                         }
                         else
                         {
@@ -525,8 +526,8 @@ namespace Renderer
 
 				// The position is reported only while playing or paused. In any other state the
 				// renderer gets 0.
-				if (PLAY_STATE_M.PLAY_STATE_M_PLAYING == m_renderer.PlayState ||
-					PLAY_STATE_M.PLAY_STATE_M_PAUSED == m_renderer.PlayState)
+				if (PLAY_STATE_M.PLAYING == m_renderer.PlayState ||
+					PLAY_STATE_M.PAUSED_PLAYBACK == m_renderer.PlayState)
 				{
 					this.Dispatcher.Invoke(new MethodInvoker(() =>
 					{
@@ -596,8 +597,8 @@ namespace Renderer
 			m_isMediaLoaded = false;
 			if (bBroadcastStop)
 			{
-				m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.PLAY_STATE_M_STOPPED;
-				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.ALLOWED_ACTIONS_M_NONE;
+				m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.STOPPED;
+				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.NONE;
 			}
 			m_currentURL = null;
 			m_currentMetadata = null;
@@ -605,7 +606,7 @@ namespace Renderer
 
 		private void Play()
 		{
-			m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.PLAY_STATE_M_TRANSITIONING;
+			m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.TRANSITIONING;
 
 			// A Play that arrives before MediaStarted is only remembered here. MediaStarted calls
 			// Play again when m_isWaitingToPlay is set. The state stays TRANSITIONING until then.
@@ -624,16 +625,16 @@ namespace Renderer
 				this.playbackEngine.Play();
 			}));
 
-			m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.PLAY_STATE_M_PLAYING;
+			m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.PLAYING;
 			m_isWaitingToPlay = false;
 			if (canPause)
 			{
-				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.ALLOWED_ACTIONS_M_RESUME |
-					PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.ALLOWED_ACTIONS_M_PAUSE;
+				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.PLAY |
+					PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.PAUSE;
 			}
 			else
 			{
-				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.ALLOWED_ACTIONS_M_RESUME;
+				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.PLAY;
 			}
 		}
 
@@ -644,10 +645,10 @@ namespace Renderer
 				playbackEngine.Pause();
 			}));
 
-			m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.PLAY_STATE_M_PAUSED;
-			m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.ALLOWED_ACTIONS_M_RESUME |
-				PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.ALLOWED_ACTIONS_M_STOP |
-				PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.ALLOWED_ACTIONS_M_SEEK;
+			m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.PAUSED_PLAYBACK;
+			m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.PLAY |
+				PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.STOP |
+				PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.SEEK;
 		}
 
 		private void transportControls_StopClick(object sender, RoutedEventArgs e)
@@ -724,10 +725,10 @@ namespace Renderer
 				bool wasPlaying = false;
 				// While the seek runs, the state shows TRANSITIONING, and PLAYING is restored only
 				// if it was PLAYING before.
-				if (PLAY_STATE_M.PLAY_STATE_M_PLAYING == m_renderer.PlayState)
+				if (PLAY_STATE_M.PLAYING == m_renderer.PlayState)
 				{
 					wasPlaying = true;
-					m_renderer.PlayState = PLAY_STATE_M.PLAY_STATE_M_TRANSITIONING;
+					m_renderer.PlayState = PLAY_STATE_M.TRANSITIONING;
 				}
 
 				// The slider works in seconds and the engine in milliseconds, e.g. 75 becomes
@@ -736,7 +737,7 @@ namespace Renderer
 
 				if (wasPlaying)
 				{
-					m_renderer.PlayState = PLAY_STATE_M.PLAY_STATE_M_PLAYING;
+					m_renderer.PlayState = PLAY_STATE_M.PLAYING;
 				}
 			}));
 		}
@@ -763,8 +764,8 @@ namespace Renderer
 		{
 			if (null != m_renderer)
 			{
-				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.ALLOWED_ACTIONS_M_STOP |
-					PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.ALLOWED_ACTIONS_M_SEEK;
+				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.STOP |
+					PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.SEEK;
 				int durationMS = 0;
 
 				this.Dispatcher.Invoke(new MethodInvoker(() =>

@@ -1,0 +1,10 @@
+// Stand-in for the QuickTime control type library (QTOControlLib), which is not here.
+namespace QTOControlLib
+{
+  public enum QTSizingModeEnum
+  {
+    qtControlFitsMovie = 0,
+    qtMovieFitsControl = 1,
+    qtMovieFitsControlMaintainAspectRatio = 2
+  }
+}
