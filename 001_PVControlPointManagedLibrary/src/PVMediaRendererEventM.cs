@@ -24,6 +24,11 @@ public unsafe class PVMediaRendererEventM : IDisposable
     }
   }
 
+  ~PVMediaRendererEventM()
+  {
+    Dispose(false);
+  }
+
   private unsafe void Free()
   {
     if (m_pEvent != null)

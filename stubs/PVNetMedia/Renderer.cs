@@ -1,8 +1,12 @@
 // Stand-in for the native PVNetMedia library (the control point and local renderer are not here).
-// Renderer side of the control point: the renderers found on 127.0.0.1 ports 52100-52107, their queues, the
-// line protocol to them (see the contract in the README) and the renderer events raised from their replies.
+// Renderer side of the control point: the renderers found on 127.0.0.1 ports 52100-52107, their queues, and the
+// renderer events raised from their replies. Line protocol (UTF-8, one message a line, TAB between fields, each field
+// after the first escaped with Uri.EscapeDataString): to the renderer HELLO, QUEUE <uri> <DIDL-Lite> ..., PLAY <index>,
+// PAUSE, RESUME, STOP, SEEK <ms>, VOLUME <0-100>, MUTE <0|1>; from it NAME, STATE, POSITION, DURATION, VOLUME, MUTE,
+// INDEX, QUEUE_COUNT (after HELLO and after each QUEUE), ENDED, FAILED.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -36,6 +40,7 @@ public struct PVMediaRendererEvent
         MEDIA_RENDERER_EVENT_QUEUE_UPDATED = 3,
         MEDIA_RENDERER_EVENT_QUEUE_UPDATES_STARTING = 4,
         MEDIA_RENDERER_EVENT_QUEUE_UPDATES_COMPLETE = 5,
+        MEDIA_RENDERER_EVENT_QUEUE_UPDATES_PROCESSED = 6,
         MEDIA_RENDERER_EVENT_QUEUE_PLAYING = 7,
         MEDIA_RENDERER_EVENT_QUEUE_STOPPED = 8,
         MEDIA_RENDERER_EVENT_PLAYBACK_PROGRESS_UPDATE = 11,
@@ -118,7 +123,6 @@ namespace PVNetMedia
         public int Volume;
         public bool Mute;
         public int CurrentIndex = -1;
-        public int RemoteQueueCount;
         public int RepeatMode;
         public bool Shuffle;
         public int SlideshowTimeout;
@@ -237,7 +241,7 @@ namespace PVNetMedia
         private static int ToInt(string[] fields, int defaultValue)
         {
             int value;
-            return fields.Length > 1 && int.TryParse(fields[1], out value) ? value : defaultValue;
+            return fields.Length > 1 && int.TryParse(fields[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : defaultValue;
         }
 
         /// <summary>One reply line, on the event thread.</summary>
@@ -320,7 +324,6 @@ namespace PVNetMedia
                     break;
 
                 case "QUEUE_COUNT":
-                    RemoteQueueCount = ToInt(fields, 0);
                     bool itemsAdded = false;
                     lock (m_lock)
                     {
@@ -336,6 +339,7 @@ namespace PVNetMedia
                     }
                     Raise(EVT.MEDIA_RENDERER_EVENT_QUEUE_ITEM_COUNT_CHANGED);
                     Raise(EVT.MEDIA_RENDERER_EVENT_QUEUE_UPDATES_COMPLETE);
+                    Raise(EVT.MEDIA_RENDERER_EVENT_QUEUE_UPDATES_PROCESSED);
                     break;
 
                 case "ENDED":
@@ -418,15 +422,12 @@ namespace PVNetMedia
         }
 
         /// <summary>Raises on the event thread, after what is already queued there.</summary>
-        public void Post(params EVT[] types)
+        public void Post(EVT type)
         {
             AddRef();
             Core.Post(() =>
             {
-                foreach (EVT type in types)
-                {
-                    Raise(type);
-                }
+                Raise(type);
                 Release();
             });
         }
@@ -569,7 +570,7 @@ namespace PVNetMedia
             {
                 return false;
             }
-            return Send("PLAY", index.ToString());
+            return Send("PLAY", index.ToString(CultureInfo.InvariantCulture));
         }
 
         public bool Next()
@@ -651,7 +652,7 @@ namespace PVNetMedia
     }
 
     /// <summary>
-    /// Finds renderers: every 2 seconds it tries the ports 52100-52107 on 127.0.0.1 that have no connection yet.
+    /// Finds renderers: every 2 seconds it asks the monitored renderers for their position and tries the ports 52100-52107 on 127.0.0.1 that have no connection yet.
     /// A renderer that answers HELLO is added to the list and announced with RENDERER_ADDED; one whose connection
     /// is lost is removed and announced with RENDERER_REMOVED.
     /// </summary>
@@ -704,6 +705,14 @@ namespace PVNetMedia
                     return;
                 }
                 s_probing = true;
+                // A renderer tells its position only when asked, so the ones being monitored are asked each round.
+                foreach (RemoteRenderer renderer in s_connected.Values)
+                {
+                    if (renderer.ProgressNotifications)
+                    {
+                        renderer.Send("INFO");
+                    }
+                }
             }
             try
             {

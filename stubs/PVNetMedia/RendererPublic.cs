@@ -3,6 +3,7 @@
 // catalogue; and the shared-queue / stationary diagnostics of this one control point.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using PVNetMedia;
 
 public static unsafe partial class PVControlPoint_Public
@@ -159,7 +160,7 @@ public static unsafe partial class PVControlPoint_Public
 
     public static bool CP_SetMediaRendererVolume(PVMediaRenderer* pRenderer, int volume)
     {
-        return R(pRenderer).Send("VOLUME", Math.Max(0, Math.Min(100, volume)).ToString());
+        return R(pRenderer).Send("VOLUME", Math.Max(0, Math.Min(100, volume)).ToString(CultureInfo.InvariantCulture));
     }
 
     public static bool CP_GetMediaRendererMute(PVMediaRenderer* pRenderer)
@@ -225,7 +226,7 @@ public static unsafe partial class PVControlPoint_Public
 
     public static bool CP_SeekMediaRenderer(PVMediaRenderer* pRenderer, int milliseconds)
     {
-        return R(pRenderer).Send("SEEK", Math.Max(0, milliseconds).ToString());
+        return R(pRenderer).Send("SEEK", Math.Max(0, milliseconds).ToString(CultureInfo.InvariantCulture));
     }
 
     #endregion Transport
