@@ -158,13 +158,13 @@ namespace MediaManager
 		{
 			switch (serverEvent.EventType)
 			{
-				case MEDIA_SERVER_M_EVENT.EVENT_UPLOAD_COMPLETE:
-				case MEDIA_SERVER_M_EVENT.EVENT_UPLOAD_FAILED:
+				case MEDIA_SERVER_M_EVENT.ITEM_UPLOAD_COMPLETE:
+				case MEDIA_SERVER_M_EVENT.ITEM_UPLOAD_FAILED:
 					{
 						if (server == m_destServer)
 						{
 							m_currentUploadRequestID = -1;
-							if (serverEvent.EventType == MEDIA_SERVER_M_EVENT.EVENT_UPLOAD_FAILED)
+							if (serverEvent.EventType == MEDIA_SERVER_M_EVENT.ITEM_UPLOAD_FAILED)
 							{
 								this.Dispatcher.Invoke(new MethodInvoker(
 									delegate
@@ -189,7 +189,7 @@ namespace MediaManager
 						}
 						break;
 					}
-				case MEDIA_SERVER_M_EVENT.EVENT_PROGRESS_UPDATE:
+				case MEDIA_SERVER_M_EVENT.ITEM_UPLOAD_PROGRESS:
 					{
 						if (server == m_destServer && m_currentUploadRequestID != -1)
 						{
@@ -354,13 +354,13 @@ namespace MediaManager
 		private bool IsDuplicate(PVMediaItemM item)
 		{
 			bool duplicate = false;
-			if (item.Type == MEDIA_ITEM_M_TYPE.AUDIO_ITEM)
+			if (item.Type == MEDIA_ITEM_M_TYPE.MUSIC)
 			{
 				foreach (UploadInfo info in m_previouslyUploadedList)
 				{
 					if (info.m_sourceServer == m_sourceServer &&
 						info.m_destServer == m_destServer &&
-						info.m_item.Type == MEDIA_ITEM_M_TYPE.AUDIO_ITEM &&
+						info.m_item.Type == MEDIA_ITEM_M_TYPE.MUSIC &&
 						info.m_item.Artist == item.Artist &&
 						info.m_item.Album == item.Album &&
 						info.m_item.Name == item.Name)
@@ -374,7 +374,7 @@ namespace MediaManager
 				{
 					foreach (PVMediaItemM item2 in m_uploadList)
 					{
-						if (item2.Type == MEDIA_ITEM_M_TYPE.AUDIO_ITEM &&
+						if (item2.Type == MEDIA_ITEM_M_TYPE.MUSIC &&
 							item2.Artist == item.Artist &&
 							item2.Album == item.Album &&
 							item2.Name == item.Name)
@@ -391,7 +391,7 @@ namespace MediaManager
 				{
 					if (info.m_sourceServer == m_sourceServer &&
 						info.m_destServer == m_destServer &&
-						info.m_item.Type != MEDIA_ITEM_M_TYPE.AUDIO_ITEM &&
+						info.m_item.Type != MEDIA_ITEM_M_TYPE.MUSIC &&
 						info.m_item.Name == item.Name &&
 						info.m_item.Folder == item.Folder)
 					{
@@ -404,7 +404,7 @@ namespace MediaManager
 				{
 					foreach (PVMediaItemM item2 in m_uploadList)
 					{
-						if (item2.Type != MEDIA_ITEM_M_TYPE.AUDIO_ITEM &&
+						if (item2.Type != MEDIA_ITEM_M_TYPE.MUSIC &&
 							item2.Name == item.Name &&
 							item2.Folder == item.Folder)
 						{
@@ -549,7 +549,7 @@ namespace MediaManager
 
 		int m_currentUploadRequestID = -1;
 		List<UploadInfo> m_previouslyUploadedList = new List<UploadInfo>();
-		MEDIA_ITEM_M_TYPE m_lastUploadedMediaType = MEDIA_ITEM_M_TYPE.ALL_ITEMS;
+		MEDIA_ITEM_M_TYPE m_lastUploadedMediaType = MEDIA_ITEM_M_TYPE.UNKNOWN;
 		PVMediaServerM m_sourceServer;
 		PVMediaServerM m_destServer;
 		int m_numItemsToUpload;

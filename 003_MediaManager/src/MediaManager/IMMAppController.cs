@@ -7,7 +7,6 @@ using System.Security.Principal;
 
 using MediaManager.Views;
 using MediaManager.Controls;
-using MediaManager.Play;
 using MediaManager.Properties;
 using PVControlPointManagedLibrary;
 

@@ -171,7 +171,7 @@ namespace MediaManager
         /// <summary>
         /// Clears the type container and item, then asks the server for the type list again. The
         /// container is set again by SyncMediaTypeAndContainer once the matching
-        /// DESTRUCTION_COMPLETE event arrives.
+        /// MEDIA_RESULT_ALL_AVAILABLE event arrives.
         /// </summary>
         public void InvalidateData()
         {
@@ -436,7 +436,7 @@ namespace MediaManager
         {
             switch (serverEvent.EventType)
             {
-                case MEDIA_SERVER_M_EVENT.MEDIA_SERVER_M_EVENT_DESTRUCTION_COMPLETE:
+                case MEDIA_SERVER_M_EVENT.MEDIA_RESULT_ALL_AVAILABLE:
                 {
                     // if event concerns us make sure we are not registered anymore
 
@@ -496,9 +496,9 @@ namespace MediaManager
                 // Containers are matched by their exact Name: "Music" for audio, "Photo" for
                 // image, "Video" for video. The first match wins. Any other media type never
                 // matches, so the container ends up null.
-                if ((((PVMediaItemM)container).Name == "Music" && CurrentMediaType == MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_TYPE_AUDIO)
-                 || (((PVMediaItemM)container).Name == "Photo" && CurrentMediaType == MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_TYPE_IMAGE)
-                 || (((PVMediaItemM)container).Name == "Video" && CurrentMediaType == MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_TYPE_VIDEO))
+                if ((((PVMediaItemM)container).Name == "Music" && CurrentMediaType == MEDIA_ITEM_M_TYPE.MUSIC)
+                 || (((PVMediaItemM)container).Name == "Photo" && CurrentMediaType == MEDIA_ITEM_M_TYPE.PHOTO)
+                 || (((PVMediaItemM)container).Name == "Video" && CurrentMediaType == MEDIA_ITEM_M_TYPE.VIDEO))
                 {
                     // Assigning the same container again would not fire the callback anyway; this
                     // guard just skips the call.

@@ -11,6 +11,7 @@ using MediaManager.Views;
 using MediaManager.Controls;
 using MediaManager.Events;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Windows.Controls;
@@ -131,11 +132,6 @@ namespace MediaManager
 		private PVMediaRendererM m_localRenderer;
 
 		/// <summary>
-		/// Dialog to copy from one server to another
-		/// </summary>
-		private CopyToServer copyToServer = null;
-
-		/// <summary>
 		/// Set once the window has been fully constructed
 		/// </summary>
 		private bool m_initialized;
@@ -181,6 +177,14 @@ namespace MediaManager
 			// The control point is subscribed before the controls exist. OnControlPointEvent drops
 			// events until m_initialized is set at the end of the constructor.
 			m_cpm = PVControlPointM.GetInstance();
+			if (Settings.Default.DisableSharedQueues)
+			{
+				m_cpm.DisableSharedQueues();
+			}
+			else
+			{
+				m_cpm.EnableSharedQueues();
+			}
 			m_cpm.ControlPointEvent += OnControlPointEvent;
 
 			// re-read the log stuff
@@ -273,7 +277,12 @@ namespace MediaManager
 			m_checkRescanTimer.Start();
 
 			updateRendererList();
+			// tie up our renderer list: renderers that come and go from here on are taken in
+			// through its notifications
+			m_cpm.GetRendererList().CollectionChanged += rendererList_CollectionChanged;
 			serverSelector.UpdateServerList();
+			// and the server list, which the selector watches and shows again after hiding
+			serverSelector.ServerList = m_cpm.GetServerList();
 			serverAccordion.UpdateServerFavorites();
 
 			// From here on, control point events are marshalled to the UI.
@@ -288,44 +297,69 @@ namespace MediaManager
 			PVMediaRendererListM rendererList = m_cpm.GetRendererList();
 			for (int i = 0; i < rendererList.Count(); i++)
 			{
-				PVMediaRendererM renderer = rendererList.GetRenderer(i);
-
-				// see if this renderer is in the list of custom renderer names and assign the renderer its name if it is
-				foreach (string rendererDisplayName in m_rendererDisplayNames)
-				{
-					// The name is everything after the first '^', so a name may itself contain
-					// '^'. For example, "uuid:1^Den^2" gives "Den^2". When several entries match,
-					// the last one wins.
-					if(rendererDisplayName.Contains(renderer.UniqueId))
-						renderer.Name = rendererDisplayName.Substring(rendererDisplayName.IndexOf('^') + 1);
-				}
-
-				// see if this renderer has an icon setting
-				foreach (string rendererIconNumber in m_rendererIconIndexes)
-				{
-					// Int32.Parse throws FormatException if the text after '^' isn't a number. For
-					// example, "uuid:1^4" gives icon index 4.
-					if(rendererIconNumber.Contains(renderer.UniqueId))
-						renderer.IconIndex = Int32.Parse(rendererIconNumber.Substring(rendererIconNumber.IndexOf('^') + 1));
-				}
-
-				// Hidden renderers still get their saved name and icon above, so they look right
-				// once shown again.
-				if (m_hiddenRendererIDs.Contains(renderer.UniqueId))
-				{
-					m_hiddenRenderers.Add(renderer);
-				}
-				else if (renderer.IsLocal && renderer.IsRalvizaRenderer)
-				{
-					// add twonkyrenderer to the top of the list
-					m_sortedRendererList.Insert(0, renderer);
-				}
-				else
-				{
-					m_sortedRendererList.Add(renderer);
-				}
+				AddToSortedRendererList(rendererList.GetRenderer(i));
 			}
 
+			SelectRenderer();
+		}
+
+		/// <summary>
+		/// Gives a renderer its saved name and icon and places it: hidden, at the top if it is the
+		/// local twonkyrenderer, else at the end. The local renderer is tracked for
+		/// localRenderer_PropertyChanged.
+		/// </summary>
+		private void AddToSortedRendererList(PVMediaRendererM renderer)
+		{
+			// is it our local renderer? keep track of it and hook notification
+			if (renderer.IsLocal && renderer.IsRalvizaRenderer && m_localRenderer == null)
+			{
+				m_localRenderer = renderer;
+				m_localRenderer.PropertyChanged += localRenderer_PropertyChanged;
+			}
+
+			// see if this renderer is in the list of custom renderer names and assign the renderer its name if it is
+			foreach (string rendererDisplayName in m_rendererDisplayNames)
+			{
+				// The name is everything after the first '^', so a name may itself contain
+				// '^'. For example, "uuid:1^Den^2" gives "Den^2". When several entries match,
+				// the last one wins.
+				if(rendererDisplayName.Contains(renderer.UniqueId))
+					renderer.Name = rendererDisplayName.Substring(rendererDisplayName.IndexOf('^') + 1);
+			}
+
+			// see if this renderer has an icon setting
+			foreach (string rendererIconNumber in m_rendererIconIndexes)
+			{
+				// Int32.Parse throws FormatException if the text after '^' isn't a number. For
+				// example, "uuid:1^4" gives icon index 4.
+				if(rendererIconNumber.Contains(renderer.UniqueId))
+					renderer.IconIndex = Int32.Parse(rendererIconNumber.Substring(rendererIconNumber.IndexOf('^') + 1));
+			}
+
+			// Hidden renderers still get their saved name and icon above, so they look right
+			// once shown again.
+			if (m_hiddenRendererIDs.Contains(renderer.UniqueId))
+			{
+				m_hiddenRenderers.Add(renderer);
+			}
+			else if (renderer.IsLocal && renderer.IsRalvizaRenderer)
+			{
+				// the offline placeholder at the top gives way to it
+				if (m_sortedRendererList.Count > 0 && m_sortedRendererList[0] == m_cpm.GetOfflineRenderer())
+				{
+					m_sortedRendererList.RemoveAt(0);
+				}
+				// add twonkyrenderer to the top of the list
+				m_sortedRendererList.Insert(0, renderer);
+			}
+			else
+			{
+				m_sortedRendererList.Add(renderer);
+			}
+		}
+
+		private void SelectRenderer()
+		{
 			// make sure twonkyrenderer is by default the active render, or the first local
 			// renderer found will be set active
 			PVMediaRendererM firstRenderer = m_sortedRendererList.Count > 0 ? m_sortedRendererList[0] : null;
@@ -358,13 +392,54 @@ namespace MediaManager
 			if (m_sortedRendererList.Count > 0)
 			{
 				// Setting SelectedItem raises rendererListbox_SelectionChanged, which nulls
-				// m_previouslySelectedRenderer. Putting the saved id back means a later rebuild,
-				// such as one after ADDED_RENDERER, can still select the saved renderer once it
-				// appears.
+				// m_previouslySelectedRenderer. Putting the saved id back means a later change of
+				// the renderer list can still select the saved renderer once it appears.
 				string temp = m_previouslySelectedRenderer;
 				rendererListbox.SelectedItem = m_sortedRendererList[0];
 				m_previouslySelectedRenderer = temp; // don't let this selection change our preferences
 			}
+		}
+
+		/// <summary>
+		/// Keeps the sorted renderer list in step with the control point's list: removed renderers
+		/// go, added ones are placed by AddToSortedRendererList.
+		/// </summary>
+		private void rendererList_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+		{
+			// The control point changes its list on its own thread; the bound list is changed on
+			// the UI thread.
+			if (!this.Dispatcher.CheckAccess())
+			{
+				this.Dispatcher.Invoke(new Win.MethodInvoker(() => rendererList_CollectionChanged(sender, e)));
+				return;
+			}
+
+			if (e.OldItems != null)
+			{
+				foreach (PVMediaRendererM removed in e.OldItems)
+				{
+					m_sortedRendererList.Remove(removed);
+
+					// is it our local renderer that went away?
+					if (removed.IsLocal && removed.IsRalvizaRenderer && m_localRenderer != null)
+					{
+						// unhook from notification
+						m_localRenderer.PropertyChanged -= localRenderer_PropertyChanged;
+						// clear it
+						m_localRenderer = null;
+					}
+				}
+			}
+
+			if (e.NewItems != null)
+			{
+				foreach (PVMediaRendererM added in e.NewItems)
+				{
+					AddToSortedRendererList(added);
+				}
+			}
+
+			SelectRenderer();
 		}
 
 		~MainWindow()
@@ -487,6 +562,7 @@ namespace MediaManager
 			m_appController.CurrentRenderer = null;
 
 			m_cpm.ControlPointEvent -= OnControlPointEvent;
+			m_cpm.GetRendererList().CollectionChanged -= rendererList_CollectionChanged;
 			m_cpm = null;
 
 			 base.OnClosing(e);
@@ -511,8 +587,8 @@ namespace MediaManager
 
 			switch (cpEvent.EventType)
 			{
-				case CONTROL_POINT_M_EVENT.ADDED_MEDIA_SERVER:
-				case CONTROL_POINT_M_EVENT.DEL_MEDIA_SERVER:
+				case CONTROL_POINT_M_EVENT.SERVER_ADDED:
+				case CONTROL_POINT_M_EVENT.SERVER_REMOVED:
 					this.Dispatcher.Invoke(new Win.MethodInvoker(() => 
 						{ 
 							// in case an icon changed
@@ -521,16 +597,17 @@ namespace MediaManager
 						}));
 					break;
 
-				case CONTROL_POINT_M_EVENT.ADDED_RENDERER:
-				case CONTROL_POINT_M_EVENT.DEL_RENDERER:
+				case CONTROL_POINT_M_EVENT.RENDERER_ADDED:
+				case CONTROL_POINT_M_EVENT.RENDERER_REMOVED:
+					// The renderer list itself is kept by rendererList_CollectionChanged; only the
+					// transfer menu is rebuilt here.
 					this.Dispatcher.Invoke(new Win.MethodInvoker(() =>
 					{
-						updateRendererList();
 						UpdateTransferQueueRendererList();
 					}));
 					break;
 
-				case CONTROL_POINT_M_EVENT.MEDIA_SERVER_EVENT:
+				case CONTROL_POINT_M_EVENT.SERVER_RESCAN:
 					{
 						PVMediaServerM server = cpEvent.GetServerForEvent();
 						this.Dispatcher.Invoke((Win.MethodInvoker)delegate
@@ -549,7 +626,7 @@ namespace MediaManager
 
 		private void OnServerEvent(PVMediaServerM server, PVMediaServerEventM serverEvent)
 		{
-			if (serverEvent.EventType != MEDIA_SERVER_M_EVENT.RESULT)
+			if (serverEvent.EventType != MEDIA_SERVER_M_EVENT.MEDIA_RESULT_AVAILABLE)
 				return;
 
 			if (server != null)
@@ -693,7 +770,7 @@ namespace MediaManager
 				// use the source type to help identify what object to look for to determine which view buttons to enable
 				switch (mediaType)
 				{
-					case MEDIA_ITEM_M_TYPE.PICTURE:
+					case MEDIA_ITEM_M_TYPE.PHOTO:
 						musicAlbumsBookmarkName = allMusicBookmarkName = PVMediaServerM.SPECIAL_FOLDER_ALL_PHOTOS_M;
 						break;
 					case MEDIA_ITEM_M_TYPE.VIDEO:
@@ -855,7 +932,7 @@ namespace MediaManager
 			string strSortCriteria = null)
 		{
 			return server.Browse(strParentID, startIndex, numItemsRequested, pageSize, preFetchSize,
-				MEDIA_SERVER_CHILD_TYPE.BOTH, requestedData, strSortCriteria);
+				MEDIA_SERVER_CHILD_TYPE.ALL, requestedData, strSortCriteria);
 		}
 
 		private void RefreshUI()
@@ -1355,7 +1432,7 @@ namespace MediaManager
 				// with a non-zero saved position.
 				renderer.Play(m_postTransferStartIndex);
 				var item = renderer.Queue[(int)m_postTransferStartIndex] as PVMediaItemM;
-				if (item != null && item.Type != MEDIA_ITEM_M_TYPE.PICTURE && m_postTransferPlaybackPosition != 0)
+				if (item != null && item.Type != MEDIA_ITEM_M_TYPE.PHOTO && m_postTransferPlaybackPosition != 0)
 				{
 					renderer.Seek(m_postTransferPlaybackPosition);
 				}
@@ -1376,8 +1453,9 @@ namespace MediaManager
 
 		private void OnMediaItemDoubleClicked(object sender, RoutedEventArgs e)
 		{
-			// A double click either previews or replaces the current queue. List providers supply
-			// up to NumItemsToAutoAddToQueue items.
+			// A double click either previews or adds to the current queue, replacing it when
+			// ClearQueueOnDragAndDrop is set. List providers supply up to NumItemsToAutoAddToQueue
+			// items.
 			if (Settings.Default.PreviewOnDoubleClick)
 			{
 				preview.StartPreview();
@@ -1408,9 +1486,11 @@ namespace MediaManager
 							MessageBox.Show(UIStrings.CannotPlayItem, ApplicationThemes.ProgramTitle);
 							return;
 						}
-						// The queue is replaced; the third argument is true here but false in
-						// CopyQueueToRenderer.
-						CurrentRenderer.ClearQueue();
+						// The third argument is true here but false in CopyQueueToRenderer.
+						if (Settings.Default.ClearQueueOnDragAndDrop)
+						{
+							CurrentRenderer.ClearQueue();
+						}
 						CurrentRenderer.AddItemsToQueue(items, -1, true);
 					}
 				}
@@ -1459,15 +1539,11 @@ namespace MediaManager
 		{
 			MediaItemListEventArgs ev = (MediaItemListEventArgs)e;
 			MMAppController controller = ((App)System.Windows.Application.Current).Controller;
-			// Only one copy runs at a time. The dialog is created once and reused.
+			// Only one copy runs at a time. The copy panel is hosted in this window, collapsed
+			// until a copy starts.
 			if(controller.CopyInProgress)
 			{//we don't want to issue another copy if one is in progress
 				return;
-			}
-			if (copyToServer == null)
-			{
-				copyToServer = new CopyToServer();
-				copyToServer.Owner = this;
 			}
 
 			copyToServer.StartCopy(m_appController.CurrentServer, ev.Server, ev.ItemsList);
@@ -1496,7 +1572,7 @@ namespace MediaManager
 						// The file is the entry assembly's name plus ".settings" under AppData.
 						// File.Delete doesn't throw if the file is absent but does if the folder
 						// is missing.
-						string filePath = restoreDir + @"\" + AssemblyName.GetAssemblyName(Win.Application.ExecutablePath).Name + ".settings";
+						string filePath = restoreDir + @"\" + System.IO.Path.GetFileNameWithoutExtension(Win.Application.ExecutablePath) + ".settings";
 						File.Delete(filePath);
 						this.Close();
 					}

@@ -10,9 +10,9 @@ namespace MediaManager
 	/// </summary>
 	public class ScrollTooltipSetupInfo
 	{
-		public DependencyObject obj;
-		public DataTemplate dataTemplate;
-		public bool vertical;
+		public DependencyObject obj; // Object containing both scrollbar and item(s) with tooltip
+		public DataTemplate dataTemplate; // Tooltip data template
+		public bool vertical; // Scrollbar orientation:  true = vertical, false = horizontal
 		public ScrollBar scrollbar;
 
 		public ScrollTooltipSetupInfo(DependencyObject obj, DataTemplate dataTemplate, ScrollBar scrollbar, bool vertical)

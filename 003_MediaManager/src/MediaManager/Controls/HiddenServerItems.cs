@@ -135,17 +135,17 @@ namespace MediaManager.Controls
                 string serverId = idAndDict.Key;
 
                 // clean up any empty Lists for each MEDIA_ITEM_M_TYPE
-                if (itemsDictionary[serverId].ContainsKey(MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_AUDIO.ToString()) && itemsDictionary[serverId][MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_AUDIO.ToString()].Count == 0)
+                if (itemsDictionary[serverId].ContainsKey(MEDIA_ITEM_M_TYPE.MUSIC.ToString()) && itemsDictionary[serverId][MEDIA_ITEM_M_TYPE.MUSIC.ToString()].Count == 0)
                 {
-                    itemsDictionary[serverId].Remove(MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_AUDIO.ToString());
+                    itemsDictionary[serverId].Remove(MEDIA_ITEM_M_TYPE.MUSIC.ToString());
                 }
-                if (itemsDictionary[serverId].ContainsKey(MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_IMAGE.ToString()) && itemsDictionary[serverId][MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_IMAGE.ToString()].Count == 0)
+                if (itemsDictionary[serverId].ContainsKey(MEDIA_ITEM_M_TYPE.PHOTO.ToString()) && itemsDictionary[serverId][MEDIA_ITEM_M_TYPE.PHOTO.ToString()].Count == 0)
                 {
-                    itemsDictionary[serverId].Remove(MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_IMAGE.ToString());
+                    itemsDictionary[serverId].Remove(MEDIA_ITEM_M_TYPE.PHOTO.ToString());
                 }
-                if (itemsDictionary[serverId].ContainsKey(MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_VIDEO.ToString()) && itemsDictionary[serverId][MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_VIDEO.ToString()].Count == 0)
+                if (itemsDictionary[serverId].ContainsKey(MEDIA_ITEM_M_TYPE.VIDEO.ToString()) && itemsDictionary[serverId][MEDIA_ITEM_M_TYPE.VIDEO.ToString()].Count == 0)
                 {
-                    itemsDictionary[serverId].Remove(MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_VIDEO.ToString());
+                    itemsDictionary[serverId].Remove(MEDIA_ITEM_M_TYPE.VIDEO.ToString());
                 }
             }
         }
@@ -204,9 +204,9 @@ namespace MediaManager.Controls
                 List<string> videoList = new List<string>();
                 // dictionary is a list of a list
                 Dictionary<string, List<string>> mediaTypesAndIds = new Dictionary<string, List<string>>();
-                mediaTypesAndIds.Add(MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_AUDIO.ToString(), audioList);
-                mediaTypesAndIds.Add(MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_IMAGE.ToString(), imageList);
-                mediaTypesAndIds.Add(MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_VIDEO.ToString(), videoList);
+                mediaTypesAndIds.Add(MEDIA_ITEM_M_TYPE.MUSIC.ToString(), audioList);
+                mediaTypesAndIds.Add(MEDIA_ITEM_M_TYPE.PHOTO.ToString(), imageList);
+                mediaTypesAndIds.Add(MEDIA_ITEM_M_TYPE.VIDEO.ToString(), videoList);
                 // add it to the outer dictionary
                 itemsDictionary[serverId] = mediaTypesAndIds;
             }

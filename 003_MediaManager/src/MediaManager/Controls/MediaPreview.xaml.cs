@@ -85,7 +85,7 @@ namespace MediaManager.Controls
 
         private void OnActiveItemChanged(DependencyPropertyChangedEventArgs e)
         {
-            if (ActiveItem == null || ActiveItem.Type == MEDIA_ITEM_M_TYPE.MEDIA_ITEM_CONTAINER)
+            if (ActiveItem == null || ActiveItem.Type == MEDIA_ITEM_M_TYPE.CONTAINER)
             {
                 previewCtrl.SetMedia(null);
             }
@@ -154,7 +154,7 @@ namespace MediaManager.Controls
             {
                 PVMediaItemM newItem = this.DataContext as PVMediaItemM;
                 // Images start in thumbnail mode.
-                if (newItem.Type == MEDIA_ITEM_M_TYPE.MEDIA_ITEM_IMAGE)
+                if (newItem.Type == MEDIA_ITEM_M_TYPE.PHOTO)
                 {
                     ThumbnailMode = true;
                 }
@@ -178,7 +178,7 @@ namespace MediaManager.Controls
             previewCtrl.Play();
             // Images have no timeline, so the pause template and the progress timer are only set
             // up for other media.
-            if (ActiveItem.Type != MEDIA_ITEM_M_TYPE.MEDIA_ITEM_IMAGE)
+            if (ActiveItem.Type != MEDIA_ITEM_M_TYPE.PHOTO)
             {
                 playButton.Template = this.FindResource("TransportControlPauseButtonTemplate") as ControlTemplate;
                 m_statusTimer = new System.Windows.Threading.DispatcherTimer();
@@ -260,7 +260,7 @@ namespace MediaManager.Controls
 
         private void preview_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (!previewCtrl.IsPlaying || (ActiveItem != null && ActiveItem.Type == MEDIA_ITEM_M_TYPE.MEDIA_ITEM_IMAGE)) // only update on deselect if nothing is playing or the item is an image
+            if (!previewCtrl.IsPlaying || (ActiveItem != null && ActiveItem.Type == MEDIA_ITEM_M_TYPE.PHOTO)) // only update on deselect if nothing is playing or the item is an image
             {
                 ActiveItem = this.DataContext as PVMediaItemM;
             }

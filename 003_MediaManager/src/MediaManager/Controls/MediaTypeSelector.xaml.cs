@@ -81,13 +81,13 @@ namespace MediaManager.Controls
 			// Values other than these three leave the current button checked.
 			switch (mediaType)
 			{
-				case MEDIA_ITEM_M_TYPE.M_TYPE_MUSIC:
+				case MEDIA_ITEM_M_TYPE.MUSIC:
 					musicButton.IsChecked = true;
 					break;
-				case MEDIA_ITEM_M_TYPE.M_TYPE_IMAGES:
+				case MEDIA_ITEM_M_TYPE.PHOTO:
 					photoButton.IsChecked = true;
 					break;
-				case MEDIA_ITEM_M_TYPE.M_TYPE_VIDEO:
+				case MEDIA_ITEM_M_TYPE.VIDEO:
 					videoButton.IsChecked = true;
 					break;
 			}
@@ -104,15 +104,15 @@ namespace MediaManager.Controls
 		{
 			if (sender == musicButton)
 			{
-				SelectedMediaType = MEDIA_ITEM_M_TYPE.M_TYPE_MUSIC;
+				SelectedMediaType = MEDIA_ITEM_M_TYPE.MUSIC;
 			}
 			else if (sender == photoButton)
 			{
-				SelectedMediaType = MEDIA_ITEM_M_TYPE.M_TYPE_IMAGES;
+				SelectedMediaType = MEDIA_ITEM_M_TYPE.PHOTO;
 			}
 			else if (sender == videoButton)
 			{
-				SelectedMediaType = MEDIA_ITEM_M_TYPE.M_TYPE_VIDEO;
+				SelectedMediaType = MEDIA_ITEM_M_TYPE.VIDEO;
 			}
 		}
 

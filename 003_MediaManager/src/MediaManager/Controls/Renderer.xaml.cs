@@ -164,15 +164,15 @@ namespace MediaManager.Controls
         {
             switch (rendererEvent.EventType)
             {
-                case MEDIA_RENDERER_M_EVENT.MEDIA_RENDERER_M_EVENT_QUEUE_CHANGED:
-                case MEDIA_RENDERER_M_EVENT.MEDIA_RENDERER_M_EVENT_QUEUE_ITEM_COUNT_CHANGED:
+                case MEDIA_RENDERER_M_EVENT.QUEUE_CHANGED:
+                case MEDIA_RENDERER_M_EVENT.QUEUE_ITEM_COUNT_CHANGED:
                     // Queue changes can move the playing index, so the current item is looked up
                     // again.
                     UpdateCurrentlyPlayingItem();
                     break;
 
-                case MEDIA_RENDERER_M_EVENT.MEDIA_RENDERER_M_EVENT_RENDERER_OFFLINE:
-                case MEDIA_RENDERER_M_EVENT.MEDIA_RENDERER_M_EVENT_CURRENTLY_PLAYING_ITEM_CHANGED:
+                case MEDIA_RENDERER_M_EVENT.RENDERER_OFFLINE:
+                case MEDIA_RENDERER_M_EVENT.CURRENT_ITEM_CHANGED:
                     // Both events reset the item, text and slider to empty. The next progress
                     // event fills them again, and the next update re-reads the non-queue item from
                     // the renderer.
@@ -191,7 +191,7 @@ namespace MediaManager.Controls
                         }));
                     break;
 
-                case MEDIA_RENDERER_M_EVENT.MEDIA_RENDERER_M_EVENT_PROGRESS_CHANGED:
+                case MEDIA_RENDERER_M_EVENT.PLAYBACK_PROGRESS_UPDATE:
                     this.Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(() =>
                         {
                             if (!m_ignoreProgressSetting)
@@ -237,7 +237,7 @@ namespace MediaManager.Controls
                         }));
                     break;
 
-                case MEDIA_RENDERER_M_EVENT.MEDIA_RENDERER_M_EVENT_VOLUME_CHANGED:
+                case MEDIA_RENDERER_M_EVENT.VOLUME_CHANGED:
                     this.Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(() =>
                         {
                             // During a volume drag the renderer's own reports are ignored so the
@@ -480,8 +480,8 @@ namespace MediaManager.Controls
                 // Checked means repeat all and unchecked means none. Other repeat modes are never
                 // set from this button.
                 renderer.RepeatMode = (bool)repeatButton.IsChecked
-                                    ? REPEAT_MODE_M.REPEAT_MODE_M_REPEAT_ALL
-                                    : REPEAT_MODE_M.REPEAT_MODE_M_REPEAT_NONE;
+                                    ? REPEAT_MODE_M.QUEUE
+                                    : REPEAT_MODE_M.NONE;
             }
         }
 

@@ -9,6 +9,7 @@ using System.Windows.Documents;
 using System.Data;
 using System.Diagnostics;
 using PVControlPointManagedLibrary;
+using Util;
 using System.Media;
 using System.Collections;
 using System.Windows.Media.Animation;
@@ -255,7 +256,7 @@ namespace MediaManager.Controls
         {
             switch (ev.EventType)
             {
-                case MEDIA_RENDERER_M_EVENT.RENDERER_M_EVENT_QUEUE_UPDATED_ASYNC:
+                case MEDIA_RENDERER_M_EVENT.QUEUE_UPDATES_PROCESSED:
                     // Renderer events may arrive off the UI thread, so control state is changed
                     // through the Dispatcher. BeginInvoke queues the change without blocking the
                     // caller.
@@ -265,20 +266,20 @@ namespace MediaManager.Controls
                     }));
                     break;
                 // The list stays disabled while the renderer rewrites its queue, so indices the
-                // user acts on match the renderer's queue. RENDERER_M_EVENT_QUEUE_UPDATED_ASYNC
+                // user acts on match the renderer's queue. QUEUE_UPDATES_PROCESSED
                 // re-enables it.
-                case MEDIA_RENDERER_M_EVENT.RENDERER_M_EVENT_QUEUE_UPDATING:
+                case MEDIA_RENDERER_M_EVENT.QUEUE_UPDATES_STARTING:
                     Dispatcher.BeginInvoke(new MethodInvoker(delegate()
                     {
                         playQueueListbox.IsEnabled = false;
                     }));
                     break;
-                case MEDIA_RENDERER_M_EVENT.RENDERER_M_EVENT_QUEUE_UPDATED:
+                case MEDIA_RENDERER_M_EVENT.QUEUE_UPDATES_COMPLETE:
                     Dispatcher.Invoke(new MethodInvoker(delegate()
                     {
                     }));
                     break;
-                case MEDIA_RENDERER_M_EVENT.RENDERER_M_EVENT_CURRENT_ITEM_CHANGED:
+                case MEDIA_RENDERER_M_EVENT.CURRENT_ITEM_CHANGED:
                     Dispatcher.Invoke(new MethodInvoker(delegate()
                     {
                     }));
@@ -722,7 +723,7 @@ namespace MediaManager.Controls
 			s_pen.Freeze();
 		}
 
-		public ListBoxItemDropAdorner(ListBoxItem adornedListboxItem)
+		public ListBoxItemDropAdorner(UIElement adornedListboxItem)
 			: base(adornedListboxItem)
 		{
 		}
@@ -841,11 +842,11 @@ namespace MediaManager.Controls
                 // Types without a template here fall back to the base selector.
                 switch (mediaItem.Type)
                 {
-                    case MEDIA_ITEM_M_TYPE.MEDIA_ITEM_TYPE_MUSIC:
+                    case MEDIA_ITEM_M_TYPE.MUSIC:
                         return m_musicTemplate;
-                    case MEDIA_ITEM_M_TYPE.MEDIA_ITEM_TYPE_PHOTO:
+                    case MEDIA_ITEM_M_TYPE.PHOTO:
                         return m_photoTemplate;
-                    case MEDIA_ITEM_M_TYPE.MEDIA_ITEM_TYPE_VIDEO:
+                    case MEDIA_ITEM_M_TYPE.VIDEO:
                         return m_videoTemplate;
                 }
             }

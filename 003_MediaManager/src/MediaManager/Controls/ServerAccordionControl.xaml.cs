@@ -12,7 +12,6 @@ using System.ComponentModel;
 using System.Collections.Specialized;
 using System.Windows.Input;
 
-using VisualExtenders;
 
 using PVControlPointManagedLibrary;
 
@@ -34,7 +33,7 @@ namespace MediaManager.Controls
 		private const int m_favoritesMinVersion = 1;
 		private const int m_favoritesMaxVersion = 1;
 
-		private MEDIA_ITEM_M_TYPE _prevFolderType = MEDIA_ITEM_M_TYPE.M_TYPE_UNDEF;
+		private MEDIA_ITEM_M_TYPE _prevFolderType = MEDIA_ITEM_M_TYPE.UNKNOWN;
 		/// <summary>
 		/// Insertion gap for a favorite reorder, 0..count, where count means after the last item.
 		/// </summary>
@@ -377,7 +376,7 @@ namespace MediaManager.Controls
 			PVMediaItemListM playlists = _currentServer.GetPlaylists (_appController.CurrentMediaType);
 			if (null != playlists) {
 				foreach (PVMediaItemM item in playlists) {
-					if (item.Type == MEDIA_ITEM_M_TYPE.M_TYPE_PLAYLIST) {
+					if (item.Type == MEDIA_ITEM_M_TYPE.PLAYLIST) {
 						PVMediaItemPlaylistM tmpPlaylist = item as PVMediaItemPlaylistM;
 						bool isHidden = false;
 
@@ -416,7 +415,7 @@ namespace MediaManager.Controls
 		{
 			switch (serverEvent.EventType)
 			{
-				case MEDIA_SERVER_M_EVENT.MS_EVENT_SERVER_STATE_CHANGED:
+				case MEDIA_SERVER_M_EVENT.MEDIA_PLAYLISTS_AVAILABLE:
 					// After a server state change the playlists are rebuilt. If no user playlists
 					// are left, the remembered one is dropped so auto-select does not look for it.
 					this.Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(
@@ -432,7 +431,7 @@ namespace MediaManager.Controls
 						}
 					));
 					break;
-                case MEDIA_SERVER_M_EVENT.MS_EVENT_GET_ITEM_COMPLETE:
+                case MEDIA_SERVER_M_EVENT.MEDIA_RESULT_AVAILABLE:
                     // Only the result of the pending favorite request is taken, and its first item
                     // is the favorite. Invoke waits until the UI thread has recorded the item.
                     if (serverEvent.GetMediaResultForEvent().RequestID == m_lastFavoriteRequestId)
@@ -450,9 +449,7 @@ namespace MediaManager.Controls
 												}));
 					}
                     break;
-                case MEDIA_SERVER_M_EVENT.MS_EVENT_UPDATE_ITEM_COMPLETE:
-                    break;
-                case MEDIA_SERVER_M_EVENT.MS_EVENT_OPERATION_COMPLETE:
+                case MEDIA_SERVER_M_EVENT.MEDIA_RESULT_ALL_AVAILABLE:
                     if (serverEvent.GetMediaResultForEvent().RequestID == m_lastFavoriteRequestId)
                     {
                         // The favorite request is over: stop listening to that server, release the
@@ -523,7 +520,7 @@ namespace MediaManager.Controls
 		/// </summary>
 		private bool SelectFavorite()
 		{
-			MEDIA_ITEM_M_TYPE mediaType = MEDIA_ITEM_M_TYPE.M_TYPE_UNDEF;
+			MEDIA_ITEM_M_TYPE mediaType = MEDIA_ITEM_M_TYPE.UNKNOWN;
 			XmlNode node = favoritesListBox.SelectedItem as XmlNode;
 			string serverId = null, uniqueId = null;
 			if(null != node)
@@ -534,19 +531,19 @@ namespace MediaManager.Controls
 				switch (mediaTypeString)
 				{
 					case "MUSIC":
-                        mediaType = MEDIA_ITEM_M_TYPE.M_TYPE_MUSIC;
+                        mediaType = MEDIA_ITEM_M_TYPE.MUSIC;
 						break;
 					case "PHOTO":
-                        mediaType = MEDIA_ITEM_M_TYPE.M_TYPE_IMAGE;
+                        mediaType = MEDIA_ITEM_M_TYPE.PHOTO;
 						break;
 					case "VIDEO":
-                        mediaType = MEDIA_ITEM_M_TYPE.M_TYPE_VIDEO;
+                        mediaType = MEDIA_ITEM_M_TYPE.VIDEO;
 						break;
 				}
 			}
             // && binds tighter than ||. This rejects when the type is known and differs, when the
             // server is known and differs, or when there is no id.
-            if (mediaType != MEDIA_ITEM_M_TYPE.M_TYPE_UNDEF &&
+            if (mediaType != MEDIA_ITEM_M_TYPE.UNKNOWN &&
 				mediaType != _appController.CurrentMediaType ||
 				serverId != null && serverId != _appController.CurrentServer.UniqueId ||
 				null == uniqueId)
@@ -643,7 +640,7 @@ namespace MediaManager.Controls
 			// The previous playlist is reused only for the same media type and the same server.
 			if (null != UserPlaylistsList && null != _prevUserPlaylist
 				// file type for this media server should still be same as prev selection
-				&& MEDIA_ITEM_M_TYPE.M_TYPE_UNDEF != _prevFolderType
+				&& MEDIA_ITEM_M_TYPE.UNKNOWN != _prevFolderType
 				&& _appController.CurrentMediaType == _prevFolderType
 				// is the target server still the same?
 				&& _prevUserPlaylist.ParentServer.UniqueId == _appController.CurrentServer.UniqueId )
@@ -701,11 +698,11 @@ namespace MediaManager.Controls
 			// the all folder of the new type.
 			if (!itemUpdated &&
 					null != _prevFolder &&
-					MEDIA_ITEM_M_TYPE.M_TYPE_UNDEF != _prevFolderType &&
+					MEDIA_ITEM_M_TYPE.UNKNOWN != _prevFolderType &&
 					_appController.CurrentMediaType != _prevFolderType &&
 					_appController.CurrentServer.IsRalvizaServer)
 			{
-				if(MEDIA_ITEM_M_TYPE.M_TYPE_MUSIC == _appController.CurrentMediaType)
+				if(MEDIA_ITEM_M_TYPE.MUSIC == _appController.CurrentMediaType)
 				{
 					if (_prevFolder.Name == _appController.CurrentServer.GetTranslatedStringForKey("album") ||
 						_prevFolder.Name == _appController.CurrentServer.GetTranslatedStringForKey("byfolder") ||
@@ -733,7 +730,7 @@ namespace MediaManager.Controls
 						_prevFolder.Name == _appController.CurrentServer.GetTranslatedStringForKey("allpictures") ||
 						_prevFolder.Name == _appController.CurrentServer.GetTranslatedStringForKey("allvideos"))
 					{
-						nameToFind = _appController.CurrentServer.GetTranslatedStringForKey((_appController.CurrentMediaType == MEDIA_ITEM_M_TYPE.M_TYPE_IMAGE)?"allpictures":"allvideos");
+						nameToFind = _appController.CurrentServer.GetTranslatedStringForKey((_appController.CurrentMediaType == MEDIA_ITEM_M_TYPE.PHOTO)?"allpictures":"allvideos");
 					}
 				}
 			}
@@ -759,7 +756,7 @@ namespace MediaManager.Controls
 				_appController.CurrentServer.IsRalvizaServer)
 			{
 				autoSelectByAlpha = true;
-				if (MEDIA_ITEM_M_TYPE.M_TYPE_MUSIC == _appController.CurrentMediaType)
+				if (MEDIA_ITEM_M_TYPE.MUSIC == _appController.CurrentMediaType)
 				{
 					nameToFind = _appController.CurrentServer.GetTranslatedStringForKey("genreartist");
 				}
@@ -784,7 +781,7 @@ namespace MediaManager.Controls
 				// we couldn't find the previous Folder selection in the new lsit, try to auto select the best match
 				if(-1 == selectedIndex && !autoSelectByAlpha && _appController.CurrentServer.IsRalvizaServer)
 				{
-					if (MEDIA_ITEM_M_TYPE.M_TYPE_MUSIC == _appController.CurrentMediaType)
+					if (MEDIA_ITEM_M_TYPE.MUSIC == _appController.CurrentMediaType)
 					{
 						nameToFind = _appController.CurrentServer.GetTranslatedStringForKey("genreartist");
 					}
@@ -895,7 +892,7 @@ namespace MediaManager.Controls
 			if (list.Count > 0)
 			{
 				int pl_index = 1;
-				string _default = (list.GetItem (0).Type == MEDIA_ITEM_M_TYPE.M_TYPE_IMAGE ?
+				string _default = (list.GetItem (0).Type == MEDIA_ITEM_M_TYPE.PHOTO ?
 					UIStrings.DefaultSlideshowName :
 					UIStrings.DefaultPlaylistName);
 
@@ -1166,13 +1163,13 @@ namespace MediaManager.Controls
 			switch (mediaTypeString)
 			{
 				case "MUSIC":
-                    _appController.CurrentMediaType = MEDIA_ITEM_M_TYPE.M_TYPE_MUSIC;
+                    _appController.CurrentMediaType = MEDIA_ITEM_M_TYPE.MUSIC;
 					break;
 				case "PHOTO":
-                    _appController.CurrentMediaType = MEDIA_ITEM_M_TYPE.M_TYPE_IMAGE;
+                    _appController.CurrentMediaType = MEDIA_ITEM_M_TYPE.PHOTO;
 					break;
 				case "VIDEO":
-                    _appController.CurrentMediaType = MEDIA_ITEM_M_TYPE.M_TYPE_VIDEO;
+                    _appController.CurrentMediaType = MEDIA_ITEM_M_TYPE.VIDEO;
 					break;
 			}
 			m_ignoreSelectedItemChange = false;

@@ -238,7 +238,10 @@ namespace MediaManager.Controls
 
         public void AddServerToDropdownList(PVMediaServerM addedServer)
         {
-            if (null != addedServer && !addedServer.IsBeamServer && !_hiddenServerIDs.Contains(addedServer.UniqueId))
+            // A server already shown is skipped: both the ServerList notifications and
+            // UpdateServerList add servers here.
+            if (null != addedServer && !addedServer.IsBeamServer && !_hiddenServerIDs.Contains(addedServer.UniqueId)
+                && !_filteredServerList.Contains(addedServer))
             {
                 // Add local servers to the top of the list
                 if (addedServer.IsLocal)
@@ -248,6 +251,14 @@ namespace MediaManager.Controls
                 else
                 {
                     _filteredServerList.Add(addedServer);
+                }
+
+                // if it's our favorite server, select it
+                if (addedServer.UniqueId == _savedLastSelectedServerId || ("" == _savedLastSelectedServerId && addedServer.IsLocal))
+                {
+                    // This goes through serverSelect_SelectionChanged, which sets
+                    // SelectedServer and saves the same id again.
+                    comboBox.SelectedItem = addedServer;
                 }
             }
         }
@@ -292,6 +303,14 @@ namespace MediaManager.Controls
 
         private void OnServerListCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            // The control point changes its list on its own thread; the dropdown list is changed
+            // on the UI thread.
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(new Action(() => OnServerListCollectionChanged(sender, e)));
+                return;
+            }
+
             if (NotifyCollectionChangedAction.Add == e.Action)
             {
                 var added = e.NewItems[0] as PVMediaServerM;
@@ -370,7 +389,18 @@ namespace MediaManager.Controls
                 url = server.BaseURL + "/config";
             }
 
-            try { System.Diagnostics.Process.Start(url); }
+            Uri settingsUri;
+            // Only absolute http or https URLs reach Process.Start. Any other BaseURL does
+            // nothing.
+            if (!Uri.TryCreate(url, UriKind.Absolute, out settingsUri) ||
+                (settingsUri.Scheme != Uri.UriSchemeHttp && settingsUri.Scheme != Uri.UriSchemeHttps))
+            {
+                return;
+            }
+
+            // The shell opens the URL in the default browser. A launch failure is swallowed, so
+            // the click then does nothing.
+            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(settingsUri.AbsoluteUri) { UseShellExecute = true }); }
             catch (Exception) { }
         }
     }

@@ -191,7 +191,7 @@ namespace MediaManager.Controls
                 {
                     switch (rendererEvent.EventType)
                     {
-                        case PVControlPointManagedLibrary.MEDIA_RENDERER_M_EVENT.RENDERER_M_EVENT_PLAYING:
+                        case PVControlPointManagedLibrary.MEDIA_RENDERER_M_EVENT.PLAYING:
                             // FindResource throws if the key is not found in the resource lookup.
                             // The "as" cast yields null if the resource is not a ControlTemplate.
                             playButton.Template = this.FindResource("TransportControlPauseButtonTemplate") as ControlTemplate;
@@ -199,8 +199,8 @@ namespace MediaManager.Controls
 
                         // Stopped and paused both restore the play look, so the next click can
                         // start or resume.
-                        case PVControlPointManagedLibrary.MEDIA_RENDERER_M_EVENT.RENDERER_M_EVENT_STOPPED:
-                        case PVControlPointManagedLibrary.MEDIA_RENDERER_M_EVENT.RENDERER_M_EVENT_PAUSED:
+                        case PVControlPointManagedLibrary.MEDIA_RENDERER_M_EVENT.STOPPED:
+                        case PVControlPointManagedLibrary.MEDIA_RENDERER_M_EVENT.PAUSED:
                             playButton.Template = this.FindResource("TransportControlPlayButtonTemplate") as ControlTemplate;
                             break;
 

@@ -13,6 +13,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using PVControlPointManagedLibrary;
+using Util;
 using System.Windows.Markup;
 using System.IO;
 using System.Windows.Threading;
@@ -54,7 +55,7 @@ namespace MediaManager.Controls
         /// Starts as TYPE_UNKNOWN so the first MediaType assignment always counts as a change and
         /// builds the menus and columns. While it is unknown, column widths are not stored.
         /// </summary>
-        private MEDIA_ITEM_M_TYPE m_mediaType = MEDIA_ITEM_M_TYPE.TYPE_UNKNOWN;
+        private MEDIA_ITEM_M_TYPE m_mediaType = MEDIA_ITEM_M_TYPE.UNKNOWN;
 
         // For drag & drop
         private DataGridRow m_dragTargetItem;
@@ -500,11 +501,11 @@ namespace MediaManager.Controls
 
             switch (m_mediaType)
             {
-                case MEDIA_ITEM_M_TYPE.TYPE_PHOTO :
+                case MEDIA_ITEM_M_TYPE.PHOTO :
                     hiddenColumns = Properties.Settings.Default.HiddenGridColumnsPhoto.Split(',');
                     columns = s_photoColumnsBySortPath;
                     break;
-                case MEDIA_ITEM_M_TYPE.TYPE_VIDEO :
+                case MEDIA_ITEM_M_TYPE.VIDEO :
                     hiddenColumns = Properties.Settings.Default.HiddenGridColumnsVideo.Split(',');
                     columns = s_videoColumnsBySortPath;
                     break;
@@ -624,13 +625,13 @@ namespace MediaManager.Controls
 
                 switch (m_mediaType)
                 {
-                    case MEDIA_ITEM_M_TYPE.TYPE_MUSIC :
+                    case MEDIA_ITEM_M_TYPE.MUSIC :
                         Properties.Settings.Default.HiddenGridColumnsMusic = hiddenColumns;
                         break;
-                    case MEDIA_ITEM_M_TYPE.TYPE_PHOTO :
+                    case MEDIA_ITEM_M_TYPE.PHOTO :
                         Properties.Settings.Default.HiddenGridColumnsPhoto = hiddenColumns;
                         break;
-                    case MEDIA_ITEM_M_TYPE.TYPE_VIDEO :
+                    case MEDIA_ITEM_M_TYPE.VIDEO :
                         Properties.Settings.Default.HiddenGridColumnsVideo = hiddenColumns;
                         break;
                     // With an unknown media type there is no setting to write, so the choice is
@@ -1648,7 +1649,7 @@ namespace MediaManager.Controls
         /// </summary>
         private void StoreColumnInfo()
         {
-            if (this.ActualWidth == 0 || m_mediaType == MEDIA_ITEM_M_TYPE.TYPE_UNKNOWN)
+            if (this.ActualWidth == 0 || m_mediaType == MEDIA_ITEM_M_TYPE.UNKNOWN)
             {
                 return;
             }
@@ -1706,11 +1707,11 @@ namespace MediaManager.Controls
 
             switch (m_mediaType)
             {
-                case MEDIA_ITEM_M_TYPE.TYPE_PHOTO:
+                case MEDIA_ITEM_M_TYPE.PHOTO:
                     hiddenColumns = Properties.Settings.Default.HiddenGridColumnsPhoto.Split(',');
                     columns = s_photoColumnsBySortPath;
                     break;
-                case MEDIA_ITEM_M_TYPE.TYPE_VIDEO:
+                case MEDIA_ITEM_M_TYPE.VIDEO:
                     hiddenColumns = Properties.Settings.Default.HiddenGridColumnsVideo.Split(',');
                     columns = s_videoColumnsBySortPath;
                     break;
@@ -1845,7 +1846,7 @@ namespace MediaManager.Controls
             List<string> properties = new List<string>(3);
             switch (m_mediaType)
             {
-                case MEDIA_ITEM_M_TYPE.TYPE_MUSIC:
+                case MEDIA_ITEM_M_TYPE.MUSIC:
                     if (this.SortColumn == "Artist")
                     {
                         labels.Add("Artist"); properties.Add("Artist");
@@ -1865,8 +1866,8 @@ namespace MediaManager.Controls
                         labels.Add("Album"); properties.Add("Album");
                     }
                     break;
-                case MEDIA_ITEM_M_TYPE.TYPE_PHOTO:
-                case MEDIA_ITEM_M_TYPE.TYPE_VIDEO:
+                case MEDIA_ITEM_M_TYPE.PHOTO:
+                case MEDIA_ITEM_M_TYPE.VIDEO:
                     labels.Add("Title"); properties.Add("Name");
                     labels.Add("Description"); properties.Add("Description");
                     break;
@@ -2192,13 +2193,13 @@ namespace MediaManager.Controls
                 int mediaMask = 0;
                 switch(m_mediaType)
                 {
-                    case  MEDIA_ITEM_M_TYPE.TYPE_MUSIC :
+                    case  MEDIA_ITEM_M_TYPE.MUSIC :
                         mediaMask = PVMediaServerM.UPNP_UPLOAD_MUSIC_M;
                         break;
-                    case MEDIA_ITEM_M_TYPE.TYPE_PHOTO :
+                    case MEDIA_ITEM_M_TYPE.PHOTO :
                         mediaMask = PVMediaServerM.UPNP_UPLOAD_PHOTO_M;
                         break;
-                    case MEDIA_ITEM_M_TYPE.TYPE_VIDEO :
+                    case MEDIA_ITEM_M_TYPE.VIDEO :
                         mediaMask = PVMediaServerM.UPNP_UPLOAD_VIDEO_M;
                         break;
                 }
@@ -2276,6 +2277,38 @@ namespace MediaManager.Controls
         {
             OFF = 0,
             ON = 1,
+        }
+    }
+
+    /// <summary>
+    /// Carries the row indices and item of a removal, reorder or add request raised by the grid.
+    /// An index the request does not use stays -1.
+    /// </summary>
+    public class GridControlEditEventArgs : RoutedEventArgs
+    {
+        public GridControlEditEventArgs(RoutedEvent routedEvent, object source)
+            : base(routedEvent, source)
+        {
+            ItemIndex = -1;
+            OldIndex = -1;
+            NewIndex = -1;
+        }
+
+        public int ItemIndex { get; set; }
+        public int OldIndex { get; set; }
+        public int NewIndex { get; set; }
+        public PVMediaItemM AddedItem { get; set; }
+    }
+
+    /// <summary>
+    /// Marks where dropped rows go, as ListBoxItemDropAdorner does for queue items: a line on the
+    /// top edge of the row for a drop before it, or on its bottom edge for a drop after it.
+    /// </summary>
+    public class DataGridItemDropAdorner : ListBoxItemDropAdorner
+    {
+        public DataGridItemDropAdorner(DataGridRow adornedRow)
+            : base(adornedRow)
+        {
         }
     }
 }

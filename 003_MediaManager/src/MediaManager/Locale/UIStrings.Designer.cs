@@ -12,7 +12,7 @@ namespace MediaManager.Locale
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "4.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class UIStrings
+    public class UIStrings
     {
         
         private static global::System.Resources.ResourceManager resourceMan;
@@ -50,7 +50,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AccordionHeaderFavorites
+        public static string AccordionHeaderFavorites
         {
             get
             {
@@ -58,7 +58,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AccordionHeaderFolderTree
+        public static string AccordionHeaderFolderTree
         {
             get
             {
@@ -66,7 +66,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AccordionHeaderPlaylists
+        public static string AccordionHeaderPlaylists
         {
             get
             {
@@ -74,7 +74,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AccordionHeaderSmartlists
+        public static string AccordionHeaderSmartlists
         {
             get
             {
@@ -82,7 +82,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AccordionHeaderUserlists
+        public static string AccordionHeaderUserlists
         {
             get
             {
@@ -90,7 +90,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AddToQueueWhenDragging
+        public static string AddToQueueWhenDragging
         {
             get
             {
@@ -98,7 +98,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Album
+        public static string Album
         {
             get
             {
@@ -106,7 +106,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AlbumArtViewToolTip
+        public static string AlbumArtViewToolTip
         {
             get
             {
@@ -114,7 +114,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Albums
+        public static string Albums
         {
             get
             {
@@ -122,7 +122,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AllMusic
+        public static string AllMusic
         {
             get
             {
@@ -130,7 +130,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AllPhotos
+        public static string AllPhotos
         {
             get
             {
@@ -138,7 +138,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AllVideos
+        public static string AllVideos
         {
             get
             {
@@ -146,7 +146,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ApplicationHelp
+        public static string ApplicationHelp
         {
             get
             {
@@ -154,7 +154,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ApplicationSettings
+        public static string ApplicationSettings
         {
             get
             {
@@ -162,7 +162,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Artist
+        public static string Artist
         {
             get
             {
@@ -170,7 +170,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Artists
+        public static string Artists
         {
             get
             {
@@ -178,7 +178,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AssignPlayerIcon
+        public static string AssignPlayerIcon
         {
             get
             {
@@ -186,7 +186,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string AutoAddAmountLabel
+        public static string AutoAddAmountLabel
         {
             get
             {
@@ -194,7 +194,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Cancel
+        public static string Cancel
         {
             get
             {
@@ -202,7 +202,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string CannotPlayItem
+        public static string CannotPlayItem
         {
             get
             {
@@ -210,7 +210,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string CheckForUpdatesHelpLabel
+        public static string CheckForUpdatesHelpLabel
         {
             get
             {
@@ -218,7 +218,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ClearQueueAndPlayOnDropSettingLabel
+        public static string ClearQueueAndPlayOnDropSettingLabel
         {
             get
             {
@@ -226,7 +226,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Composer
+        public static string Composer
         {
             get
             {
@@ -234,7 +234,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Confirmation
+        public static string Confirmation
         {
             get
             {
@@ -242,7 +242,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ContactUsHelpLabel
+        public static string ContactUsHelpLabel
         {
             get
             {
@@ -250,7 +250,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string CopyHasContainers
+        public static string CopyHasContainers
         {
             get
             {
@@ -258,7 +258,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string CopyrightInfoLine1
+        public static string CopyrightInfoLine1
         {
             get
             {
@@ -266,7 +266,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string CopyrightInfoLine2
+        public static string CopyrightInfoLine2
         {
             get
             {
@@ -274,7 +274,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string CopyrightInfoLine3
+        public static string CopyrightInfoLine3
         {
             get
             {
@@ -282,7 +282,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string CopySuccessful
+        public static string CopySuccessful
         {
             get
             {
@@ -290,7 +290,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Date
+        public static string Date
         {
             get
             {
@@ -298,7 +298,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string DefaultPlaylistName
+        public static string DefaultPlaylistName
         {
             get
             {
@@ -306,7 +306,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string DefaultRendererMarqueeText
+        public static string DefaultRendererMarqueeText
         {
             get
             {
@@ -314,7 +314,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string DefaultSlideshowName
+        public static string DefaultSlideshowName
         {
             get
             {
@@ -322,7 +322,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Description
+        public static string Description
         {
             get
             {
@@ -330,7 +330,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Disc
+        public static string Disc
         {
             get
             {
@@ -338,7 +338,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string DragBehaviorGroupBoxHeader
+        public static string DragBehaviorGroupBoxHeader
         {
             get
             {
@@ -346,7 +346,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string DragMediaHere
+        public static string DragMediaHere
         {
             get
             {
@@ -354,7 +354,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string DuplicatesNotAdded
+        public static string DuplicatesNotAdded
         {
             get
             {
@@ -362,7 +362,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Duration
+        public static string Duration
         {
             get
             {
@@ -370,7 +370,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ExpiredServerMessage
+        public static string ExpiredServerMessage
         {
             get
             {
@@ -378,7 +378,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string FastSlideshowLabel
+        public static string FastSlideshowLabel
         {
             get
             {
@@ -386,7 +386,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string FeatureNeedsRalviza
+        public static string FeatureNeedsRalviza
         {
             get
             {
@@ -394,7 +394,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Filename
+        public static string Filename
         {
             get
             {
@@ -402,7 +402,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string FileSize
+        public static string FileSize
         {
             get
             {
@@ -410,7 +410,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string FlowViewTabItemHeader
+        public static string FlowViewTabItemHeader
         {
             get
             {
@@ -418,7 +418,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Folder
+        public static string Folder
         {
             get
             {
@@ -426,7 +426,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string FolderViewToolTip
+        public static string FolderViewToolTip
         {
             get
             {
@@ -434,7 +434,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string GeneralGroupBoxHeader
+        public static string GeneralGroupBoxHeader
         {
             get
             {
@@ -442,7 +442,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Genre
+        public static string Genre
         {
             get
             {
@@ -450,7 +450,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Genres
+        public static string Genres
         {
             get
             {
@@ -458,7 +458,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Grid
+        public static string Grid
         {
             get
             {
@@ -466,7 +466,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string GridViewTabItemHeader
+        public static string GridViewTabItemHeader
         {
             get
             {
@@ -474,7 +474,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string HidePlayer
+        public static string HidePlayer
         {
             get
             {
@@ -482,7 +482,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string IntegerValidatorError
+        public static string IntegerValidatorError
         {
             get
             {
@@ -490,7 +490,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Items
+        public static string Items
         {
             get
             {
@@ -498,7 +498,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ItemServerOfflineMessage
+        public static string ItemServerOfflineMessage
         {
             get
             {
@@ -506,7 +506,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ItemUploadFailed
+        public static string ItemUploadFailed
         {
             get
             {
@@ -514,7 +514,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Keywords
+        public static string Keywords
         {
             get
             {
@@ -522,7 +522,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string LanguageSettingGroupBoxHeader
+        public static string LanguageSettingGroupBoxHeader
         {
             get
             {
@@ -530,7 +530,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string LastPlayed
+        public static string LastPlayed
         {
             get
             {
@@ -538,7 +538,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string LicenseMessageBadKey
+        public static string LicenseMessageBadKey
         {
             get
             {
@@ -546,7 +546,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string LicenseMessageEnterKeyPrompt
+        public static string LicenseMessageEnterKeyPrompt
         {
             get
             {
@@ -554,7 +554,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string LicenseMessageKeyAlreadyInUse
+        public static string LicenseMessageKeyAlreadyInUse
         {
             get
             {
@@ -562,7 +562,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string LicenseMessageNoLicenseServerFound
+        public static string LicenseMessageNoLicenseServerFound
         {
             get
             {
@@ -570,7 +570,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string LicenseMessageOldKey
+        public static string LicenseMessageOldKey
         {
             get
             {
@@ -578,7 +578,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string LicenseMessageTrialExpired
+        public static string LicenseMessageTrialExpired
         {
             get
             {
@@ -586,7 +586,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string LicenseMessageTrialExpiringSoon
+        public static string LicenseMessageTrialExpiringSoon
         {
             get
             {
@@ -594,7 +594,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string LicenseMessageWrongKindOfKey
+        public static string LicenseMessageWrongKindOfKey
         {
             get
             {
@@ -602,7 +602,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ListViewTabItemHeader
+        public static string ListViewTabItemHeader
         {
             get
             {
@@ -610,7 +610,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string LoadingFolders
+        public static string LoadingFolders
         {
             get
             {
@@ -618,7 +618,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MaxCopySizeLabel
+        public static string MaxCopySizeLabel
         {
             get
             {
@@ -626,7 +626,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MaxCopySizeReached
+        public static string MaxCopySizeReached
         {
             get
             {
@@ -634,7 +634,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemAddToFavorites
+        public static string MenuItemAddToFavorites
         {
             get
             {
@@ -642,7 +642,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemClearPlaylist
+        public static string MenuItemClearPlaylist
         {
             get
             {
@@ -650,7 +650,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemClearQueue
+        public static string MenuItemClearQueue
         {
             get
             {
@@ -658,7 +658,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemClearRating
+        public static string MenuItemClearRating
         {
             get
             {
@@ -666,7 +666,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemCopyItemsToServer
+        public static string MenuItemCopyItemsToServer
         {
             get
             {
@@ -674,7 +674,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemCopyQueue
+        public static string MenuItemCopyQueue
         {
             get
             {
@@ -682,7 +682,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemDeleteItem
+        public static string MenuItemDeleteItem
         {
             get
             {
@@ -690,7 +690,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemDeletePlaylist
+        public static string MenuItemDeletePlaylist
         {
             get
             {
@@ -698,7 +698,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemEditMetadata
+        public static string MenuItemEditMetadata
         {
             get
             {
@@ -706,7 +706,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemHideItem
+        public static string MenuItemHideItem
         {
             get
             {
@@ -714,7 +714,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemHideServer
+        public static string MenuItemHideServer
         {
             get
             {
@@ -722,7 +722,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemPlayOnSelectedDevice
+        public static string MenuItemPlayOnSelectedDevice
         {
             get
             {
@@ -730,7 +730,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemPreview
+        public static string MenuItemPreview
         {
             get
             {
@@ -738,7 +738,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemRenamePlaylist
+        public static string MenuItemRenamePlaylist
         {
             get
             {
@@ -746,7 +746,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemSaveAsPlaylist
+        public static string MenuItemSaveAsPlaylist
         {
             get
             {
@@ -754,7 +754,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemShowHiddenItems
+        public static string MenuItemShowHiddenItems
         {
             get
             {
@@ -762,7 +762,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemShowHiddenServers
+        public static string MenuItemShowHiddenServers
         {
             get
             {
@@ -770,7 +770,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MenuItemTransferQueue
+        public static string MenuItemTransferQueue
         {
             get
             {
@@ -778,7 +778,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MiscSettingsGroupBoxHeader
+        public static string MiscSettingsGroupBoxHeader
         {
             get
             {
@@ -786,7 +786,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Music
+        public static string Music
         {
             get
             {
@@ -794,7 +794,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string MusicAllCaps
+        public static string MusicAllCaps
         {
             get
             {
@@ -802,7 +802,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string NeedOneVisibleColumnMessage
+        public static string NeedOneVisibleColumnMessage
         {
             get
             {
@@ -810,7 +810,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string NewPlaylistDropTargetMessage
+        public static string NewPlaylistDropTargetMessage
         {
             get
             {
@@ -818,7 +818,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string NoAvailableDevice
+        public static string NoAvailableDevice
         {
             get
             {
@@ -826,7 +826,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string NoAvailableDeviceToRender
+        public static string NoAvailableDeviceToRender
         {
             get
             {
@@ -834,7 +834,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string NoItemsToCopy
+        public static string NoItemsToCopy
         {
             get
             {
@@ -842,7 +842,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string NonContainersCannotBeFavorites
+        public static string NonContainersCannotBeFavorites
         {
             get
             {
@@ -850,7 +850,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string OK
+        public static string OK
         {
             get
             {
@@ -858,7 +858,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string PartialCopy
+        public static string PartialCopy
         {
             get
             {
@@ -866,7 +866,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Photo
+        public static string Photo
         {
             get
             {
@@ -874,7 +874,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string PhotosAllCaps
+        public static string PhotosAllCaps
         {
             get
             {
@@ -882,7 +882,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string PlayCount
+        public static string PlayCount
         {
             get
             {
@@ -890,7 +890,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string PreviewOnDoubleClickLabel
+        public static string PreviewOnDoubleClickLabel
         {
             get
             {
@@ -898,7 +898,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ProductInfoHelpLabel
+        public static string ProductInfoHelpLabel
         {
             get
             {
@@ -906,7 +906,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ProgramTitle
+        public static string ProgramTitle
         {
             get
             {
@@ -914,7 +914,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string QueueControlHeader
+        public static string QueueControlHeader
         {
             get
             {
@@ -922,7 +922,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string QueueDropTargetMessage
+        public static string QueueDropTargetMessage
         {
             get
             {
@@ -930,7 +930,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Rating
+        public static string Rating
         {
             get
             {
@@ -938,7 +938,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string RefreshView
+        public static string RefreshView
         {
             get
             {
@@ -946,7 +946,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string RenamePlayer
+        public static string RenamePlayer
         {
             get
             {
@@ -954,7 +954,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string RenameRendererLabel
+        public static string RenameRendererLabel
         {
             get
             {
@@ -962,7 +962,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string RendererQueueStatus
+        public static string RendererQueueStatus
         {
             get
             {
@@ -970,7 +970,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string RendererSectionHeader
+        public static string RendererSectionHeader
         {
             get
             {
@@ -978,7 +978,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Resolution
+        public static string Resolution
         {
             get
             {
@@ -986,7 +986,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string RestoreDefaultSettings
+        public static string RestoreDefaultSettings
         {
             get
             {
@@ -994,7 +994,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string RestoreDefaultSettingsConfirm
+        public static string RestoreDefaultSettingsConfirm
         {
             get
             {
@@ -1002,7 +1002,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string SaveQueueAsPlaylist
+        public static string SaveQueueAsPlaylist
         {
             get
             {
@@ -1010,7 +1010,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string SearchTextHint
+        public static string SearchTextHint
         {
             get
             {
@@ -1018,7 +1018,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string SecondsString
+        public static string SecondsString
         {
             get
             {
@@ -1026,7 +1026,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ServerChangeConfirm
+        public static string ServerChangeConfirm
         {
             get
             {
@@ -1034,7 +1034,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ServerDataStatus
+        public static string ServerDataStatus
         {
             get
             {
@@ -1042,7 +1042,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ServerSettings
+        public static string ServerSettings
         {
             get
             {
@@ -1050,7 +1050,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ShowHiddenPlayers
+        public static string ShowHiddenPlayers
         {
             get
             {
@@ -1058,7 +1058,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string SlideshowIntervalLabel
+        public static string SlideshowIntervalLabel
         {
             get
             {
@@ -1066,7 +1066,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string SlowSlideshowLabel
+        public static string SlowSlideshowLabel
         {
             get
             {
@@ -1074,7 +1074,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string SubsetFormat
+        public static string SubsetFormat
         {
             get
             {
@@ -1082,7 +1082,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string TechnicalSupportHelpLabel
+        public static string TechnicalSupportHelpLabel
         {
             get
             {
@@ -1090,7 +1090,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ThemeSettingGroupBoxHeader
+        public static string ThemeSettingGroupBoxHeader
         {
             get
             {
@@ -1098,7 +1098,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ThumbnailViewTabItemHeader
+        public static string ThumbnailViewTabItemHeader
         {
             get
             {
@@ -1106,7 +1106,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ThumbnailViewToolTip
+        public static string ThumbnailViewToolTip
         {
             get
             {
@@ -1114,7 +1114,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Time
+        public static string Time
         {
             get
             {
@@ -1122,7 +1122,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Title
+        public static string Title
         {
             get
             {
@@ -1130,7 +1130,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Track
+        public static string Track
         {
             get
             {
@@ -1138,7 +1138,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string TalmeDorForumHelpLabel
+        public static string TalmeDorForumHelpLabel
         {
             get
             {
@@ -1146,7 +1146,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Type
+        public static string Type
         {
             get
             {
@@ -1154,7 +1154,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string UnsupportedMediaType
+        public static string UnsupportedMediaType
         {
             get
             {
@@ -1162,7 +1162,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string VersionLabel
+        public static string VersionLabel
         {
             get
             {
@@ -1170,7 +1170,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Video
+        public static string Video
         {
             get
             {
@@ -1178,7 +1178,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string VideoAllCaps
+        public static string VideoAllCaps
         {
             get
             {
@@ -1186,7 +1186,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string ElrivikProgramTitle
+        public static string ElrivikProgramTitle
         {
             get
             {
@@ -1194,7 +1194,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string GalrotroProgramTitle
+        public static string GalrotroProgramTitle
         {
             get
             {
@@ -1202,7 +1202,7 @@ namespace MediaManager.Locale
             }
         }
 
-        internal static string Year
+        public static string Year
         {
             get
             {

@@ -295,7 +295,7 @@ namespace MediaManager.Views
         {
             switch (serverEvent.EventType)
             {
-                case MEDIA_SERVER_M_EVENT.MEDIA_SERVER_M_PROCESSED_REQUEST:
+                case MEDIA_SERVER_M_EVENT.MEDIA_RESULT_AVAILABLE:
                     {
                         System.Windows.Forms.MethodInvoker updateSelection = null;
 
@@ -365,7 +365,7 @@ namespace MediaManager.Views
                         }
                         return;
                     }
-                case MEDIA_SERVER_M_EVENT.MEDIA_SERVER_M_REQUEST_FAILED:
+                case MEDIA_SERVER_M_EVENT.MEDIA_REQUEST_FAILED:
                     {
                         PVMediaServerResultM result = serverEvent.GetMediaResultForEvent();
                         if (null != result)
@@ -405,15 +405,15 @@ namespace MediaManager.Views
 
             switch (m_mediaType)
             {
-                case MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_ALBUM:
+                case MEDIA_ITEM_M_TYPE.ALBUM:
                     labels.Add("Artist");
                     bindings.Add("AlbumArtist");
 
                     labels.Add("Album");
                     bindings.Add("Album");
                     break;
-                case MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_PHOTO: 
-                case MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_VIDEO:
+                case MEDIA_ITEM_M_TYPE.PHOTO: 
+                case MEDIA_ITEM_M_TYPE.VIDEO:
                     labels.Add("Title");
                     bindings.Add("Name");
 
@@ -530,17 +530,17 @@ namespace MediaManager.Views
                 string containerType = PVMediaServerM.SPECIAL_FOLDER_ALL_MUSIC_M;
                 switch (m_mediaType)
                 {
-                    case MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_PHOTO:
+                    case MEDIA_ITEM_M_TYPE.PHOTO:
                         containerType = PVMediaServerM.SPECIAL_FOLDER_ALL_PHOTOS_M;
                         break;
-                    case MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_VIDEO:
+                    case MEDIA_ITEM_M_TYPE.VIDEO:
                         containerType = PVMediaServerM.SPECIAL_FOLDER_ALL_VIDEOS_M;
                         break;
                 }
 
                 if ( null != m_server )
                 {
-                    m_requestID = m_server.Browse(containerType, 0, 0, 100, 2, MEDIA_SERVER_CHILD_TYPE.MS_CHILD_DEFAULT, int.MaxValue, gridControl.SortCriteria);
+                    m_requestID = m_server.Browse(containerType, 0, 0, 100, 2, MEDIA_SERVER_CHILD_TYPE.ALL, int.MaxValue, gridControl.SortCriteria);
                     m_items.Server = m_server;
                     m_items.ServerRequestID = m_requestID;
                 }
@@ -555,7 +555,7 @@ namespace MediaManager.Views
 
         private void UpdateFlowLabel()
         {
-			if(m_mediaType == MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_ALBUM)
+			if(m_mediaType == MEDIA_ITEM_M_TYPE.ALBUM)
 				FlowLabel = m_controller.CurrentItem.Album;
 			else
 				FlowLabel = m_controller.CurrentItem.Name;
@@ -565,7 +565,7 @@ namespace MediaManager.Views
         MMAppController m_controller;
         System.Windows.Threading.DispatcherTimer m_invisibilityTimer;
 
-        MEDIA_ITEM_M_TYPE m_mediaType = MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_UNKNOWN;
+        MEDIA_ITEM_M_TYPE m_mediaType = MEDIA_ITEM_M_TYPE.UNKNOWN;
         int m_requestID = -1;
         string m_searchText = "";
         int m_selectedIndex;

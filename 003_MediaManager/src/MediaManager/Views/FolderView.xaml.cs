@@ -10,6 +10,7 @@ using System.Windows.Input;
 using MediaManager.Events;
 using MediaManager.Themes;
 using PVControlPointManagedLibrary;
+using Util;
 using MediaManager.Locale;
 using System.Windows.Threading;
 using System.Diagnostics;
@@ -761,15 +762,15 @@ namespace MediaManager.Views
             int uploadType = 0;
             switch (controller.CurrentMediaType)
             {
-                case MEDIA_ITEM_M_TYPE.PV_MEDIA_ITEM_M_TYPE_AUDIO_ITEM_M:
+                case MEDIA_ITEM_M_TYPE.MUSIC:
                     uploadType = PVMediaServerM.UPNP_UPLOAD_MUSIC_M;
                     break;
 
-                case MEDIA_ITEM_M_TYPE.PV_MEDIA_ITEM_M_TYPE_PHOTO_ITEM_M:
+                case MEDIA_ITEM_M_TYPE.PHOTO:
                     uploadType = PVMediaServerM.UPNP_UPLOAD_PHOTO_M;
                     break;
 
-                case MEDIA_ITEM_M_TYPE.PV_MEDIA_ITEM_M_TYPE_VIDEO_ITEM_M:
+                case MEDIA_ITEM_M_TYPE.VIDEO:
                     uploadType = PVMediaServerM.UPNP_UPLOAD_VIDEO_M;
                     break;
             }
@@ -946,7 +947,7 @@ namespace MediaManager.Views
                 {
                     for (int i = 0; i < list.Count; i++ )
                     {
-                        if (list[i].UniqueID == m_containersToRestore[0])
+                        if (list.GetItem(i).UniqueID == m_containersToRestore[0])
                         {
                             index = i;
                             // Each level consumes one saved ID from the front. Selecting it raises

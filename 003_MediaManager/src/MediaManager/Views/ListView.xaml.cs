@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using PVControlPointManagedLibrary;
 using System.Windows.Threading;
-using MediaManager.Navigation;
 
 namespace MediaManager.Views
 {
@@ -75,7 +74,7 @@ namespace MediaManager.Views
                     if (itemsList.SelectedItems[0] is PVMediaItemM)
                     {
                         PVMediaItemM item = itemsList.SelectedItems[0] as PVMediaItemM;
-                        if (item.Type == MEDIA_ITEM_M_TYPE.MEDIA_ITEM_M_TYPE_CONTAINER)
+                        if (item.Type == MEDIA_ITEM_M_TYPE.CONTAINER)
                         {
                             // this was a container -- browse INTO it
                             SelectedContainer = item as PVMediaItemContainerM;

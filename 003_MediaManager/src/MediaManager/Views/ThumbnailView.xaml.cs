@@ -180,13 +180,13 @@ namespace MediaManager.Views
                     // Other media types leave TopContainer unchanged.
                     switch (m_controller.CurrentMediaType)
                     {
-                        case MEDIA_ITEM_M_TYPE.Audio:
+                        case MEDIA_ITEM_M_TYPE.MUSIC:
                             TopContainer = m_currentMediaTypeContainer.FindChildContainer(m_controller.CurrentServer.GetContainerBookmark(PVMediaServerM.SPECIAL_FOLDER_MUSIC_ALBUMS_M));
                             break;
-                        case MEDIA_ITEM_M_TYPE.Image:
+                        case MEDIA_ITEM_M_TYPE.PHOTO:
                             TopContainer = m_currentMediaTypeContainer.FindChildContainer(m_controller.CurrentServer.GetContainerBookmark(PVMediaServerM.SPECIAL_FOLDER_ALL_PHOTOS_M));
                             break;
-                        case MEDIA_ITEM_M_TYPE.Video:
+                        case MEDIA_ITEM_M_TYPE.VIDEO:
                             TopContainer = m_currentMediaTypeContainer.FindChildContainer(m_controller.CurrentServer.GetContainerBookmark(PVMediaServerM.SPECIAL_FOLDER_ALL_VIDEOS_M));
                             break;
                     }
@@ -382,13 +382,13 @@ namespace MediaManager.Views
                 int uploadType = 0;
                 switch (m_controller.CurrentMediaType)
                 {
-                    case MEDIA_ITEM_M_TYPE.Audio:
+                    case MEDIA_ITEM_M_TYPE.MUSIC:
                         uploadType = PVMediaServerM.UPNP_UPLOAD_MUSIC_M;
                         break;
-                    case MEDIA_ITEM_M_TYPE.Image:
+                    case MEDIA_ITEM_M_TYPE.PHOTO:
                         uploadType = PVMediaServerM.UPNP_UPLOAD_PHOTO_M;
                         break;
-                    case MEDIA_ITEM_M_TYPE.Video:
+                    case MEDIA_ITEM_M_TYPE.VIDEO:
                         uploadType = PVMediaServerM.UPNP_UPLOAD_VIDEO_M;
                         break;
                 }

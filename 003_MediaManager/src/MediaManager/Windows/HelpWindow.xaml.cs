@@ -41,7 +41,7 @@ namespace MediaManager.Windows
         {
             try
             {
-                Process.Start(helpURL);
+                Process.Start(new ProcessStartInfo(helpURL) { UseShellExecute = true });
             }
             catch (Exception)
             {

@@ -5,7 +5,6 @@ using System.Windows.Interop;
 using System.Windows.Media.Animation;
 using Forms = System.Windows.Forms;
 
-using MediaManager.Play;
 using QTOControlLib;
 
 namespace Ralviza.Controls

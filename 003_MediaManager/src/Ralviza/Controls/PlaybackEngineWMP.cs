@@ -5,7 +5,6 @@ using System.IO;
 using Microsoft.Win32;
 using System.Windows;
 using System.Windows.Controls;
-using MediaManager.Windows;
 
 namespace Ralviza.Controls
 {
