@@ -13,6 +13,11 @@ namespace PVControlPointManagedLibrary
 
       private unsafe PVContainerServerResultM() { m_pResult = (PVContainerServerResult*) 0; }
 
+      ~PVContainerServerResultM()
+      {
+         Dispose(false);
+      }
+
       /// <summary>
       /// The wrapper takes its own reference with fp(), which Dispose releases with fq(), so the
       /// caller keeps ownership of its own reference.

@@ -34,7 +34,7 @@ public unsafe class PVMediaServerEventM : IDisposable
     }
   }
 
-  void Finalize()
+  ~PVMediaServerEventM()
   {
     Free();
   }

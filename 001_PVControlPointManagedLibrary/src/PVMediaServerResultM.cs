@@ -33,7 +33,7 @@ public unsafe class PVMediaServerResultM : IDisposable
     }
   }
 
-  void Finalize()
+  ~PVMediaServerResultM()
   {
     Free();
   }

@@ -33,7 +33,7 @@ public unsafe class PVMetadataServerResultM : IDisposable
     }
   }
 
-  void Finalize()
+  ~PVMetadataServerResultM()
   {
     Free();
   }

@@ -181,6 +181,9 @@ namespace PVNetMedia
             item.Ints["size"] = (int)Math.Min(int.MaxValue, new FileInfo(path).Length);
             if (type == PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_PHOTO)
                 item.Strings["thumbnail"] = item.Strings["uri"];
+            // a music file's album is its folder, as the server's Album container has it (a file right in Music has none)
+            if (type == PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_MUSIC && id.IndexOf('/') != id.LastIndexOf('/'))
+                item.Strings["album"] = System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(path));
             item.Item->m_CanPlayItem = 1;
             return item;
         }
@@ -241,6 +244,7 @@ namespace PVNetMedia
         private readonly Func<List<MediaItem>> m_load;
         private List<MediaItem> m_children;
         private bool[] m_requested = new bool[3];
+        private bool[] m_loaded = new bool[3];
         public string SortCriteria;
 
         public MediaContainer(MediaServer server, string id, PVMediaItem.MEDIA_ITEM_TYPE type, string title, string path, Func<List<MediaItem>> load)
@@ -274,13 +278,16 @@ namespace PVNetMedia
             }
         }
 
-        protected virtual bool Loaded(int childType) { return m_requested[childType]; }
+        protected virtual bool Loaded(int childType) { return m_loaded[childType]; }
+
+        /// <summary>The server sets this just before it sends the results: until then the count is -1 (loading).</summary>
+        public void SetLoaded(int childType) { m_loaded[childType] = true; }
 
         public int Count(int childType, bool load)
         {
             if (Loaded(childType))
                 return Select(childType).Count;
-            if (load)
+            if (load && !m_requested[childType])
                 Request(childType);
             return -1;
         }
@@ -289,7 +296,7 @@ namespace PVNetMedia
         {
             if (!Loaded(childType))
             {
-                if (load)
+                if (load && !m_requested[childType])
                     Request(childType);
                 return null;
             }
@@ -316,6 +323,7 @@ namespace PVNetMedia
             {
                 m_children = null;
                 m_requested = new bool[3];
+                m_loaded = new bool[3];
             }
         }
     }

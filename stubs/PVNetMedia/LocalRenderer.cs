@@ -618,6 +618,10 @@ namespace PVNetMedia
                 {
                     m_queueActive = false;
                 }
+                if (m_queue.Count == 0)
+                {
+                    m_current = DidlItem.Parse(null);
+                }
                 index = m_index;
                 count = m_queue.Count;
             }

@@ -524,17 +524,18 @@ namespace PVNetMedia
             return true;
         }
 
+        /// <summary>Moves the item at from to stand before the item at to (to == count: to the end).</summary>
         public bool Move(int from, int to)
         {
             lock (m_lock)
             {
-                if (!Connected || from < 0 || from >= m_queue.Count || to < 0 || to >= m_queue.Count)
+                if (!Connected || from < 0 || from >= m_queue.Count || to < 0 || to > m_queue.Count)
                 {
                     return false;
                 }
                 MediaItem item = m_queue[from];
                 m_queue.RemoveAt(from);
-                m_queue.Insert(to, item);
+                m_queue.Insert(from < to ? to - 1 : to, item);
             }
             SendQueue(false);
             return true;

@@ -278,12 +278,20 @@ namespace PVNetMedia
 
         // ---- requests
 
+        /// <summary>Runs a on the event thread a moment later, as an answer from the network comes after the request
+        /// call has returned, so the caller has stored the request id (or subscribed) before the events arrive.</summary>
+        private static void Answer(Action a)
+        {
+            System.Threading.Tasks.Task.Delay(20).ContinueWith(t => Core.Post(a));
+        }
+
         public void SendContainerResults(MediaContainer container, int childType)
         {
             int id = Interlocked.Increment(ref s_lastRequestID);
-            Core.Post(() =>
+            Answer(() =>
             {
                 int count = container.Select(childType).Count;
+                container.SetLoaded(childType);
                 for (int start = 0; start == 0 || start < count; start += 100)
                     Raise(ServerEventType.CONTAINER_RESULT_AVAILABLE, new ContainerResult(container, id, childType, start, Math.Min(100, count - start)));
             });
@@ -294,7 +302,7 @@ namespace PVNetMedia
             int id = Interlocked.Increment(ref s_lastRequestID);
             if (items == null)
             {
-                Raise(ServerEventType.MEDIA_REQUEST_FAILED, new MediaResult(id, start, 0));
+                Answer(() => Raise(ServerEventType.MEDIA_REQUEST_FAILED, new MediaResult(id, start, 0)));
                 return id;
             }
             Request r = new Request { Items = items, PageSize = pageSize > 0 ? pageSize : 100 };
@@ -310,7 +318,7 @@ namespace PVNetMedia
             Request r = Get(id);
             if (r == null)
                 return;
-            Core.Post(() =>
+            Answer(() =>
             {
                 for (int page = Math.Max(start, 0) / r.PageSize; page * r.PageSize < Math.Max(start + count, 1) && !r.Cancelled; page++)
                 {
@@ -474,7 +482,8 @@ namespace PVNetMedia
                 {
                 }
                 item.Release();
-                Raise(ok ? ServerEventType.ITEM_UPLOAD_COMPLETE : ServerEventType.ITEM_UPLOAD_FAILED, new MediaResult(id, 0, ok ? 1 : 0));
+                if (!r.Cancelled)
+                    Raise(ok ? ServerEventType.ITEM_UPLOAD_COMPLETE : ServerEventType.ITEM_UPLOAD_FAILED, new MediaResult(id, 0, ok ? 1 : 0));
             }) { IsBackground = true }.Start();
             return id;
         }
@@ -516,7 +525,7 @@ namespace PVControlPointManagedLibrary
         public static int PVMediaServer_refreshMediaTypesList(PVMediaServer* p, int type) { return S(p).Start(S(p).MediaTypeContainers(), 0, 0, 100, 1); }
         public static int PVMediaServer_browse(PVMediaServer* p, sbyte* containerId, int start, int count, int pageSize, int prefetch, int childType, uint fields, sbyte* sort) { return S(p).Browse(Core.FromUtf8(containerId), start, count, pageSize, prefetch, childType, Core.FromUtf8(sort)); }
         public static int PVMediaServer_search(PVMediaServer* p, int type, sbyte* text, int searchField, int start, int count, int pageSize, int prefetch, int fields, sbyte* sort) { return S(p).Search(type, Core.FromUtf8(text), start, count, pageSize, prefetch, Core.FromUtf8(sort)); }
-        public static int PVMediaServer_getSingleItem(PVMediaServer* p, sbyte* id, uint fields) { MediaItem i = S(p).Find(Core.FromUtf8(id)); return S(p).Start(i == null ? null : new List<MediaItem> { i }, 0, 1, 1, 1); }
+        public static int PVMediaServer_getSingleItem(PVMediaServer* p, sbyte* id, uint fields) { MediaItem i = S(p).Find(Core.FromUtf8(id)); return S(p).Start(i == null ? new List<MediaItem>() : new List<MediaItem> { i }, 0, 1, 1, 1); }
         public static int PVMediaServer_uploadItem(PVMediaServer* p, PVMediaItem* pItem) { return S(p).Upload(NativeObject.Get<MediaItem>(pItem)); }
         public static int PVMediaServer_getFullResultSize(PVMediaServer* p, int requestID) { return S(p).Total(requestID); }
         public static PVMediaItemList* PVMediaServer_getItemsForRequest(PVMediaServer* p, int requestID, int start, int count) { ItemList l = S(p).Items(requestID, start, count); return l == null ? null : (PVMediaItemList*)l.Ptr; }

@@ -301,6 +301,7 @@ namespace PVLocalRendererManagedLibrary
                 NativeMethods.BroadcastPVLocalRendererStop(m_pLR);
             // Views are notified even when no native renderer exists, unlike the other broadcasts.
             SendMetadataUpdateNotifications();
+            SendPlayStateChangedNotifications();
         }
 
         public unsafe void BroadcastPause() {
