@@ -305,7 +305,7 @@ namespace MediaManager
 
 		/// <summary>
 		/// Gives a renderer its saved name and icon and places it: hidden, at the top if it is the
-		/// local twonkyrenderer, else at the end. The local renderer is tracked for
+		/// local Renderer, else at the end. The local renderer is tracked for
 		/// localRenderer_PropertyChanged.
 		/// </summary>
 		private void AddToSortedRendererList(PVMediaRendererM renderer)

@@ -135,7 +135,8 @@ namespace MediaManager.Controls
             if (m_currentRenderer != null)
             {
                 int fromIndex = playQueueListbox.SelectedIndex;
-                m_currentRenderer.MoveItemInQueue(fromIndex, fromIndex + 1);
+                // The item is put before the one at the target index, so one place down is two on.
+                m_currentRenderer.MoveItemInQueue(fromIndex, fromIndex + 2);
                 playQueueListbox.SelectedIndex = fromIndex + 1;
             }
         }

@@ -898,6 +898,8 @@ namespace MediaManager.Controls
                 // m_clickedCell give the menu handlers the clicked cell.
                 ContextMenu cm = this.FindResource("rowContextMenu") as ContextMenu;
                 cm.PlacementTarget = m_clickedRow;
+                // Opened by hand, the menu raises no ContextMenuOpening, so it is filled here.
+                rowContextMenu_ContextMenuOpening(cm, null);
                 cm.IsOpen = true;
                 cm.Tag = (e.OriginalSource as UIElement).FindAncestor<DataGridCell>();
                 e.Handled = true;
