@@ -148,6 +148,23 @@ namespace PVControlPointManagedLibrary
             }
         }
 
+        protected delegate void NativeStringSetter(sbyte* value);
+
+        /// <summary>
+        /// Hands the value to the native setter as UTF-8 and raises the change; does nothing when
+        /// no native item is held.
+        /// </summary>
+        protected unsafe void SetNativeString(string value, string propertyName, NativeStringSetter setter)
+        {
+            if (m_pItem != null)
+            {
+                IntPtr p = Marshal.StringToCoTaskMemUTF8(value);
+                setter((sbyte*)p);
+                Marshal.FreeCoTaskMem(p);
+                NotifyPropertyChanged(propertyName);
+            }
+        }
+
         public unsafe string Album
         {
             get
@@ -159,16 +176,7 @@ namespace PVControlPointManagedLibrary
                     album = ConvertUTF8ToUnicodeString(m_pItem->GetAlbum());
                 return album;
             }
-            set
-            {
-                if (m_pItem != null)
-                {
-                    IntPtr p = Marshal.StringToCoTaskMemUTF8(value);
-                    m_pItem->SetAlbum((sbyte*)p);
-                    Marshal.FreeCoTaskMem(p);
-                    NotifyPropertyChanged("Album");
-                }
-            }
+            set { SetNativeString(value, "Album", s => m_pItem->SetAlbum(s)); }
         }
         
         public unsafe string Folder
@@ -182,16 +190,7 @@ namespace PVControlPointManagedLibrary
                     folder = ConvertUTF8ToUnicodeString(m_pItem->GetFolder());
                 return folder;
             }
-            set
-            {
-                if (m_pItem != null)
-                {
-                    IntPtr p = Marshal.StringToCoTaskMemUTF8(value);
-                    m_pItem->SetFolder((sbyte*)p);
-                    Marshal.FreeCoTaskMem(p);
-                    NotifyPropertyChanged("Folder");
-                }
-            }
+            set { SetNativeString(value, "Folder", s => m_pItem->SetFolder(s)); }
         }
 
         public unsafe string Description
@@ -231,16 +230,7 @@ namespace PVControlPointManagedLibrary
                     creator = ConvertUTF8ToUnicodeString(m_pItem->GetCreator());
                 return creator;
             }
-            set
-            {
-                if (m_pItem != null)
-                {
-                    IntPtr p = Marshal.StringToCoTaskMemUTF8(value);
-                    m_pItem->SetCreator((sbyte*)p);
-                    Marshal.FreeCoTaskMem(p);
-                    NotifyPropertyChanged("Creator");
-                }
-            }
+            set { SetNativeString(value, "Creator", s => m_pItem->SetCreator(s)); }
         }
 
         public unsafe string Author
@@ -254,16 +244,7 @@ namespace PVControlPointManagedLibrary
                     author = ConvertUTF8ToUnicodeString(m_pItem->GetAuthor());
                 return author;
             }
-            set
-            {
-                if (m_pItem != null)
-                {
-                    IntPtr p = Marshal.StringToCoTaskMemUTF8(value);
-                    m_pItem->SetAuthor((sbyte*)p);
-                    Marshal.FreeCoTaskMem(p);
-                    NotifyPropertyChanged("Author");
-                }
-            }
+            set { SetNativeString(value, "Author", s => m_pItem->SetAuthor(s)); }
         }
 
         public unsafe string Composer
@@ -277,16 +258,7 @@ namespace PVControlPointManagedLibrary
                     composer = ConvertUTF8ToUnicodeString(m_pItem->GetComposer());
                 return composer;
             }
-            set
-            {
-                if (m_pItem != null)
-                {
-                    IntPtr p = Marshal.StringToCoTaskMemUTF8(value);
-                    m_pItem->SetComposer((sbyte*)p);
-                    Marshal.FreeCoTaskMem(p);
-                    NotifyPropertyChanged("Composer");
-                }
-            }
+            set { SetNativeString(value, "Composer", s => m_pItem->SetComposer(s)); }
         }
 
         public unsafe string Date

@@ -77,17 +77,7 @@ namespace PVControlPointManagedLibrary
         return pItem == null ?
           "Error" : ConvertUTF8ToUnicodeString(pItem->GetName());
       }
-      set
-      {
-        PVMediaItem* pItem = m_pItem;
-        if (pItem != null)
-        {
-          sbyte* pName = (sbyte*)System.Runtime.InteropServices.Marshal.StringToCoTaskMemUTF8(value);
-          PVMediaItemPlaylist_setTitle((PVMediaItemPlaylist*)pItem, pName);
-          System.Runtime.InteropServices.Marshal.FreeCoTaskMem((IntPtr)pName);
-          NotifyPropertyChanged("Name");
-        }
-      }
+      set { SetNativeString(value, "Name", s => PVMediaItemPlaylist_setTitle((PVMediaItemPlaylist*)m_pItem, s)); }
     }
 
     public override PVLazyLoadedMediaItemListM NonContainerChildren

@@ -334,8 +334,7 @@ namespace PVControlPointManagedLibrary
 
         public void CancelMetadataRequest(int requestID)
         {
-            if (m_pServer != null)
-                PVMediaServer_cancelRequest(m_pServer, requestID);
+            CancelMediaRequest(requestID);
         }
 
         /// <summary>

@@ -210,7 +210,7 @@ namespace PVNetMedia
         /// <summary>DIDL-Lite metadata of this item (one item element).</summary>
         public string Didl()
         {
-            const string didl = "urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/", dc = "http://purl.org/dc/elements/1.1/", upnp = "urn:schemas-upnp-org:metadata-1-0/upnp/";
+            const string didl = DidlItem.DidlNs, dc = DidlItem.DcNs, upnp = DidlItem.UpnpNs;
             StringBuilder sb = new StringBuilder();
             using (XmlWriter w = XmlWriter.Create(sb, new XmlWriterSettings { OmitXmlDeclaration = true }))
             {

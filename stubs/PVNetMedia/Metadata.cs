@@ -16,9 +16,9 @@ namespace PVNetMedia
     /// <summary>The fields of one DIDL-Lite item; missing fields are empty.</summary>
     public sealed class DidlItem
     {
-        private const string DidlNs = "urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/";
-        private const string DcNs = "http://purl.org/dc/elements/1.1/";
-        private const string UpnpNs = "urn:schemas-upnp-org:metadata-1-0/upnp/";
+        public const string DidlNs = "urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/";
+        public const string DcNs = "http://purl.org/dc/elements/1.1/";
+        public const string UpnpNs = "urn:schemas-upnp-org:metadata-1-0/upnp/";
 
         public string Title = "";
         public string Artist = "";

@@ -659,9 +659,6 @@ namespace PVNetMedia
     /// </summary>
     public static unsafe class RendererDiscovery
     {
-        public const int FirstPort = 52100;
-        public const int LastPort = 52107;
-
         private static readonly object s_lock = new object();
         private static readonly Dictionary<int, RemoteRenderer> s_connected = new Dictionary<int, RemoteRenderer>();
         private static Timer s_timer;
@@ -717,7 +714,7 @@ namespace PVNetMedia
             }
             try
             {
-                for (int port = FirstPort; port <= LastPort; port++)
+                for (int port = LocalRenderer.FirstPort; port <= LocalRenderer.LastPort; port++)
                 {
                     bool known;
                     lock (s_lock)

@@ -119,6 +119,7 @@ namespace PVNetMedia
     {
         public const string ALL_MUSIC = "Music/*alltracks", ALL_PHOTOS = "Photo/*allpictures", ALL_VIDEOS = "Video/*allvideos", MUSIC_ALBUMS = "Music/*album";
         static readonly string[] s_typeFolders = { "Music", "Photo", "Video" };
+        static readonly string[] s_allFolders = { ALL_MUSIC, ALL_PHOTOS, ALL_VIDEOS };
         static readonly Dictionary<string, string> s_strings = new Dictionary<string, string>
         {
             { "alltracks", "All Tracks" }, { "allpictures", "All Pictures" }, { "allvideos", "All Videos" }, { "album", "Album" },
@@ -192,7 +193,7 @@ namespace PVNetMedia
                 {
                     if (id == MUSIC_ALBUMS)
                         item = new MediaContainer(this, id, PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_CONTAINER, Translate("album"), null, () => Albums(typeFolder));
-                    else if (id == s_typeFolders[type] + "/*" + (type == 0 ? "alltracks" : type == 1 ? "allpictures" : "allvideos"))
+                    else if (id == s_allFolders[type])
                         item = new MediaContainer(this, id, PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_CONTAINER, Translate(name.Substring(1)), null,
                             () => AllItems(typeFolder, (PVMediaItem.MEDIA_ITEM_TYPE)type));
                 }
@@ -216,7 +217,7 @@ namespace PVNetMedia
             List<MediaItem> list = new List<MediaItem>();
             if (!id.Contains('/'))
             {
-                list.Add(Find(id + "/*" + (id == "Music" ? "alltracks" : id == "Photo" ? "allpictures" : "allvideos")));
+                list.Add(Find(s_allFolders[Array.IndexOf(s_typeFolders, id)]));
                 if (id == "Music")
                     list.Add(Find(MUSIC_ALBUMS));
             }

@@ -108,9 +108,7 @@ namespace PVNMCUtilManagedLibrary
 		/// </summary>
 		protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
 			if (disposing) {
-				if (m_pMetadataParser != (PVMetadataParser*)0)
-					NativeMethods.DestroyPVMetadataParser(m_pMetadataParser);
-				m_pMetadataParser = (PVMetadataParser*)0;
+				DoFinalize();
 			}
 		}
 		public void Dispose() {

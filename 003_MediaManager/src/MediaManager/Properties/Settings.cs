@@ -327,17 +327,6 @@ namespace MediaManager.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("")]
-        public string AddedServerItems {
-            get {
-                return ((string)(this["AddedServerItems"]));
-            }
-            set {
-                this["AddedServerItems"] = value;
-            }
-        }
-        
-        [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string HiddenGridColumnsMusic {
             get {
                 return ((string)(this["HiddenGridColumnsMusic"]));
