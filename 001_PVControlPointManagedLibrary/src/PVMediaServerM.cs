@@ -133,12 +133,12 @@ namespace PVControlPointManagedLibrary
 
         public bool IsBeamServer
         {
-            get { return false; }
+            get { return m_pServer != null && PVMediaServer_isBeamServer(m_pServer); }
         }
 
         public bool IsRalvizaServer
         {
-            get { return false; }
+            get { return m_pServer != null && PVMediaServer_isRalvizaServer(m_pServer); }
         }
 
         public bool HandlesPlaylists

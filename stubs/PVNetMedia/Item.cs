@@ -251,6 +251,8 @@ namespace PVNetMedia
             : base(sizeof(PVMediaItemPlaylist), server, id, type, title, path)
         {
             m_load = load;
+            // a renderer queue takes a container as the media items it stands for
+            Item->m_CanPlayItem = 1;
         }
 
         public List<MediaItem> Children

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -460,9 +461,19 @@ namespace PVNetMedia
             }
         }
 
-        /// <summary>Inserts items (each takes a reference) at index, -1 appends; sends the queue.</summary>
+        /// <summary>The media items an item stands for in a queue: itself, or a container's files and its subfolders' the
+        /// same way (not the special folders beside them), or a playlist's entries, in order.</summary>
+        private static IEnumerable<MediaItem> Playable(MediaItem item)
+        {
+            MediaContainer c = item as MediaContainer;
+            return c == null ? new[] { item } : c.Select(2).Concat(c.Select(1).Where(f => !f.Id.Contains("/*")).SelectMany(Playable));
+        }
+
+        /// <summary>Inserts items (each takes a reference; a container, the items it stands for) at index, -1 appends;
+        /// sends the queue.</summary>
         public bool Insert(List<MediaItem> items, int index, bool autoStart)
         {
+            items = items.SelectMany(Playable).ToList();
             if (!Connected)
             {
                 return false;

@@ -119,12 +119,14 @@ public static unsafe partial class PVControlPoint_Public
         return R(pRenderer).IsLocal;
     }
 
-    /// <summary>The renderer program plays music, photos and video.</summary>
+    /// <summary>The renderer program plays music, photos and video; a folder or playlist is queued as its items.</summary>
     public static bool CP_IsMediaTypeSupportedByRenderer(PVMediaRenderer* pRenderer, int mediaType)
     {
         return mediaType == (int)PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_MUSIC
             || mediaType == (int)PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_PHOTO
-            || mediaType == (int)PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_VIDEO;
+            || mediaType == (int)PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_VIDEO
+            || mediaType == (int)PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_CONTAINER
+            || mediaType == (int)PVMediaItem.MEDIA_ITEM_TYPE.MEDIA_ITEM_TYPE_PLAYLIST;
     }
 
     public static void CP_SendMediaRendererProgressUpdateNotifications(PVMediaRenderer* pRenderer, bool send)

@@ -143,7 +143,8 @@ namespace PVNetMedia
             UniqueId = "uuid:" + new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(folder)))).ToString();
         }
 
-        public string BaseURL { get { return new Uri(Path.GetFullPath(Folder) + Path.DirectorySeparatorChar).AbsoluteUri; } }
+        /// <summary>Where the media server's web configuration would be; the stand-in serves no page there.</summary>
+        public string BaseURL { get { return "http://127.0.0.1/" + Uri.EscapeDataString(Name); } }
 
         public static string Translate(string key)
         {
@@ -421,8 +422,8 @@ namespace PVNetMedia
         {
             try
             {
-                int type = pl.Items.Count > 0 ? Math.Min((int)pl.Items[0].Type, 2) : 0;
-                string file = Path.Combine(PlaylistFolder(type), string.Concat(pl.Title.Split(Path.GetInvalidFileNameChars())) + ".m3u");
+                string folder = pl.Items.Count > 0 ? PlaylistFolder((int)pl.Items[0].Type) : pl.SavedAs != null ? Path.GetDirectoryName(pl.SavedAs) : PlaylistFolder(0);
+                string file = Path.Combine(folder, string.Concat(pl.Title.Split(Path.GetInvalidFileNameChars())) + ".m3u");
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.WriteAllLines(file, pl.Items.Where(i => i.Server == this).Select(i => i.Id));
                 if (pl.SavedAs != null && pl.SavedAs != file)
@@ -503,12 +504,14 @@ namespace PVControlPointManagedLibrary
         public static void PVMediaServer_setCallback(PVMediaServer* p, Delegate callback, void* pPrivate) { S(p).SetCallback(callback == null ? null : new NativeCallback(callback, pPrivate)); }
         public static sbyte* PVMediaServer_getName(PVMediaServer* p) { return S(p).Utf8("name", S(p).Name); }
         public static sbyte* PVMediaServer_getUniqueId(PVMediaServer* p) { return S(p).Utf8("id", S(p).UniqueId); }
-        public static sbyte* PVMediaServer_getManufacturer(PVMediaServer* p) { return S(p).Utf8("manufacturer", "Local folders"); }
+        public static sbyte* PVMediaServer_getManufacturer(PVMediaServer* p) { return S(p).Utf8("manufacturer", "PriroRix (stand-in: local folders)"); }
         public static sbyte* PVMediaServer_getBaseURL(PVMediaServer* p) { return S(p).Utf8("url", S(p).BaseURL); }
         public static sbyte* PVMediaServer_getSortCapabilities(PVMediaServer* p) { return S(p).Utf8("sort", "dc:title,upnp:artist,upnp:album"); }
         public static sbyte* PVMediaServer_getEditCapabilities(PVMediaServer* p) { return S(p).Utf8("edit", "upnp:album,dc:creator,upnp:author,upnp:composer,upnp:rating"); }
         public static int PVMediaServer_getUploadCapabilities(PVMediaServer* p) { return 7; }
         public static bool PVMediaServer_isLocal(PVMediaServer* p) { return true; }
+        public static bool PVMediaServer_isBeamServer(PVMediaServer* p) { return false; }
+        public static bool PVMediaServer_isRalvizaServer(PVMediaServer* p) { return true; }
         public static bool PVMediaServer_handlesPlaylists(PVMediaServer* p) { return true; }
         public static bool PVMediaServer_scanContentInProgress(PVMediaServer* p) { return false; }
         public static void PVMediaServer_setSendProgressUpdateEvents(PVMediaServer* p, bool send) { S(p).SendProgress = send; }
