@@ -373,10 +373,15 @@ namespace PVControlPointManagedLibrary
         /// <param name="item"></param>
         public virtual void Remove(object item)
         {
-            // Runs without FillItemList and raises Remove with no index, even when the item was
-            // not in the list.
-            m_itemList.Remove((PVMediaItemM)item);
-            raise_CollectionChanged(this, new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Remove, item));
+            // Runs without FillItemList. The index is taken before removing and goes with the
+            // Remove event, as in RemoveAt; WPF's collection views refuse a Remove without one.
+            // An item not in the list changes nothing and raises nothing.
+            int index = m_itemList.IndexOf((PVMediaItemM)item);
+            if (index >= 0)
+            {
+                m_itemList.RemoveAt(index);
+                raise_CollectionChanged(this, new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Remove, item, index));
+            }
             TotalSize = m_itemList.Count;
         }
 

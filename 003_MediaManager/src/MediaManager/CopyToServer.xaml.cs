@@ -504,7 +504,11 @@ namespace MediaManager
 				}
 				else
 				{
-					this.Visibility = System.Windows.Visibility.Collapsed;
+					this.Dispatcher.Invoke(new MethodInvoker(
+						delegate
+						{
+							this.Visibility = System.Windows.Visibility.Collapsed;
+						}));
 				}
 			}
 			m_inLoadNextContainer = false;
