@@ -389,7 +389,7 @@ namespace MediaManager
 			}
 
 			// select the first renderer if nothing else is selected
-			if (m_sortedRendererList.Count > 0)
+			if (rendererListbox.SelectedItem == null && m_sortedRendererList.Count > 0)
 			{
 				// Setting SelectedItem raises rendererListbox_SelectionChanged, which nulls
 				// m_previouslySelectedRenderer. Putting the saved id back means a later change of
@@ -1229,7 +1229,7 @@ namespace MediaManager
 
 		private void rendererListbox_ContextMenuOpening(object sender, ContextMenuEventArgs e)
 		{
-			var renderer = e.Source as Renderer;
+			var renderer = sender as Renderer;
 			if (renderer == null)
 				return;
 

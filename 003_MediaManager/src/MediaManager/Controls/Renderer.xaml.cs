@@ -67,6 +67,7 @@ namespace MediaManager.Controls
             {
                 // Detach from the old renderer so its events no longer update this control.
                 m_renderer.MediaRendererEvent -= OnRendererEvent;
+                m_renderer.PropertyChanged -= OnRendererPropertyChanged;
             }
 
             m_renderer = e.NewValue as PVMediaRendererM;
@@ -78,10 +79,29 @@ namespace MediaManager.Controls
 
                 // Listen for events.
                 m_renderer.MediaRendererEvent += new MediaRendererEventHandler(OnRendererEvent);
+                m_renderer.PropertyChanged += OnRendererPropertyChanged;
+                UpdateDeviceIcon();
 
                 // Get the currently-playing renderer item.
                 UpdateCurrentlyPlayingItem();
             }
+        }
+
+        private void OnRendererPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            // IconIndex is set on the UI thread, when the list places the renderer or after
+            // AssignIconDialog.
+            if (e.PropertyName == "IconIndex")
+            {
+                UpdateDeviceIcon();
+            }
+        }
+
+        private void UpdateDeviceIcon()
+        {
+            // The same icon files AssignIconDialog shows, named by the library for the index.
+            deviceIconImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(MediaManager.Themes.ApplicationThemes.LargeRenderersUri,
+                PVControlPointM.GetRendererIconNameByIndex(m_renderer.IconIndex) + ".png"));
         }
 
         private void UpdateCurrentlyPlayingItem()
