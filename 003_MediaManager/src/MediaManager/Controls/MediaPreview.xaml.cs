@@ -174,6 +174,8 @@ namespace MediaManager.Controls
                 return false;
             }
             ThumbnailMode = false;
+            // Shown from the first preview on; a click on the preview then requests a zoom.
+            transportControls.Visibility = zoomButton.Visibility = Visibility.Visible;
             previewCtrl.SetMedia(ActiveItem);
             previewCtrl.Play();
             // Images have no timeline, so the pause template and the progress timer are only set
