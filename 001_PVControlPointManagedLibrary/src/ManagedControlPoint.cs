@@ -44,8 +44,7 @@ namespace PVControlPointManagedLibrary
         UNKNOWN,
         CURRENT_ITEM_CHANGED,
         RENDERER_OFFLINE,
-        QUEUE_ITEM_COUNT_CHANGED,
-        ITEM_ADDED_TO_QUEUE
+        QUEUE_ITEM_COUNT_CHANGED
     }
 
     public enum MEDIA_SERVER_M_EVENT : int

@@ -507,14 +507,6 @@ unsafe
             }
         }
 
-        public bool CanPlay
-        {
-            get
-            {
-                return HasQueue && !IsPlaying;
-            }
-        }
-
         public unsafe int CurrentlyPlayingIndexInQueue
         {
             get
@@ -545,31 +537,6 @@ unsafe
                     PVMediaItem_Public.DecRefCount(pItem);
                 }
                 return item;
-            }
-        }
-
-        public int NumItemsStillToBePlayedInQueue
-        {
-            get
-            {
-                // With nothing playing the whole queue is still to be played.
-                return NumItemsInQueue - (CurrentlyPlayingIndexInQueue + 1);
-            }
-        }
-
-        public bool ItemsStillToBePlayedInQueue
-        {
-            get
-            {
-                return (NumItemsStillToBePlayedInQueue > 0);
-            }
-        }
-
-        public bool PreviousItemsAvailableForPlayInQueue
-        {
-            get
-            {
-                return (CurrentlyPlayingIndexInQueue > 0);
             }
         }
 
@@ -946,9 +913,6 @@ unsafe
             return PVControlPoint_Public.CP_SkipMediaRendererToPreviousItem(pRenderer);
         }
 
-        /// <summary>
-        /// Seeks the current item to a position in milliseconds.
-        /// </summary>
         public unsafe bool Seek(int milliseconds)
         {
             PVMediaRenderer * pRenderer = m_pRenderer;

@@ -113,11 +113,6 @@ namespace PVControlPointManagedLibrary
             get { return m_pServer == null ? "" : PVMediaItemM.ConvertUTF8ToUnicodeString(PVMediaServer_getEditCapabilities(m_pServer)).ToUpper(); }
         }
 
-        public int IconIndex
-        {
-            get { return 0; }
-        }
-
         /// <summary>
         /// A mask of UPNP_UPLOAD_MUSIC_M, UPNP_UPLOAD_PHOTO_M and UPNP_UPLOAD_VIDEO_M.
         /// </summary>
@@ -337,9 +332,6 @@ namespace PVControlPointManagedLibrary
             CancelMediaRequest(requestID);
         }
 
-        /// <summary>
-        /// Makes the server read its content again.
-        /// </summary>
         public bool Reload()
         {
             return m_pServer != null && PVMediaServer_reload(m_pServer);

@@ -1,7 +1,7 @@
 // Stand-in for the native PVNetMedia library: the control point manager. It finds the media servers (the folders under
 // the media root: env PVNETMEDIA_ROOT, else "media" beside the program), starts the renderer discovery (Renderer.cs),
-// and raises the control point events through the callback 001 registers. ControlPointEvents.RaiseRendererEvent and
-// RaiseServerEvent announce a renderer / server added (true) or removed (false).
+// and raises the control point events through the callback 001 registers. ControlPointEvents.RaiseRendererEvent
+// announces a renderer added (true) or removed (false), RaiseServerEvent a server added.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,13 +11,11 @@ using PVNetMedia;
 [StructLayout(LayoutKind.Sequential)]
 public struct PVControlPoint
 {
-    public IntPtr m_handle;
 }
 
 [StructLayout(LayoutKind.Sequential)]
 public struct PVControlPointEvent
 {
-    public IntPtr m_handle;
 }
 
 namespace PVNetMedia
@@ -138,7 +136,6 @@ namespace PVNetMedia
 public static unsafe partial class PVControlPoint_Public
 {
     private static Logger s_log;
-    private static Logger s_nmcLog;
 
     public static PVControlPoint* GetControlPointManagerInstance() { return (PVControlPoint*)ControlPoint.Instance.Ptr; }
     public static void ControlPointManager_SetCallback(PVControlPoint* cp, Delegate callback, void* pPrivate) { NativeObject.Get<ControlPoint>(cp).SetCallback(callback == null ? null : new NativeCallback(callback, pPrivate)); }
@@ -161,7 +158,7 @@ public static unsafe partial class PVControlPoint_Public
 
     public static void PVControlPoint_StartLogging(sbyte* fileName, uint flags, uint minimumMessageLevel) { s_log = new Logger(Marshal.PtrToStringAnsi((IntPtr)fileName), flags, minimumMessageLevel); }
     public static void PVControlPoint_StopLogging() { s_log = null; }
-    public static void PVControlPoint_CleanupNMCLogger() { s_nmcLog = null; }
-    public static void PVControlPoint_StartNMCLogging(PVControlPoint* cp, sbyte* fileName, uint flags, uint minimumMessageLevel) { s_nmcLog = new Logger(Marshal.PtrToStringAnsi((IntPtr)fileName), flags, minimumMessageLevel); }
+    public static void PVControlPoint_CleanupNMCLogger() { }
+    public static void PVControlPoint_StartNMCLogging(PVControlPoint* cp, sbyte* fileName, uint flags, uint minimumMessageLevel) { }
     public static void PVControlPoint_WriteLogEntry(uint requiredFlag, uint messageLevel, sbyte* message) { s_log?.Write(requiredFlag, messageLevel, Marshal.PtrToStringAnsi((IntPtr)message)); }
 }

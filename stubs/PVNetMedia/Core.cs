@@ -1,20 +1,8 @@
 // Stand-in for the native PVNetMedia library (the control point and local renderer are not here).
-// Core: the machinery the other stand-in files share. API (keep it stable):
-//   NativeObject(int size)        allocates `size` zeroed unmanaged bytes; offset 0 holds a GCHandle (IntPtr) to this
-//                                 object, the rest is the native struct's fields (32-bit layout). Starts with one reference.
-//   obj.Ptr                       the struct pointer (void*); cast it to the struct type.
-//   NativeObject(void* mem)       the same over memory the caller got from Marshal.AllocHGlobal (freed with the object).
-//   NativeObject.Get<T>(void* p)  the managed object behind a struct pointer (null for null).
-//   NativeObject.FromHandle<T>(IntPtr h)   the same from the handle field at offset 0 (for struct instance methods).
-//   obj.AddRef() / obj.Release()  reference count; at zero Destroy() runs, then the strings, handle and memory are freed.
-//   NativeObject.AddRef(void* p) / Release(void* p)   the same through a pointer (null is ignored).
-//   obj.Ref()                     AddRef and return Ptr: what a getter hands out (+1, the caller releases).
-//   obj.Utf8(slot, value)         a UTF-8 copy of value as sbyte*, kept alive by the object until the slot is set again
-//                                 or the object is freed (null value gives null).
-//   Core.FromUtf8(sbyte* s)       UTF-8 (NUL-terminated) to string, null for null.
-//   Core.Post(Action a)           runs a on the one event worker thread, in order (events arrive as from a network stack).
-//   NativeCallback(Delegate d, void* priv)   keeps a wrapper's callback delegate (bool cb(TEvent*, void*), U1 return)
-//                                 and its private pointer; Invoke(void* evt) calls it (through its function pointer).
+// Core: what the other stand-in files share. NativeObject: unmanaged struct memory (32-bit layout) whose offset 0 holds
+// a handle to the managed object, with a reference count and UTF-8 string slots; Core: UTF-8 conversion and the one
+// event worker thread (events arrive in order, as from a network stack); NativeCallback: a wrapper's callback delegate
+// and its private pointer.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,9 +1,9 @@
 // Stand-in for the native PVNetMedia library (the control point and local renderer are not here).
 // Local renderer: listens on 127.0.0.1, on the first free port from 52100 to 52107, for control points
-// (line protocol: shared STUB_CONTRACT.md). Each line from a control point becomes a local renderer
-// event raised on the event thread through the callback the wrapper registers; each Set and Broadcast
-// call goes back to the control points as a line. The queue a control point sends is what the queue
-// functions serve.
+// (line protocol: Renderer.cs). Each line from a control point becomes a local renderer event raised
+// on the event thread through the callback the wrapper registers; the name, play state, position,
+// duration, volume and mute the program sets go back to the control points as lines. The queue a
+// control point sends is what the queue functions serve.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -168,8 +168,6 @@ namespace PVNetMedia
         public const int PLAYING = 1;
         public const int TRANSITIONING = 2;
         public const int PAUSED_PLAYBACK = 3;
-        public const int PAUSED_RECORDING = 4;
-        public const int RECORDING = 5;
         public const int NO_MEDIA_PRESENT = 6;
 
         /// <summary>The one local renderer of the process (DestroyPVLocalRenderer takes no pointer).</summary>
@@ -184,7 +182,6 @@ namespace PVNetMedia
         private readonly object m_lock = new object();
         private string m_name;
         private int m_playState = NO_MEDIA_PRESENT;
-        private int m_allowedActions;
         private int m_position;
         private int m_duration;
         private uint m_volume = 100;
@@ -204,7 +201,7 @@ namespace PVNetMedia
             m_name = name ?? "";
         }
 
-        //////////////// network ////////////////
+        // ---- network
 
         public void Start()
         {
@@ -350,10 +347,8 @@ namespace PVNetMedia
             switch (playState)
             {
                 case PLAYING:
-                case RECORDING:
                     return "PLAYING";
                 case PAUSED_PLAYBACK:
-                case PAUSED_RECORDING:
                     return "PAUSED";
                 case TRANSITIONING:
                     return "TRANSITIONING";
@@ -394,14 +389,7 @@ namespace PVNetMedia
                     Raise(new LocalRendererEvent(LocalRendererEvent.QUEUE_UPDATED));
                     break;
                 case "PLAY":
-                    if (fields.Length > 1)
-                    {
-                        PlayIndex(Int32.Parse(fields[1], CultureInfo.InvariantCulture));
-                    }
-                    else
-                    {
-                        Raise(LocalRendererEvent.PlayCommand(LocalRendererEvent.COMMAND_PLAY));
-                    }
+                    PlayIndex(Int32.Parse(fields[1], CultureInfo.InvariantCulture));
                     break;
                 case "PAUSE":
                     Raise(LocalRendererEvent.PlayCommand(LocalRendererEvent.COMMAND_PAUSE));
@@ -429,16 +417,10 @@ namespace PVNetMedia
                 case "INFO":
                     Raise(new LocalRendererEvent(LocalRendererEvent.GET_INFO));
                     break;
-                case "GETVOLUME":
-                    Raise(new LocalRendererEvent(LocalRendererEvent.GET_VOLUME));
-                    break;
-                case "GETMUTE":
-                    Raise(new LocalRendererEvent(LocalRendererEvent.GET_MUTE));
-                    break;
             }
         }
 
-        //////////////// events ////////////////
+        // ---- events
 
         public void SetCallback(NativeCallback callback)
         {
@@ -472,7 +454,7 @@ namespace PVNetMedia
             }
         }
 
-        //////////////// state ////////////////
+        // ---- state
 
         public string Name
         {
@@ -492,11 +474,6 @@ namespace PVNetMedia
                 m_playState = value;
                 Send("STATE", StateName(value));
             }
-        }
-
-        public int AllowedActions
-        {
-            set { m_allowedActions = value; }
         }
 
         public int Position
@@ -549,12 +526,12 @@ namespace PVNetMedia
 
         public bool IsPlaying
         {
-            get { return m_playState == PLAYING || m_playState == TRANSITIONING || m_playState == RECORDING; }
+            get { return m_playState == PLAYING || m_playState == TRANSITIONING; }
         }
 
         public bool IsPaused
         {
-            get { return m_playState == PAUSED_PLAYBACK || m_playState == PAUSED_RECORDING; }
+            get { return m_playState == PAUSED_PLAYBACK; }
         }
 
         public void MediaEnded()
@@ -585,7 +562,6 @@ namespace PVNetMedia
 
         public void PlaybackFailed()
         {
-            Send("FAILED");
             lock (m_lock)
             {
                 m_queueActive = false;
@@ -593,7 +569,7 @@ namespace PVNetMedia
             PlayState = STOPPED;
         }
 
-        //////////////// queue ////////////////
+        // ---- queue
 
         /// <summary>QUEUE uri1 meta1 uri2 meta2 ...: replaces the queue; the item playing keeps its place if it is still there.</summary>
         private void SetQueue(string[] fields)
@@ -810,7 +786,6 @@ namespace PVNMCUtilManagedLibrary
 
         public static void SetPVLocalRendererAllowedActions(PVLocalRenderer* pRenderer, int allowedActions)
         {
-            Renderer(pRenderer).AllowedActions = allowedActions;
         }
 
         public static void SetPVLocalRendererPlaybackPosition(PVLocalRenderer* pRenderer, int positionMS)
@@ -872,7 +847,7 @@ namespace PVNMCUtilManagedLibrary
 
         public static int GetPVLocalRendererCurrentImageOrientation(PVLocalRenderer* pRenderer)
         {
-            return Renderer(pRenderer).Current.Orientation;
+            return 0;
         }
 
         public static void BroadcastPVLocalRendererMediaEnded(PVLocalRenderer* pRenderer)
@@ -905,7 +880,7 @@ namespace PVNMCUtilManagedLibrary
             Renderer(pRenderer).Position = positionMS;
         }
 
-        ///////// queue /////////
+        // ---- queue
 
         public static int GetPVLocalRendererQueueCount(PVLocalRenderer* pRenderer)
         {

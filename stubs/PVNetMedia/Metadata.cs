@@ -1,6 +1,6 @@
 // Stand-in for the native PVNetMedia library (the control point and local renderer are not here).
-// Metadata parser: reads one DIDL-Lite item (title, artist, album, album art, orientation and the
-// resources with their protocolInfo), as the native parser does for the metadata handed around.
+// Metadata parser: reads one DIDL-Lite item (title, artist, album, album art and the resources with
+// their protocolInfo), as the native parser does for the metadata handed around.
 using System;
 using System.Collections.Generic;
 using System.Xml;
@@ -24,7 +24,6 @@ namespace PVNetMedia
         public string Artist = "";
         public string Album = "";
         public string ThumbnailURI = "";
-        public int Orientation;
         private readonly List<KeyValuePair<string, string>> m_resources = new List<KeyValuePair<string, string>>();
 
         public static DidlItem Parse(string metadata)
@@ -71,10 +70,6 @@ namespace PVNetMedia
                 {
                     item.Artist = text;
                 }
-                else if (node.NamespaceURI == DcNs && node.LocalName == "creator" && item.Artist == "")
-                {
-                    item.Artist = text;
-                }
                 else if (node.NamespaceURI == UpnpNs && node.LocalName == "album")
                 {
                     item.Album = text;
@@ -82,10 +77,6 @@ namespace PVNetMedia
                 else if (node.NamespaceURI == UpnpNs && node.LocalName == "albumArtURI")
                 {
                     item.ThumbnailURI = text;
-                }
-                else if (node.LocalName == "orientation")
-                {
-                    Int32.TryParse(text, out item.Orientation);
                 }
                 else if (node.NamespaceURI == DidlNs && node.LocalName == "res")
                 {
@@ -167,7 +158,7 @@ namespace PVNMCUtilManagedLibrary
 
         public static int GetPVMetadataParserCurrentOrientation(PVMetadataParser* pParser)
         {
-            return NativeObject.Get<MetadataParser>(pParser).Item.Orientation;
+            return 0;
         }
 
         public static sbyte* GetPVMetadataParserMimeTypeForURL(PVMetadataParser* pParser, sbyte* url)

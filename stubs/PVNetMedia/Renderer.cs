@@ -2,8 +2,8 @@
 // Renderer side of the control point: the renderers found on 127.0.0.1 ports 52100-52107, their queues, and the
 // renderer events raised from their replies. Line protocol (UTF-8, one message a line, TAB between fields, each field
 // after the first escaped with Uri.EscapeDataString): to the renderer HELLO, QUEUE <uri> <DIDL-Lite> ..., PLAY <index>,
-// PAUSE, RESUME, STOP, SEEK <ms>, VOLUME <0-100>, MUTE <0|1>; from it NAME, STATE, POSITION, DURATION, VOLUME, MUTE,
-// INDEX, QUEUE_COUNT (after HELLO and after each QUEUE), ENDED, FAILED.
+// PAUSE, RESUME, STOP, SEEK <ms>, VOLUME <0-100>, MUTE <0|1>, INFO; from it NAME, STATE, POSITION, DURATION, VOLUME,
+// MUTE, INDEX, QUEUE_COUNT (after HELLO and after each QUEUE), ENDED.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -49,7 +49,6 @@ public struct PVMediaRendererEvent
         MEDIA_RENDERER_EVENT_MEDIA_ITEM_CHANGED = 15,
         MEDIA_RENDERER_EVENT_RENDERER_OFFLINE = 16,
         MEDIA_RENDERER_EVENT_QUEUE_ITEM_COUNT_CHANGED = 17,
-        MEDIA_RENDERER_EVENT_ITEM_ADDED_TO_QUEUE = 18,
         MEDIA_RENDERER_EVENT_MEDIA_ITEM_SET = 19,
         MEDIA_RENDERER_EVENT_PLAYER_STATUS_CHANGED = 20,
         MEDIA_RENDERER_EVNET_GENERIC_STATE_VARIABLE_UPDATED = 21
@@ -99,14 +98,13 @@ namespace PVNetMedia
     public sealed unsafe class RemoteRenderer : NativeObject
     {
         public const int STATE_STOPPED = 0, STATE_PLAYING = 1, STATE_PAUSED = 2, STATE_TRANSITIONING = 3, STATE_NO_MEDIA = 4;
-        public const int REPEAT_NONE = 0, REPEAT_SINGLE = 1, REPEAT_QUEUE = 2;
+        public const int REPEAT_NONE = 0, REPEAT_QUEUE = 2;
 
         private readonly object m_lock = new object();
         private readonly TcpClient m_client;
         private readonly StreamWriter m_writer;
         private readonly List<MediaItem> m_queue = new List<MediaItem>();
         private readonly Random m_random = new Random();
-        private readonly Queue<bool> m_pendingQueues = new Queue<bool>();
         private IntPtr m_callback;
         private IntPtr m_callbackPrivate;
         private Timer m_slideshowTimer;
@@ -258,7 +256,6 @@ namespace PVNetMedia
                         m_announced = true;
                         RendererDiscovery.Add(this);
                     }
-                    Raise(EVT.MEDIA_RENDERER_EVNET_GENERIC_STATE_VARIABLE_UPDATED);
                     break;
 
                 case "STATE":
@@ -283,10 +280,6 @@ namespace PVNetMedia
                     {
                         StopSlideshowTimer();
                         Raise(EVT.MEDIA_RENDERER_EVENT_MEDIA_ITEM_STOPPED);
-                    }
-                    else
-                    {
-                        Raise(EVT.MEDIA_RENDERER_EVENT_PLAYER_STATUS_CHANGED);
                     }
                     break;
 
@@ -325,19 +318,7 @@ namespace PVNetMedia
                     break;
 
                 case "QUEUE_COUNT":
-                    bool itemsAdded = false;
-                    lock (m_lock)
-                    {
-                        if (m_pendingQueues.Count > 0)
-                        {
-                            itemsAdded = m_pendingQueues.Dequeue();
-                        }
-                    }
                     Raise(EVT.MEDIA_RENDERER_EVENT_QUEUE_UPDATED);
-                    if (itemsAdded)
-                    {
-                        Raise(EVT.MEDIA_RENDERER_EVENT_ITEM_ADDED_TO_QUEUE);
-                    }
                     Raise(EVT.MEDIA_RENDERER_EVENT_QUEUE_ITEM_COUNT_CHANGED);
                     Raise(EVT.MEDIA_RENDERER_EVENT_QUEUE_UPDATES_COMPLETE);
                     Raise(EVT.MEDIA_RENDERER_EVENT_QUEUE_UPDATES_PROCESSED);
@@ -352,19 +333,11 @@ namespace PVNetMedia
                         {
                             Play(m_random.Next(count));
                         }
-                        else if (RepeatMode == REPEAT_SINGLE)
-                        {
-                            Play(CurrentIndex);
-                        }
                         else if (RepeatMode == REPEAT_QUEUE && CurrentIndex == count - 1)
                         {
                             Play(0);
                         }
                     }
-                    break;
-
-                case "FAILED":
-                    Raise(EVT.MEDIA_RENDERER_EVENT_PLAYER_STATUS_CHANGED);
                     break;
             }
         }
@@ -492,7 +465,7 @@ namespace PVNetMedia
                 }
                 m_queue.InsertRange(start, items);
             }
-            SendQueue(true);
+            SendQueue();
             if (autoStart && items.Count > 0)
             {
                 Play(start);
@@ -511,7 +484,7 @@ namespace PVNetMedia
                 m_queue[index].Release();
                 m_queue.RemoveAt(index);
             }
-            SendQueue(false);
+            SendQueue();
             return true;
         }
 
@@ -531,7 +504,7 @@ namespace PVNetMedia
             }
             // The renderer stops with its queue.
             Send("STOP");
-            SendQueue(false);
+            SendQueue();
             return true;
         }
 
@@ -548,7 +521,7 @@ namespace PVNetMedia
                 m_queue.RemoveAt(from);
                 m_queue.Insert(from < to ? to - 1 : to, item);
             }
-            SendQueue(false);
+            SendQueue();
             return true;
         }
 
@@ -556,12 +529,11 @@ namespace PVNetMedia
         /// QUEUE with the URI and DIDL-Lite metadata of every item. The queue events follow the renderer's answer
         /// (QUEUE_COUNT); until then the queue is updating.
         /// </summary>
-        private void SendQueue(bool itemsAdded)
+        private void SendQueue()
         {
             List<string> fields = new List<string>();
             lock (m_lock)
             {
-                m_pendingQueues.Enqueue(itemsAdded);
                 foreach (MediaItem item in m_queue)
                 {
                     fields.Add(item.Uri);

@@ -12,19 +12,16 @@ using PVNetMedia;
 [StructLayout(LayoutKind.Sequential)]
 public struct PVMediaServer
 {
-    public IntPtr m_handle;
 }
 
 [StructLayout(LayoutKind.Sequential)]
 public struct PVMediaServerEvent
 {
-    public IntPtr m_handle;
 }
 
 [StructLayout(LayoutKind.Sequential)]
 public struct PVMediaServerResult
 {
-    public IntPtr m_handle;
 }
 
 [StructLayout(LayoutKind.Sequential)]
@@ -63,11 +60,6 @@ namespace PVNetMedia
     {
         public readonly int RequestID, StartIndex, NumItems;
         public MediaResult(int id, int start, int num) : base(sizeof(PVMediaServerResult)) { RequestID = id; StartIndex = start; NumItems = num; }
-    }
-
-    public unsafe class MetadataResult : NativeObject
-    {
-        public MetadataResult(int id) : base(sizeof(PVMetadataServerResult)) { ((PVMetadataServerResult*)Ptr)->m_requestID = id; }
     }
 
     public unsafe class ContainerResult : NativeObject
@@ -544,7 +536,7 @@ namespace PVControlPointManagedLibrary
         public static int PVMediaServerEvent_getEventType(PVMediaServerEvent* p) { return (int)E(p).Type; }
         public static int PVMediaServerEvent_getProgress(PVMediaServerEvent* p) { return E(p).Progress; }
         public static PVMediaServerResult* PVMediaServerEvent_getMediaResult(PVMediaServerEvent* p) { return (PVMediaServerResult*)E(p).ResultOf<MediaResult>(); }
-        public static PVMetadataServerResult* PVMediaServerEvent_getMetadataResult(PVMediaServerEvent* p) { return (PVMetadataServerResult*)E(p).ResultOf<MetadataResult>(); }
+        public static PVMetadataServerResult* PVMediaServerEvent_getMetadataResult(PVMediaServerEvent* p) { return null; }
         public static PVContainerServerResult* PVMediaServerEvent_getContainerResult(PVMediaServerEvent* p) { return (PVContainerServerResult*)E(p).ResultOf<ContainerResult>(); }
         public static void PVMediaServerResult_addReference(PVMediaServerResult* p) { NativeObject.AddRef(p); }
         public static void PVMediaServerResult_release(PVMediaServerResult* p) { NativeObject.Release(p); }

@@ -3,7 +3,6 @@ namespace QTOControlLib
 {
   public enum QTSizingModeEnum
   {
-    qtControlFitsMovie = 0,
     qtMovieFitsControl = 1,
     qtMovieFitsControlMaintainAspectRatio = 2
   }

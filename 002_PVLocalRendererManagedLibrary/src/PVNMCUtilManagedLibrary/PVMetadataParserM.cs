@@ -103,7 +103,7 @@ namespace PVNMCUtilManagedLibrary
 			return mimeType;
 		}
 		/// <summary>
-		/// The native parser is destroyed only when disposing is true; the pointer is zeroed
+		/// Dispose(true) destroys the native parser, else the finalizer does; the pointer is zeroed
 		/// afterwards, so a second Dispose call does nothing.
 		/// </summary>
 		protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
