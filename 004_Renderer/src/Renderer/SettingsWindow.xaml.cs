@@ -4,8 +4,7 @@ using System.Windows;
 namespace Renderer
 {
     /// <summary>
-    /// Lets the user rename the renderer. ShowDialog returns true on OK; Cancel and closing the
-    /// window return false.
+    /// Lets the user rename the renderer.
     /// </summary>
     public partial class SettingsWindow : Window
     {
@@ -15,9 +14,6 @@ namespace Renderer
             rendererNameTextBox.Text = currentRendererName;
         }
 
-        /// <summary>
-        /// The name as the user left it in the text box.
-        /// </summary>
         public string GetNewRendererName()
         {
             return rendererNameTextBox.Text;

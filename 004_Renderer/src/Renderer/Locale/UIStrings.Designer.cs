@@ -65,37 +65,5 @@ namespace Renderer.Locale
                 return ResourceManager.GetString("PlayerNameAfterRestarting", resourceCulture);
             }
         }
-
-        internal static string SettingsWindowTitle
-        {
-            get
-            {
-                return ResourceManager.GetString("SettingsWindowTitle", resourceCulture);
-            }
-        }
-
-        internal static string PlayerNameLabel
-        {
-            get
-            {
-                return ResourceManager.GetString("PlayerNameLabel", resourceCulture);
-            }
-        }
-
-        internal static string OKButton
-        {
-            get
-            {
-                return ResourceManager.GetString("OKButton", resourceCulture);
-            }
-        }
-
-        internal static string CancelButton
-        {
-            get
-            {
-                return ResourceManager.GetString("CancelButton", resourceCulture);
-            }
-        }
     }
 }
