@@ -736,7 +736,7 @@ namespace PVNMCUtilManagedLibrary
             return NativeObject.Get<LocalRenderer>(pRenderer);
         }
 
-        ///////// renderer /////////
+        // ---- renderer
 
         /// <summary>Creates the local renderer and advertises it under the name (ANSI, as 002 passes it).</summary>
         public static PVLocalRenderer* CreatePVLocalRenderer(sbyte* name)
@@ -938,7 +938,7 @@ namespace PVNMCUtilManagedLibrary
             Renderer(pRenderer).ClearQueue();
         }
 
-        ///////// events /////////
+        // ---- events
 
         public static void AddRefPVLocalRendererEvent(PVLocalRendererEvent* pEvent)
         {
@@ -955,7 +955,7 @@ namespace PVNMCUtilManagedLibrary
             return NativeObject.Get<LocalRendererEvent>(pEvent).Type;
         }
 
-        ///////// queue items /////////
+        // ---- queue items
 
         public static void AddRefPVQueueItem(PVQueueItem* pItem)
         {

@@ -98,7 +98,7 @@ namespace PVNetMedia
     public sealed unsafe class RemoteRenderer : NativeObject
     {
         public const int STATE_STOPPED = 0, STATE_PLAYING = 1, STATE_PAUSED = 2, STATE_TRANSITIONING = 3, STATE_NO_MEDIA = 4;
-        public const int REPEAT_NONE = 0, REPEAT_QUEUE = 2;
+        public const int REPEAT_QUEUE = 2;
 
         private readonly object m_lock = new object();
         private readonly TcpClient m_client;
