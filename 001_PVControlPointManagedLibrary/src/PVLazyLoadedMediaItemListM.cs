@@ -223,8 +223,9 @@ public class PVLazyLoadedMediaItemListM : PVMediaItemListM
   }
 
   /// <summary>
-  /// Cancels the background fetch only when a server is present. With no server,
-  /// m_periodicRequestID stays set and CheckPeriodicFetch will not start a new fetch.
+  /// Cancels the background fetch, and stops listening for its result, only when a server is
+  /// present. With no server, m_periodicRequestID stays set and CheckPeriodicFetch will not start a
+  /// new fetch.
   /// </summary>
   public void ClearResults()
   {
@@ -239,6 +240,7 @@ public class PVLazyLoadedMediaItemListM : PVMediaItemListM
       if (server != null)
       {
 	server.CancelMediaRequest(taskID);
+	server.MediaServerEvent -= OnServerEvent;
 	m_periodicRequestID = -1;
 	m_completedLoadingPeriodicItems = true;
       }

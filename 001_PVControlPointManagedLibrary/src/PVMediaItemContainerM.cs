@@ -15,8 +15,8 @@ namespace PVControlPointManagedLibrary
       // they can remove their handlers
       static private readonly System.Collections.Generic.List<WeakReference> s_allContainers = new System.Collections.Generic.List<WeakReference>();
       /// <summary>
-      /// The mutex and this flag are not used by any code in this class; the list is read and
-      /// written without taking the mutex.
+      /// The mutex guards the list, which is changed both from server events and from Dispose;
+      /// the flag is not used by any code in this class.
       /// </summary>
       static private Mutex s_listOfContainersMutex = new Mutex();
       static private bool s_listOfContainersCriticalSectionInitialized = false;
@@ -41,8 +41,10 @@ namespace PVControlPointManagedLibrary
          else
             pContainerM = new PVMediaItemContainerM(pContainer);
          // Each call adds a fresh wrapper, so one native container can have several wrappers here
-         // at once; removal matches on the native pointer and takes out only the first match.
+         // at once; each wrapper removes only its own entry.
+         s_listOfContainersMutex.WaitOne();
          s_allContainers.Add(new WeakReference(pContainerM));
+         s_listOfContainersMutex.ReleaseMutex();
          return pContainerM;
       }
 
@@ -59,21 +61,16 @@ namespace PVControlPointManagedLibrary
          if (null != m_server)
             m_server = null;
 
-         // Removes at most one entry, the first live wrapper sharing this native item, which need
-         // not be this object; dead weak references are skipped and never pruned.
-         for (int i = 0; i < s_allContainers.Count; i++)
+         // Removes this wrapper's own entry, and the entries of wrappers already collected, so
+         // the list holds only live containers.
+         s_listOfContainersMutex.WaitOne();
+         for (int i = s_allContainers.Count - 1; i >= 0; i--)
          {
             WeakReference weakref = s_allContainers[i];
-            if (null != weakref && weakref.IsAlive)
-            {
-               PVMediaItemContainerM pCurContainer = (PVMediaItemContainerM) weakref.Target;
-               if (null != pCurContainer && pCurContainer.m_pItem == m_pItem)
-               {
-                  s_allContainers.RemoveAt(i);
-                  break;
-               }
-            }
+            if (null == weakref || !weakref.IsAlive || ReferenceEquals(weakref.Target, this))
+               s_allContainers.RemoveAt(i);
          }
+         s_listOfContainersMutex.ReleaseMutex();
       }
 
       private void CleanupStatic()

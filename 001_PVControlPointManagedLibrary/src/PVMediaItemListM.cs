@@ -358,6 +358,10 @@ namespace PVControlPointManagedLibrary
         {
             if (FillItemList())
             {
+                // An index outside the list appends, as in Insert; taking Count for it keeps the
+                // reverse inserts below in the given order.
+                if (index < 0 || index > m_itemList.Count)
+                    index = m_itemList.Count;
                 //No dedicated Insert com API - inserting them as individual elements
                 for (int c = items.Count - 1; c >= 0; c--)
                     Insert(index, items[c]); ;

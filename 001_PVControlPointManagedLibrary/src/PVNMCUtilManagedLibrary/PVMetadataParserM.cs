@@ -135,8 +135,8 @@ namespace PVNMCUtilManagedLibrary
         }
 
         /// <summary>
-        /// Only an explicit call frees the native parser. A call with false leaves the pointer
-        /// alone.
+        /// Only an explicit call frees the native parser, and clears the pointer so that a second
+        /// call or a later getter does not use it. A call with false leaves the pointer alone.
         /// </summary>
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool isExplicitCall)
         {
@@ -144,6 +144,7 @@ namespace PVNMCUtilManagedLibrary
             {
                 if (m_pMetadataParser != null)
                     DestroyPVMetadataParserM(m_pMetadataParser);
+                m_pMetadataParser = null;
             }
         }
 

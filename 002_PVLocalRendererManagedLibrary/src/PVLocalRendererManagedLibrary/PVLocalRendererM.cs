@@ -42,9 +42,10 @@ namespace PVLocalRendererManagedLibrary
         // designated Dispose method (it is up to the caller to be sure that there are no other references
         // to this instance at the time this is called)
         private unsafe void DoFinalize() {
-            // Free is called unconditionally, so a second DoFinalize after Dispose(true) would
-            // throw on an already freed handle.
-            m_hCallbackDelegate.Free();
+            // The handle is freed only while allocated, so a second call after Dispose(true) does
+            // not throw on an already freed handle.
+            if (m_hCallbackDelegate.IsAllocated)
+                m_hCallbackDelegate.Free();
             if (m_pLR != (PVLocalRenderer*) 0)
             {
                 // Destroy takes no pointer, so it acts on whatever renderer the native side holds
@@ -623,7 +624,8 @@ namespace PVLocalRendererManagedLibrary
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing) {
             // Same steps as DoFinalize, done inline.
             if (disposing) {
-               m_hCallbackDelegate.Free();
+               if (m_hCallbackDelegate.IsAllocated)
+                  m_hCallbackDelegate.Free();
                if (m_pLR != (PVLocalRenderer*) 0)
                {
                   NativeMethods.DestroyPVLocalRenderer();
