@@ -157,8 +157,7 @@ namespace PVControlPointManagedLibrary
             int numContainers = NumContainerChildren;
             bool foundMatch = false;
          
-            // Matches by prefix: the first child whose name starts the given name wins, so "Music"
-            // matches a search for "Music Videos". An empty child name matches any name.
+            // Matches the whole name: the first child whose name equals the given name wins.
             for (int i = 0; i < numContainers && !foundMatch; i++)
             {
                // Each native child fetched here is released with Release() once it has been checked,
@@ -167,7 +166,7 @@ namespace PVControlPointManagedLibrary
                if (null != pContainer)
                {
                   string containerName = PVMediaItemM.ConvertUTF8ToUnicodeString(((PVMediaItem*)pContainer)->GetName());
-                  if (null != containerName && name.StartsWith(containerName))
+                  if (null != containerName && name == containerName)
                   {
                      foundContainerM = PVMediaItemContainerM.GetContainer(pContainer);
                      foundMatch = true;
