@@ -553,18 +553,16 @@ namespace MediaManager.Controls
 				int nSelectedIndex = nCurrentIndex;
 				if (_listView.SelectedItem != null)
 				{
-					ListViewItem oldSelected = (ListViewItem)_listView.ItemContainerGenerator.ContainerFromItem(_listView.SelectedItem);
-					nSelectedIndex = _listView.ItemContainerGenerator.IndexFromContainer(oldSelected);
+					nSelectedIndex = _listView.Items.IndexOf(_listView.SelectedItem);
 					_listView.SelectedItems.Clear();
 				}
 
 				// This selects every item between the previously selected item and the clicked
-				// one, inclusive. The previous item's container must be generated for its index to
-				// be found.
+				// one, inclusive. Items are selected through the list, so rows scrolled out of
+				// view, which have no container, are selected too.
 				for (int nIndex = Math.Min(nCurrentIndex, nSelectedIndex); nIndex <= Math.Max(nCurrentIndex, nSelectedIndex); nIndex++)
 				{
-					ListViewItem selectMe = (ListViewItem)_listView.ItemContainerGenerator.ContainerFromIndex(nIndex);
-					selectMe.IsSelected = true;
+					_listView.SelectedItems.Add(_listView.Items[nIndex]);
 				}
 
 				// Block ability to start a DND.
@@ -669,8 +667,7 @@ namespace MediaManager.Controls
 						int i = 0;
 						foreach (PVMediaItemM item in _listView.SelectedItems)
 						{
-							ListViewItem lvi = _listView.ItemContainerGenerator.ContainerFromItem(item) as ListViewItem;
-							itemIndexes[i++] = _listView.ItemContainerGenerator.IndexFromContainer(lvi);
+							itemIndexes[i++] = _listView.Items.IndexOf(item);
 						}
 
 						GridControlEditEventArgs editArgs;
@@ -1035,8 +1032,7 @@ namespace MediaManager.Controls
 					int i = 0;
 					foreach (PVMediaItemM item in items)
 					{
-						ListViewItem lvi = _listView.ItemContainerGenerator.ContainerFromItem(item) as ListViewItem;
-						itemIndexes[i++] = _listView.ItemContainerGenerator.IndexFromContainer(lvi);
+						itemIndexes[i++] = _listView.Items.IndexOf(item);
 					}
 
 					// The indices were taken before any request was raised. After each move, the
@@ -1055,10 +1051,14 @@ namespace MediaManager.Controls
 							// if this index is affected by the shifting event above, the shift the index we're iterating
 							if ((itemIndexes[idx2] > editArgs.OldIndex) && (itemIndexes[idx2] < m_dropIndex))
 								itemIndexes[idx2]--;
+							// an item moved up pushes the items from the drop index to its old place one down
+							else if ((itemIndexes[idx2] < editArgs.OldIndex) && (itemIndexes[idx2] >= m_dropIndex))
+								itemIndexes[idx2]++;
 						}
 
 						// since we're now going to the right of the drop location, we need to add 1 to the new index each time
-						if (editArgs.OldIndex > m_dropIndex)
+						// (also when the item was already at the drop index, so the next one goes after it)
+						if (editArgs.OldIndex >= m_dropIndex)
 							m_dropIndex++;
 					}
 				}
@@ -1128,11 +1128,12 @@ namespace MediaManager.Controls
 			// Only allow drops if we are in edit mode.  This applies both externally as well as internally.
 			e.Effects = DragDropEffects.None;
 			// Drops are accepted only in edit mode, and only onto a playlist that isn't a smart
-			// playlist. Both internal and external drags must meet this. The only effect ever
-			// offered is Move.
+			// playlist. Both internal and external drags must meet this. A drag from this same
+			// control (a reorder) is a Move; data from anywhere else is added, which is a Copy,
+			// the effect every drag source offers.
 			if ((EditMode == GridControlEditMode.ON) && (this.DataContext is PVMediaItemPlaylistM) && ((this.DataContext as PVMediaItemPlaylistM).IsSmartPlaylist == false))
 			{
-				e.Effects = DragDropEffects.Move;
+				e.Effects = m_dragging ? DragDropEffects.Move : DragDropEffects.Copy;
 				return true;
 			}
 

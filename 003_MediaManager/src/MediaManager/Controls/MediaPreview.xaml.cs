@@ -91,7 +91,7 @@ namespace MediaManager.Controls
             }
             else
             {
-                previewCtrl.SetMedia(null);
+                previewCtrl.SetMedia(ActiveItem);
             }
         }
 #endregion
@@ -166,13 +166,14 @@ namespace MediaManager.Controls
         private bool StartPreviewInternal()
         {
             // For an item the engine cannot play, the message and thumbnail are shown and no timer
-            // is started.
+            // is started. A playable item hides the message again.
             if (!previewCtrl.CanPlayItem(ActiveItem))
             {
                 unsupportedMessage.Visibility = Visibility.Visible;
                 ThumbnailMode = true;
                 return false;
             }
+            unsupportedMessage.Visibility = Visibility.Collapsed;
             ThumbnailMode = false;
             // Shown from the first preview on; a click on the preview then requests a zoom.
             transportControls.Visibility = zoomButton.Visibility = Visibility.Visible;

@@ -193,14 +193,21 @@ namespace MediaManager.Controls
 
                 case MEDIA_RENDERER_M_EVENT.RENDERER_OFFLINE:
                 case MEDIA_RENDERER_M_EVENT.CURRENT_ITEM_CHANGED:
-                    // Both events reset the item, text and slider to empty. The next progress
-                    // event fills them again, and the next update re-reads the non-queue item from
-                    // the renderer.
+                    // Both events reset the item, text and slider to empty, and end the wait after
+                    // a seek. The next progress event fills them again, and the next update
+                    // re-reads the non-queue item from the renderer.
                     this.Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(() =>
                         {
                             // If the renderer changes to offline, update the status text.
                             m_nonQueueItem = null;
                             CurrentlyPlayingItem = null;
+                            // A pending seek timer would make the slider reset below be sent to
+                            // the renderer as a seek to zero.
+                            if (m_seekTimer != null)
+                            {
+                                m_seekTimer.Stop();
+                                m_seekTimer = null;
+                            }
                             m_ignoreProgressSetting = true;
                             this.playbackProgressString.Content = "00:00";
                             this.durationString.Content = "00:00";

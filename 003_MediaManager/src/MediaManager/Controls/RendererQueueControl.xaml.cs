@@ -121,7 +121,8 @@ namespace MediaManager.Controls
 
         private void moveQueueItemUpButton_Click(object sender, RoutedEventArgs e)
         {
-            if (m_currentRenderer != null)
+            // With no selection (-1) or the first item selected there is nowhere to move up to.
+            if (m_currentRenderer != null && playQueueListbox.SelectedIndex > 0)
             {
                 int fromIndex = playQueueListbox.SelectedIndex;
                 m_currentRenderer.MoveItemInQueue(fromIndex, fromIndex - 1);
@@ -244,7 +245,10 @@ namespace MediaManager.Controls
                                     m_runningStoryboard.Begin();
 
                                 m_currentRenderer.AddItemsToQueue(items, m_dropIndex, false);
-                                // got async event
+                                // got async event; removed first, so a renderer already
+                                // subscribed (OnDataContextChanged) keeps a single handler
+                                m_currentRenderer.MediaRendererEvent
+                                    -= new MediaRendererEventHandler(Renderer_MediaRendererEvent);
                                 m_currentRenderer.MediaRendererEvent
                                     += new MediaRendererEventHandler(Renderer_MediaRendererEvent);
                             }

@@ -94,7 +94,11 @@ namespace MediaManager.Controls
                         }
                     }
 
-                    lbiSearch.IsSelected = true;
+                    // An item that still has no container is selected through the list.
+                    if (lbiSearch != null)
+                        lbiSearch.IsSelected = true;
+                    else
+                        SelectedItems.Add(Items[i]);
                 }
 
                 if (oldScrollOffset != -1)

@@ -82,7 +82,8 @@ namespace MediaManager.Controls
         public void CleanUp()
         {
             // SetValue runs rendererChangedCallback synchronously, so this flag makes it return
-            // early for this reset only. It is lowered again so later assignments are handled.
+            // early for this reset only, once the old renderer's handler is removed. It is lowered
+            // again so later assignments are handled.
             m_cleaningUp = true;
             Renderer = null;
             m_cleaningUp = false;
@@ -110,11 +111,17 @@ namespace MediaManager.Controls
         /// <param name="e">The event arguments.</param>
         private void rendererChangedCallback(DependencyPropertyChangedEventArgs e)
         {
+            // The outgoing renderer is unsubscribed first, also during CleanUp, so its events no
+            // longer reach this control.
+            PVMediaRendererM oldRenderer = e.OldValue as PVMediaRendererM;
+            if (oldRenderer != null)
+                oldRenderer.MediaRendererEvent -= new MediaRendererEventHandler(OnRendererEvent);
+
             if (m_cleaningUp)
                 return;
 
             PVMediaRendererM newRenderer = e.NewValue as PVMediaRendererM;
-            // Only the incoming renderer is subscribed. A null value adds no handler. Setting the
+            // The incoming renderer is subscribed. A null value adds no handler. Setting the
             // same instance again raises no change, so it is not subscribed twice by that.
             if (newRenderer != null)
                 newRenderer.MediaRendererEvent += new MediaRendererEventHandler(OnRendererEvent);

@@ -198,9 +198,9 @@ namespace MediaManager.Controls
             var newIndex = (int)e.NewValue;
             var oldIndex = (int)e.OldValue;
 
-            // Navigate on an empty list computes Min(-1, ...) and sets -1. Returning here keeps
-            // that value from indexing Items.
-            if (newIndex == -1)
+            // Navigate on an empty list computes Min(-1, ...) and sets -1, and a later step left
+            // sets 0. Returning here keeps either value from indexing an empty Items.
+            if (newIndex == -1 || newIndex >= ItemCount)
                 return;
             
             // correlate the item to the new selected index (useful for external binding)
@@ -314,9 +314,10 @@ namespace MediaManager.Controls
                 // CenterPoint. With 80 per step and offset 3, item 3 at CenterPoint.X + 240 lands
                 // back on CenterPoint.X.
                 var to = -_offset.X * ElementWidth * ItemGap;
-                // The slide always starts exactly one spacing away, on the side the selection came
-                // from, whatever selectedIndexDelta was. Moving right to offset 3 animates from
-                // -160 to -240.
+                // After a selection change the slide starts exactly one spacing away, on the side
+                // the selection came from, whatever selectedIndexDelta was. Moving right to offset
+                // 3 animates from -160 to -240. Other arrange passes, such as a resize, hold the
+                // strip where it is, because the direction is cleared after each arrange.
                 var from = to + (selectedIndexChangeDirection * ElementWidth * ItemGap);
                 var slide = new DoubleAnimation(from, to, _animDuration);
                 slide.AccelerationRatio = 0.2;
@@ -325,6 +326,7 @@ namespace MediaManager.Controls
 
             }
             _firstArrange = this.Children.Count == 0;
+            selectedIndexChangeDirection = 0;
             return finalSize;
         }
 

@@ -1129,7 +1129,7 @@ namespace MediaManager.Controls
                         SelectRow(i, true);
                     }
 
-                    m_lastSelectedRowIndex = Math.Max(clickedRowIndex, baseIndex);
+                    m_lastSelectedRowIndex = clickedRowIndex;
 
                     e.Handled = true;
                 }
@@ -1488,7 +1488,7 @@ namespace MediaManager.Controls
                             int count = 0;
                             foreach (PVMediaItemM item in _dataGrid.SelectedItems)
                             {
-                                indices[count++] = _dataGrid.ItemContainerGenerator.IndexFromContainer(_dataGrid.ItemContainerGenerator.ContainerFromItem(item));
+                                indices[count++] = _dataGrid.Items.IndexOf(item);
                             }
                             for (int i = 0; i < indices.Length; i++)
                             {
@@ -1952,13 +1952,14 @@ namespace MediaManager.Controls
                 if (m_dragging)
                 {
                     // Indices are adjusted after each reorder request so later items still point
-                    // at their rows. Example: rows 1 and 2 dropped at 5 raise (1→5) twice, and
-                    // rows 6 and 8 dropped at 2 raise (6→2) then (8→3).
+                    // at their rows. Example: rows 1 and 2 dropped at 5 raise (1→5) twice,
+                    // rows 6 and 8 dropped at 2 raise (6→2) then (8→3), and rows 8 and 6 dropped
+                    // at 2 raise (8→2) then (7→3).
                     int[] indices = new int[items.Count];
                     int count = 0;
                     foreach (PVMediaItemM item in items)
                     {
-                        indices[count++] = _dataGrid.ItemContainerGenerator.IndexFromContainer(_dataGrid.ItemContainerGenerator.ContainerFromItem(item));
+                        indices[count++] = _dataGrid.Items.IndexOf(item);
                     }
                     for (int i = 0; i < indices.Length; i++)
                     {
@@ -1975,9 +1976,14 @@ namespace MediaManager.Controls
                             {
                                 --indices[j];
                             }
+                            else if (indices[j] < args.OldIndex &&
+                                indices[j] >= m_dropIndex)
+                            {
+                                ++indices[j];
+                            }
                         }
 
-                        if (args.OldIndex > m_dropIndex)
+                        if (args.OldIndex >= m_dropIndex)
                         {
                             ++m_dropIndex;
                         }
@@ -2042,8 +2048,9 @@ namespace MediaManager.Controls
         }
 
         /// <summary>
-        /// Drops are accepted only in edit mode on a playlist that is not a smart playlist. The
-        /// effect is always Move, whatever the source of the data.
+        /// Drops are accepted only in edit mode on a playlist that is not a smart playlist. A drag
+        /// from this same grid (a reorder) is a Move; data from anywhere else is added, which is a
+        /// Copy, the effect every drag source offers.
         /// </summary>
         private bool CanDraggedDataBeDropped(DragEventArgs e)
         {
@@ -2053,7 +2060,7 @@ namespace MediaManager.Controls
                 this.DataContext is PVMediaItemPlaylistM &&
                 !(this.DataContext as PVMediaItemPlaylistM).IsSmartPlaylist)
             {
-                e.Effects = DragDropEffects.Move;
+                e.Effects = m_dragging ? DragDropEffects.Move : DragDropEffects.Copy;
                 return true;
             }
             return false;

@@ -171,10 +171,7 @@ namespace MediaManager.Controls
         {
             StarRatingControl control = (StarRatingControl)d;
 
-            foreach (StarControl star in control.starsStackPanel.Children)
-            {
-                star.Fill = (SolidColorBrush)e.NewValue;
-            }
+            control.Background = (SolidColorBrush)e.NewValue;
         }
 
         private static void OnStarFillChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -196,10 +193,8 @@ namespace MediaManager.Controls
         {
             StarRatingControl control = (StarRatingControl)d;
 
-            foreach (StarControl star in control.starsStackPanel.Children)
-            {
-                star.Stroke = (SolidColorBrush)e.NewValue;
-            }
+            // Only the highlighted stars take the new stroke.
+            HighlightStars(control, control.Value);
 
         }
 
