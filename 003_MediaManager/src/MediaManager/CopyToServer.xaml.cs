@@ -334,6 +334,12 @@ namespace MediaManager
 			{
 				LoadNextContainer();
 			}
+			else
+			{
+				// Maximum copy size already reached: load no containers, go on to the size prompt.
+				CancelContainerLoad();
+				LoadNextContainer();
+			}
 		}
 
 		private bool AddItemToUploadList(PVMediaItemM item)

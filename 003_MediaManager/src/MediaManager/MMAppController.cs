@@ -452,14 +452,16 @@ namespace MediaManager
                             // Dependency properties may only be set on the thread that owns this
                             // object's Dispatcher. BeginInvoke queues the reset and the sync there
                             // instead of touching them from this handler.
+                            int requestId = result.RequestID;
                             this.Dispatcher.BeginInvoke(
                                 new System.Windows.Forms.MethodInvoker(
                                     () =>
                                     {
                                         // The id is reset before syncing so a later InvalidateData
                                         // or server change does not try to cancel a request that
-                                        // has already finished.
-                                        m_mediaTypeContainersRequestId = -1;
+                                        // has already finished. A newer request's id is kept.
+                                        if (m_mediaTypeContainersRequestId == requestId)
+                                            m_mediaTypeContainersRequestId = -1;
                                         SyncMediaTypeAndContainer();
                                     }
                                 )

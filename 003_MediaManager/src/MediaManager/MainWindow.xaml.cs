@@ -1348,14 +1348,14 @@ namespace MediaManager
 			}
 		}
 
-		private void CopyQueueToRenderer(PVMediaRendererM sourceRenderer, PVMediaRendererM destRenderer)
+		private bool CopyQueueToRenderer(PVMediaRendererM sourceRenderer, PVMediaRendererM destRenderer)
 		{
 			// The check uses the controller's current media type, not the types of the queued
-			// items.
+			// items. False means the copy was refused.
 			if (!destRenderer.IsMediaTypeSupported(m_appController.CurrentMediaType))
 			{
 				MessageBox.Show(UIStrings.CannotPlayItem, ApplicationThemes.ProgramTitle);
-				return;
+				return false;
 			}
 
 			PVMediaItemListM itemList = new PVMediaItemListM();
@@ -1370,6 +1370,7 @@ namespace MediaManager
 
 			// make that new renderer the current renderer
 			rendererListbox.SelectedItem = destRenderer;
+			return true;
 		}
 
 		// transfer the queue from the context menu
@@ -1402,7 +1403,12 @@ namespace MediaManager
 					if (m_postTransferStartIndex != -1)
 						destRenderer.MediaRendererEvent += this.transferRenderer_MediaRendererEvent;
 
-					CopyQueueToRenderer(srcRenderer, destRenderer);
+					// A refused copy keeps the source queue and drops the handler again.
+					if (!CopyQueueToRenderer(srcRenderer, destRenderer))
+					{
+						destRenderer.MediaRendererEvent -= this.transferRenderer_MediaRendererEvent;
+						return;
+					}
 
 					// get rid of the queue in the src renderer
 					srcRenderer.ClearQueue();

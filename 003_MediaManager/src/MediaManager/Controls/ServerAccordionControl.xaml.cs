@@ -160,11 +160,16 @@ namespace MediaManager.Controls
 			_cleaningUp = true;
 			Settings.Default.ExpandPlaylists = userPlaylistsExpander.IsExpanded;
 			if(null != m_lastFavoriteRequestServer && -1 != m_lastFavoriteRequestId)
+			{
+				m_lastFavoriteRequestServer.MediaServerEvent -= currentServer_MediaServerEvent;
 				m_lastFavoriteRequestServer.CancelMediaRequest (m_lastFavoriteRequestId);
+			}
 			CleanUpFavoritesXmlFile ();
 			FolderTreeList = null;
 			SmartlistsList = null;
 			UserPlaylistsList = null;
+			if(null != _currentServer)
+				_currentServer.MediaServerEvent -= currentServer_MediaServerEvent;
 			_currentServer = null;
 			_prevContainer = null;
 			_prevFolder = null;
@@ -371,6 +376,7 @@ namespace MediaManager.Controls
 			PVMediaItemListM smartlists = new PVMediaItemListM();
 			PVMediaItemListM userPlaylists = new PVMediaItemListM();
 
+			m_hiddenFolders.RemoveAll(item => item is PVMediaItemPlaylistM);
 			string[] hiddenItems = HiddenServerItems.HiddenItemsForServer (_currentServer, _appController.CurrentMediaType);
 
 			PVMediaItemListM playlists = _currentServer.GetPlaylists (_appController.CurrentMediaType);
@@ -570,10 +576,10 @@ namespace MediaManager.Controls
 
 			FolderTreeList.Clear();
 			m_ignoreSelectedItemChange = false;
-			// m_hiddenFolders is reset only here, and LoadPlaylists appends to it, so
-			// LoadPlaylists must run after this.
-			m_hiddenFolders.Clear();
-			string[] hiddenItems = HiddenServerItems.HiddenItemsForServer(_currentServer, _appController.CurrentMediaType);
+			// Only the folders in m_hiddenFolders are reset here; LoadPlaylists resets the
+			// playlists, so either list can be rebuilt alone.
+			m_hiddenFolders.RemoveAll(item => !(item is PVMediaItemPlaylistM));
+			string[] hiddenItems = HiddenServerItems.HiddenItemsForServer(_appController.CurrentServer, _appController.CurrentMediaType);
 
 			if (null != list)
 			{
@@ -1055,8 +1061,8 @@ namespace MediaManager.Controls
                 currentBeforeShowAll = lb.SelectedItem as PVMediaItemM;
             }
 			m_disableAutoSelect = true;
-			// LoadFolders clears m_hiddenFolders and LoadPlaylists adds to it, so this order must
-			// stay. Auto-select is held off until both lists are rebuilt.
+			// LoadFolders and LoadPlaylists each refill their own part of m_hiddenFolders.
+			// Auto-select is held off until both lists are rebuilt.
 			LoadFolders (_appController.CurrentMediaTypeContainer.ContainerChildren);
 			LoadPlaylists ();
             m_disableAutoSelect = false;
@@ -1318,10 +1324,10 @@ namespace MediaManager.Controls
 		/// </summary>
 		private void PlaylistRenameSessionEnded ()
 		{
-			_playlistEditableTextBox.Visibility = Visibility.Collapsed;
 			_playlistEditableTextBox.TextChanged -= editableUserPlaylistTextBox_TextChanged;
 			_playlistEditableTextBox.PreviewKeyUp -= editableUserPlaylistTextBox_PreviewKeyUp;
 			_playlistEditableTextBox.LostFocus -= editableUserPlaylistTextBox_LostFocus;
+			_playlistEditableTextBox.Visibility = Visibility.Collapsed;
 
 			PVMediaItemPlaylistM userPlaylist = _playlistEditableTextBox.Tag as PVMediaItemPlaylistM;
 
@@ -1420,7 +1426,7 @@ namespace MediaManager.Controls
 
 		private void favoritesPlayOnSelectedDevice_Click (object sender, RoutedEventArgs e)
 		{
-            if (!_appController.CurrentRenderer.IsMediaTypeSupported(_appController.CurrentMediaType))
+            if (_appController.CurrentRenderer != null && !_appController.CurrentRenderer.IsMediaTypeSupported(_appController.CurrentMediaType))
             {
                 MessageBox.Show(UIStrings.CannotPlayItem, Themes.ApplicationThemes.ProgramTitle);
                 return;
@@ -1437,7 +1443,7 @@ namespace MediaManager.Controls
 
         private void userPlaylistPlayOnSelectedDevice_Click(object sender, RoutedEventArgs e)
 		{
-			if (!_appController.CurrentRenderer.IsMediaTypeSupported(_appController.CurrentMediaType))
+			if (_appController.CurrentRenderer != null && !_appController.CurrentRenderer.IsMediaTypeSupported(_appController.CurrentMediaType))
             {
                 MessageBox.Show(UIStrings.CannotPlayItem, Themes.ApplicationThemes.ProgramTitle);
                 return;
@@ -1454,7 +1460,7 @@ namespace MediaManager.Controls
 
 		private void smartPlaylistPlayOnSelectedDevice_Click(object sender, RoutedEventArgs e)
 		{
-			if (!_appController.CurrentRenderer.IsMediaTypeSupported(_appController.CurrentMediaType))
+			if (_appController.CurrentRenderer != null && !_appController.CurrentRenderer.IsMediaTypeSupported(_appController.CurrentMediaType))
             {
                 MessageBox.Show(UIStrings.CannotPlayItem, Themes.ApplicationThemes.ProgramTitle);
                 return;
@@ -2436,7 +2442,8 @@ namespace MediaManager.Controls
 		/// <summary>
 		/// The stored file is used only when its root carries a version attribute between
 		/// m_favoritesMinVersion and m_favoritesMaxVersion (now 1..1). Otherwise favorites start
-		/// from an empty root. A parse error, including a non-numeric version, is only logged.
+		/// from an empty root. A parse error, including a non-numeric version, is logged and
+		/// favorites then start from an empty root too.
 		/// </summary>
 		private void LoadFavoritesXmlFile ()
 		{
@@ -2471,6 +2478,7 @@ namespace MediaManager.Controls
 				catch (Exception e)
 				{
 					Console.WriteLine ("Favorites.LoadFavoritesXmlFile():: " + e.Message);
+					m_favoritesXmlDoc.LoadXml (xmlFavoritesString);
 				}
 			}
 			else	// set up the basics to be used

@@ -172,8 +172,8 @@ namespace MediaManager.Controls
             if (server != _appController.CurrentServer)
             {
                 _appController.CurrentServer = server;
-                serverSettingsButton.IsEnabled = (null != server && server.Manufacturer.Contains("PriroRix"));
             }
+            serverSettingsButton.IsEnabled = (null != server && server.Manufacturer.Contains("PriroRix"));
         }
 
         private void controller_CurrentServerChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -359,7 +359,7 @@ namespace MediaManager.Controls
             _hiddenServerIDs = "";
             foreach (PVMediaServerM server in ServerList)
             {
-                if (!_filteredServerList.Contains(server))
+                if (!server.IsBeamServer && !_filteredServerList.Contains(server))
                 {
                     _filteredServerList.Add(server);
                 }
