@@ -180,7 +180,7 @@ namespace MediaManager.Locale
             }
 
             // A key missing from UIStrings also gives null. The element then keeps whatever text
-            // it already had and is not registered for later culture updates.
+            // it already had and is not, or no longer, registered for later culture updates.
             if (localizedValue != null)
             {
                 if (obj is TextBox)
@@ -203,11 +203,18 @@ namespace MediaManager.Locale
                     throw new InvalidCastException(String.Format("Type '{0}' does not derive from type 'ContentControl'.", obj.GetType().FullName));
                 }
 
-                // save off so we can update them when culture changes
-                if (!_contentObjects.Contains(obj))
+                // save off so we can update them when culture changes; held weakly, so a closed
+                // element can still be collected, and entries of collected ones are dropped here
+                if (!_contentObjects.Exists(r => r.Target == obj))
                 {
-                    _contentObjects.Add(obj);
+                    _contentObjects.RemoveAll(r => !r.IsAlive);
+                    _contentObjects.Add(new WeakReference(obj));
                 }
+            }
+            else
+            {
+                // A cleared or missing key drops the element, so no refresh looks up a null key.
+                _contentObjects.RemoveAll(r => r.Target == obj);
             }
         }
 
@@ -256,10 +263,12 @@ namespace MediaManager.Locale
                     return;
                 }
 
-                // save off so we can update them when culture changes
-                if (!_headerObjects.Contains(obj))
+                // save off so we can update them when culture changes; held weakly, so a closed
+                // element can still be collected, and entries of collected ones are dropped here
+                if (!_headerObjects.Exists(r => r.Target == obj))
                 {
-                    _headerObjects.Add(obj);
+                    _headerObjects.RemoveAll(r => !r.IsAlive);
+                    _headerObjects.Add(new WeakReference(obj));
                 }
             }
         }
@@ -295,10 +304,12 @@ namespace MediaManager.Locale
                     return;
                 }
 
-                // save off so we can update them when culture changes
-                if (!_toolTipObjects.Contains(obj))
+                // save off so we can update them when culture changes; held weakly, so a closed
+                // element can still be collected, and entries of collected ones are dropped here
+                if (!_toolTipObjects.Exists(r => r.Target == obj))
                 {
-                    _toolTipObjects.Add(obj);
+                    _toolTipObjects.RemoveAll(r => !r.IsAlive);
+                    _toolTipObjects.Add(new WeakReference(obj));
                 }
             }
         }
@@ -333,10 +344,12 @@ namespace MediaManager.Locale
                     return;
                 }
 
-                // save off so we can update them when culture changes
-                if (!_titleObjects.Contains(obj))
+                // save off so we can update them when culture changes; held weakly, so a closed
+                // element can still be collected, and entries of collected ones are dropped here
+                if (!_titleObjects.Exists(r => r.Target == obj))
                 {
-                    _titleObjects.Add(obj);
+                    _titleObjects.RemoveAll(r => !r.IsAlive);
+                    _titleObjects.Add(new WeakReference(obj));
                 }
             }
         }
@@ -353,32 +366,32 @@ namespace MediaManager.Locale
         {
             // Every update writes dependency properties, so this must run on the thread that owns
             // the registered elements. An element only reaches these lists after one successful
-            // lookup.
+            // lookup. A collected element gives null, which matches no type test and is skipped.
             foreach (var dObj in _contentObjects)
             {
-                UpdateContentObject(dObj);
+                UpdateContentObject(dObj.Target as DependencyObject);
             }
 
             foreach (var dObj in _headerObjects)
             {
-                UpdateHeaderObject(dObj);
+                UpdateHeaderObject(dObj.Target as DependencyObject);
             }
 
             foreach (var dObj in _toolTipObjects)
             {
-                UpdateToolTipObject(dObj);
+                UpdateToolTipObject(dObj.Target as DependencyObject);
             }
 
             foreach (var dObj in _titleObjects)
             {
-                UpdateTitleObject(dObj);
+                UpdateTitleObject(dObj.Target as DependencyObject);
             }
         }
 
         /// <summary>
-        /// Here the lookup is not wrapped in try/catch. If the ID has since been cleared to null,
-        /// GetString throws out of UpdateAllObjects and skips the remaining objects. A key missing
-        /// in the new culture sets the text to null.
+        /// Here the lookup is not wrapped in try/catch. Clearing the ID to null unregisters the
+        /// element, so no null ID reaches GetString here. A key missing in the new culture sets the
+        /// text to null.
         /// </summary>
         private static void UpdateContentObject(DependencyObject obj)
         {
@@ -483,10 +496,10 @@ namespace MediaManager.Locale
         #endregion
 
         #region Private Variables
-        private static List<DependencyObject> _contentObjects = null;
-        private static List<DependencyObject> _headerObjects = null;
-        private static List<DependencyObject> _toolTipObjects = null;
-        private static List<DependencyObject> _titleObjects = null;
+        private static List<WeakReference> _contentObjects = null;
+        private static List<WeakReference> _headerObjects = null;
+        private static List<WeakReference> _toolTipObjects = null;
+        private static List<WeakReference> _titleObjects = null;
 
         /// <summary>
         /// The lists are created during type initialization, which finishes before any SetValue can
@@ -494,10 +507,10 @@ namespace MediaManager.Locale
         /// </summary>
         static LocalizationProvider()
         {
-            _contentObjects = new List<DependencyObject>();
-            _headerObjects = new List<DependencyObject>();
-            _toolTipObjects = new List<DependencyObject>();
-            _titleObjects = new List<DependencyObject>();
+            _contentObjects = new List<WeakReference>();
+            _headerObjects = new List<WeakReference>();
+            _toolTipObjects = new List<WeakReference>();
+            _titleObjects = new List<WeakReference>();
         }
         #endregion
     }

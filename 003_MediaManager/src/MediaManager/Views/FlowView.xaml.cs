@@ -55,7 +55,8 @@ namespace MediaManager.Views
         // destructor
         ~FlowView()
         {
-            ClearExistingItems();
+            // Nothing is cleared here: the finalizer thread may not touch the grid, the lists or
+            // IsVisible, and Cleanup already clears the items when the main window closes.
         }
 
         void controller_CurrentServerChanged(object sender, DependencyPropertyChangedEventArgs e)

@@ -525,6 +525,10 @@ namespace MediaManager.Views
                 (Application.Current as IMMAppController).Controller.CurrentItem = (PVMediaItemM)thumbnailListBox.SelectedItem;
                 (Application.Current as IMMAppController).Controller.CurrentSelectionCount = thumbnailListBox.SelectedItems.Count;
             }
+            else if (thumbnailListBox.IsVisible && Application.Current is IMMAppController)
+            {
+                (Application.Current as IMMAppController).Controller.CurrentSelectionCount = 0;
+            }
         }
 
         private void retryPlayOnSelectedDevice_DoubleClick(object sender, EventArgs e)
@@ -542,7 +546,7 @@ namespace MediaManager.Views
         private void playOnSelectedDevice_DoubleClick()
         {
             MMAppController controller = (Application.Current as IMMAppController).Controller;
-            if (controller.CurrentRenderer.IsLocal && controller.CurrentRenderer.IsRalvizaRenderer &&
+            if (null != controller.CurrentRenderer && controller.CurrentRenderer.IsLocal && controller.CurrentRenderer.IsRalvizaRenderer &&
                 controller.CurrentRenderer.IsOffline)
             {
                 MainWindow.LaunchRendererProc(ProcessWindowStyle.Minimized);
@@ -1138,7 +1142,7 @@ namespace MediaManager.Views
             {
                 // Same width rule as at creation, reapplied to every column when the viewer is
                 // resized.
-                grid.Width = ((listboxesScrollViewer.ActualWidth * LISTBOX_PERCENT_WIDTH) - grid.Margin.Left- grid.Margin.Right);
+                grid.Width = Math.Max(0, ((listboxesScrollViewer.ActualWidth * LISTBOX_PERCENT_WIDTH) - grid.Margin.Left- grid.Margin.Right));
             }
         }
 

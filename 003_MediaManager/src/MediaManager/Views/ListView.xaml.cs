@@ -20,7 +20,7 @@ namespace MediaManager.Views
 
         #region dependancy properties
         public static readonly DependencyProperty SelectedContainerProperty =
-            DependencyProperty.Register("SelectedContainerProperty",
+            DependencyProperty.Register("SelectedContainer",
             typeof(PVMediaItemContainerM), typeof(ListView));
 
         public PVMediaItemContainerM SelectedContainer

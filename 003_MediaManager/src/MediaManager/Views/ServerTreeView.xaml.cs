@@ -83,6 +83,12 @@ namespace MediaManager.Views
             {
                 hiddenServerIDs = hiddenServerIDs + server.ParentServer.UniqueId + ",";
             }
+            // A server hidden in an earlier session that has not appeared in this one stays hidden.
+            foreach (string savedID in _hiddenServerIDs.Split(','))
+            {
+                if (savedID != "" && !_hiddenServers.Any(s => s.ParentServer.UniqueId == savedID) && (_rootViewModel == null || !_rootViewModel.Servers.Any(s => s.ParentServer.UniqueId == savedID)))
+                    hiddenServerIDs = hiddenServerIDs + savedID + ",";
+            }
             if (hiddenServerIDs != "")
             {
                 // Drops the trailing comma. For example, ids A and B build "A,B," and become
@@ -104,6 +110,17 @@ namespace MediaManager.Views
                     hiddenServerHiddenItemIDs += serverViewModel.ParentServer.UniqueId + "^" + serverViewModel.HiddenItemIDs + "&";
                     hiddenServerAddedItemIDs += serverViewModel.ParentServer.UniqueId + "^" + serverViewModel.AddedItemIDs + "&";
                 }
+            }
+            // A server not in the tree now, hidden or offline, keeps the entries saved for it.
+            foreach (string serverItemPair in _hiddenServerItemArrayFromSettings)
+            {
+                if (serverItemPair != "" && (_rootViewModel == null || !_rootViewModel.Servers.Any(s => serverItemPair.StartsWith(s.ParentServer.UniqueId + "^"))))
+                    hiddenServerHiddenItemIDs += serverItemPair + "&";
+            }
+            foreach (string serverItemPair in _addedServerItemArrayFromSettings)
+            {
+                if (serverItemPair != "" && (_rootViewModel == null || !_rootViewModel.Servers.Any(s => serverItemPair.StartsWith(s.ParentServer.UniqueId + "^"))))
+                    hiddenServerAddedItemIDs += serverItemPair + "&";
             }
 
             if (hiddenServerHiddenItemIDs != "")
@@ -469,6 +486,10 @@ namespace MediaManager.Views
                 this._rootViewModel.AddServer(serverViewModel);
             }
             this._hiddenServers.Clear();
+            // Servers hidden in an earlier session that are not here now are shown too, and lose
+            // their saved hidden items, once they appear or at the next start.
+            _hiddenServerIDs = "";
+            _hiddenServerItemArrayFromSettings = new string[0];
             foreach (TreeViewServerViewModel serverViewModel in this._rootViewModel.Servers)
             {
                 serverViewModel.HiddenItemIDs = "";
@@ -562,7 +583,7 @@ namespace MediaManager.Views
             // The strip is loaded again on every conversion.
             BitmapImage _bitmapSource = new BitmapImage();
             _bitmapSource.BeginInit();
-            _bitmapSource.UriSource = new Uri("pack://application:,,/Images/ServerBitmaps16.png");
+            _bitmapSource.UriSource = new Uri("pack://application:,,,/Images/ServerBitmaps16.png");
             _bitmapSource.EndInit();
             // The image is a horizontal strip of 16x16 icons, and value picks one by index. For
             // example, 3 crops from x = 48. Negative values clamp to the first icon.

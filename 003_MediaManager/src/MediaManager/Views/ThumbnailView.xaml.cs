@@ -258,12 +258,16 @@ namespace MediaManager.Views
 
         private void thumbnailListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // When the selection becomes empty, neither CurrentItem nor the selection count is
-            // updated.
+            // When the selection becomes empty, CurrentItem is kept and, while the list is shown,
+            // the selection count drops to 0.
             if(thumbnailListBox.SelectedItem != null && Application.Current is IMMAppController)
             {
                 (Application.Current as IMMAppController).Controller.CurrentItem = (PVMediaItemM)thumbnailListBox.SelectedItem;
                 (Application.Current as IMMAppController).Controller.CurrentSelectionCount = thumbnailListBox.SelectedItems.Count;
+            }
+            else if (thumbnailListBox.IsVisible && Application.Current is IMMAppController)
+            {
+                (Application.Current as IMMAppController).Controller.CurrentSelectionCount = 0;
             }
         }
 

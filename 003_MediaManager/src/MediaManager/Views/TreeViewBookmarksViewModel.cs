@@ -52,7 +52,9 @@ namespace MediaManager.Views
                     PVMediaItemListM list = _server.GetPlaylists(_mediaType);
                     if (list != null)
                     {
-                        ReplaceSelfWithList(list);
+                        // Queued, because the caller puts this node among Parent.Children only
+                        // after the constructor returns.
+                        Application.Current.Dispatcher.BeginInvoke(new Action(() => ReplaceSelfWithList(list)));
                     }
                 }
             }

@@ -245,6 +245,12 @@ namespace MediaManager.Views
                             PVMediaItemContainerM container = (PVMediaItemContainerM)childItem[0];
                             AddChild(container);
                         }
+                        // The request is done, so it is released as on failure and the next ID
+                        // is started.
+                        this.Parent.ParentServer.CancelMediaRequest(_addedChildRequestID);
+                        _addedChildRequestID = -1;
+                        Parent.ParentServer.MediaServerEvent -= this.ParentServer_MediaServerEvent;
+                        this.AddNextChild();
                     }
                     break;
                 case MEDIA_SERVER_M_EVENT.M_EVENT_SEARCH_RESULTS_ERROR:

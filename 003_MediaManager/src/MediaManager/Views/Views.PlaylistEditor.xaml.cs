@@ -28,6 +28,14 @@ namespace MediaManager.Views
 
         public void Cleanup()
         {
+            // The change callback returns early while cleaning up, so the handler is detached
+            // from the shown playlist here.
+            if (null != _prevPlaylist && null != _prevPlaylist.AllChildren)
+            {
+                _prevPlaylist.AllChildren.CollectionChanged -= CurrentPlaylist_CollectionChanged;
+            }
+            _prevPlaylist = null;
+
             _cleaningUp = true;
 
             CurrentPlaylist = null;

@@ -22,7 +22,7 @@ namespace MediaManager.Windows
 
             for (int i = 0; i < iconCount; i++)
             {
-                String uri = "pack://application:,,/Images/RendererIcons/";
+                String uri = "pack://application:,,,/Images/RendererIcons/";
                 uri += PVControlPointM.GetRendererIconNameByIndex(i);
                 uri += ".png";
 

@@ -34,13 +34,13 @@ namespace Renderer.Locale
 
         /// <summary>
         /// Each list records the elements whose text was filled in from a resource key, so
-        /// UpdateAllObjects can refresh them after a language change. They hold strong references,
-        /// so a registered element stays reachable for the life of the process.
+        /// UpdateAllObjects can refresh them after a language change. They hold weak references,
+        /// so a closed element can be collected; a collected one reads as null and is skipped.
         /// </summary>
-        private static List<DependencyObject> _contentObjects = null;
-        private static List<DependencyObject> _headerObjects = null;
-        private static List<DependencyObject> _toolTipObjects = null;
-        private static List<DependencyObject> _titleObjects = null;
+        private static List<WeakReference> _contentObjects = null;
+        private static List<WeakReference> _headerObjects = null;
+        private static List<WeakReference> _toolTipObjects = null;
+        private static List<WeakReference> _titleObjects = null;
 
         /// <summary>
         /// The lists are created once per process here, before any attached property callback can
@@ -48,10 +48,10 @@ namespace Renderer.Locale
         /// </summary>
         static LocalizationProvider()
         {
-            _contentObjects = new List<DependencyObject>();
-            _headerObjects = new List<DependencyObject>();
-            _toolTipObjects = new List<DependencyObject>();
-            _titleObjects = new List<DependencyObject>();
+            _contentObjects = new List<WeakReference>();
+            _headerObjects = new List<WeakReference>();
+            _toolTipObjects = new List<WeakReference>();
+            _titleObjects = new List<WeakReference>();
         }
 
         #region ContentIDProperty
@@ -225,8 +225,8 @@ namespace Renderer.Locale
                 //
             }
 
-            // When the key has no entry, the element is left unchanged and is not registered for
-            // refresh.
+            // When the key has no entry, the element is left unchanged and is not, or no longer,
+            // registered for refresh.
             if (resourceValue != null)
             {
                 // TextBox and TextBlock are checked before ContentControl because neither has a
@@ -250,9 +250,15 @@ namespace Renderer.Locale
                     throw new InvalidCastException(String.Format("Type '{0}' does not derive from type 'ContentControl'.", obj.GetType().FullName));
                 }
 
-                // Contains keeps each element in the list once, even if its key is set several
-                // times, so a refresh updates it only once.
-                if (!_contentObjects.Contains(obj)) { _contentObjects.Add(obj); };
+                // Exists keeps each element in the list once, even if its key is set several
+                // times, so a refresh updates it only once. Entries of collected elements are
+                // dropped when a new one is added.
+                if (!_contentObjects.Exists(r => r.Target == obj)) { _contentObjects.RemoveAll(r => !r.IsAlive); _contentObjects.Add(new WeakReference(obj)); };
+            }
+            else
+            {
+                // A cleared or missing key drops the element, so no refresh looks up a null key.
+                _contentObjects.RemoveAll(r => r.Target == obj);
             }
         }
 
@@ -304,7 +310,7 @@ namespace Renderer.Locale
                     return;
                 }
 
-                if (!_headerObjects.Contains(obj)) { _headerObjects.Add(obj); };
+                if (!_headerObjects.Exists(r => r.Target == obj)) { _headerObjects.RemoveAll(r => !r.IsAlive); _headerObjects.Add(new WeakReference(obj)); };
             }
         }
 
@@ -343,7 +349,7 @@ namespace Renderer.Locale
                     return;
                 }
 
-                if (!_toolTipObjects.Contains(obj)) { _toolTipObjects.Add(obj); };
+                if (!_toolTipObjects.Exists(r => r.Target == obj)) { _toolTipObjects.RemoveAll(r => !r.IsAlive); _toolTipObjects.Add(new WeakReference(obj)); };
             }
         }
 
@@ -381,7 +387,7 @@ namespace Renderer.Locale
                     return;
                 }
 
-                if (!_titleObjects.Contains(obj)) { _titleObjects.Add(obj); };
+                if (!_titleObjects.Exists(r => r.Target == obj)) { _titleObjects.RemoveAll(r => !r.IsAlive); _titleObjects.Add(new WeakReference(obj)); };
             }
         }
 
@@ -395,27 +401,28 @@ namespace Renderer.Locale
         {
             // Call this after the culture changes. The lists are iterated directly, so an element
             // must not gain a new key or be registered during the loop, or the enumeration throws.
-            foreach (DependencyObject o in _contentObjects)
+            foreach (WeakReference o in _contentObjects)
             {
-                UpdateContentObject(o);
+                UpdateContentObject(o.Target as DependencyObject);
             }
-            foreach (DependencyObject o in _headerObjects)
+            foreach (WeakReference o in _headerObjects)
             {
-                UpdateHeaderObject(o);
+                UpdateHeaderObject(o.Target as DependencyObject);
             }
-            foreach (DependencyObject o in _toolTipObjects)
+            foreach (WeakReference o in _toolTipObjects)
             {
-                UpdateToolTipObject(o);
+                UpdateToolTipObject(o.Target as DependencyObject);
             }
-            foreach (DependencyObject o in _titleObjects)
+            foreach (WeakReference o in _titleObjects)
             {
-                UpdateTitleObject(o);
+                UpdateTitleObject(o.Target as DependencyObject);
             }
         }
 
         /// <summary>
-        /// Unlike the change handler, the refresh does not catch exceptions. A stored key that is
-        /// null therefore throws, and a key missing from the new culture sets the text to null.
+        /// Unlike the change handler, the refresh does not catch exceptions. Clearing a ContentID
+        /// unregisters the element, so no null key reaches it, and a key missing from the new
+        /// culture sets the text to null.
         /// </summary>
         private static void UpdateContentObject(DependencyObject obj)
         {
