@@ -629,12 +629,14 @@ namespace Renderer
 			m_isWaitingToPlay = false;
 			if (canPause)
 			{
-				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.PLAY |
-					PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.PAUSE;
+				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.STOP |
+					PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.PAUSE |
+					PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.SEEK;
 			}
 			else
 			{
-				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.PLAY;
+				m_renderer.AllowedActions = PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.STOP |
+					PVLocalRendererManagedLibrary.ALLOWED_ACTIONS_M.SEEK;
 			}
 		}
 

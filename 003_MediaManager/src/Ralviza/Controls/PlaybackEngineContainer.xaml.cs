@@ -105,7 +105,7 @@ namespace Ralviza.Controls
 
         public bool CanPlayItem(PVMediaItemM item)
         {
-            return (item != null && GetPlayerForURL(item.ItemURI) != null);
+            return (item != null && GetPlayerForURL(item.ItemURI, item) != null);
         }
 
         public uint Volume
@@ -274,11 +274,12 @@ namespace Ralviza.Controls
                 if (this.m_metadataParser != null)
                 {
                     String thumbnailURI = m_metadataParser.CurrentThumbnailURI;
-                    if (!String.IsNullOrEmpty(thumbnailURI))
+                    Uri thumbnailUri;
+                    if (Uri.TryCreate(thumbnailURI, UriKind.Absolute, out thumbnailUri))
                     {
                         BitmapImage bmp = new BitmapImage();
                         bmp.BeginInit();
-                        bmp.UriSource = new Uri(thumbnailURI);
+                        bmp.UriSource = thumbnailUri;
                         bmp.EndInit();
 
                         thumbnail.Visibility = Visibility.Visible;
@@ -371,7 +372,7 @@ namespace Ralviza.Controls
 #if LOCALRENDERER
             WriteLogEntry(2u, 1u, "Playback engine got URL: " + newURL);
 #endif
-            IPlayer newPlayer = GetPlayerForURL(newURL);
+            IPlayer newPlayer = GetPlayerForURL(newURL, m_item);
             if (newPlayer != null)
             {
 #if LOCALRENDERER
@@ -391,7 +392,7 @@ namespace Ralviza.Controls
             }
         }
 
-        private IPlayer GetPlayerForURL(String url)
+        private IPlayer GetPlayerForURL(String url, PVMediaItemM item)
         {
             IPlayer result = null;
 
@@ -405,13 +406,13 @@ namespace Ralviza.Controls
             // Use the MIME type first, so QT is only picked
             // when it is really needed.
             String mimetype = "";
-            if (this.m_metadataParser != null)
+            if (item == null && this.m_metadataParser != null)
             {
                 mimetype = m_metadataParser.GetMimeTypeForURL(url);
             }
-            else if (this.m_item != null)
+            else if (item != null)
             {
-                mimetype = m_item.MimeType;
+                mimetype = item.MimeType;
             }
 
             if (!String.IsNullOrEmpty(mimetype))

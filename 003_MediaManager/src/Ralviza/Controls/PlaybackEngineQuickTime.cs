@@ -76,7 +76,7 @@ namespace Ralviza.Controls
                 }
                 else
                 {
-                    m_isQuickTimeAvailable = true;
+                    m_isQuickTimeAvailable = false;
                 }
 
                 // The built-in controller is hidden; pause, seek and volume go through the IPlayer
@@ -222,7 +222,7 @@ namespace Ralviza.Controls
             get { 
                 bool b = false;
                 if (m_quicktime.Movie != null)
-                    b = ( m_quicktime.Movie.MIMEType.Substring(0, 5) == "video" ? true : false);
+                    b = m_quicktime.Movie.MIMEType.StartsWith("video");
                 return b;
             }
         }
@@ -233,9 +233,8 @@ namespace Ralviza.Controls
                 // types count.
                 bool b = true;
                 if (m_quicktime.Movie != null)
-                    b = (m_quicktime.Movie.MIMEType.Substring(0, 5) == "video"
-                            || m_quicktime.Movie.MIMEType.Substring(0, 5) == "audio"
-                            ? true : false);
+                    b = (m_quicktime.Movie.MIMEType.StartsWith("video")
+                            || m_quicktime.Movie.MIMEType.StartsWith("audio"));
                 return b;
             }
         }
@@ -258,7 +257,7 @@ namespace Ralviza.Controls
                 mimeType == "video/mpeg" ||
                 mimeType == "video/3gpp" ||
                 mimeType == "video/mp4" ||
-                mimeType == "videox-m4v4" ||
+                mimeType == "video/x-m4v" ||
                 mimeType == "video/m4v" ||
                 mimeType == "video/quicktime";
         }

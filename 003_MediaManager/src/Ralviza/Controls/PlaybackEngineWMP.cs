@@ -62,13 +62,14 @@ namespace Ralviza.Controls
         {
             get
             {
-                return this.Source.ToString();
+                return (this.Source != null) ? this.Source.ToString() : null;
             }
             set
             {
                 //Make sure we aren't playing anything
                 Stop();
                 m_mediaIsStarted = false;
+                m_mediaIsOpened = false;
 
                 // Null or empty clears the source and redraws the parent, which must be a
                 // UIElement.
@@ -252,9 +253,15 @@ namespace Ralviza.Controls
 
         public bool PlayerPlay()
         {
-            // Clears the paused flag for resuming, but only MediaOpened sets the started flag.
+            // Clears the paused flag for resuming. MediaOpened sets the started flag, but it is not
+            // raised again when a source that has opened is played after a stop, so the flag is set
+            // here then.
             this.Play();
             m_isPaused = false;
+            if (m_mediaIsOpened && !m_errorEncountered)
+            {
+                m_mediaIsStarted = true;
+            }
             return true;
         }
 
@@ -282,6 +289,7 @@ namespace Ralviza.Controls
             if (this.MediaStarted != null)
             {
                 m_mediaIsStarted = true;
+                m_mediaIsOpened = true;
                 this.MediaStarted(this, e);
             }
         }
@@ -328,6 +336,7 @@ namespace Ralviza.Controls
 
         private bool m_isPaused;
         private bool m_mediaIsStarted;
+        private bool m_mediaIsOpened;
         private const string DUMMY_PARAMETER = "?";
         private bool m_hasAACandMOVSupport;
         private bool m_errorEncountered;

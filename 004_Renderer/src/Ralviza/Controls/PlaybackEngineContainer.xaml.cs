@@ -444,13 +444,13 @@ namespace Ralviza.Controls
                 if (m_metadataParser != null)
                 {
                     String src = m_metadataParser.CurrentThumbnailURI;
-                    if (!string.IsNullOrEmpty(src))
+                    // A thumbnail string that is empty or not an absolute URI shows no thumbnail.
+                    Uri srcUri;
+                    if (Uri.TryCreate(src, UriKind.Absolute, out srcUri))
                     {
                         BitmapImage srcPtr = new BitmapImage();
                         srcPtr.BeginInit();
-                        // new Uri throws if the thumbnail string is not an absolute URI, and that
-                        // exception escapes this event handler.
-                        srcPtr.UriSource = new Uri(src);
+                        srcPtr.UriSource = srcUri;
                         srcPtr.EndInit();
 
                         thumbnail.Visibility = Visibility.Visible;

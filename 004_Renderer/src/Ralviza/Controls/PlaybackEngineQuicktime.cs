@@ -53,7 +53,7 @@ namespace Ralviza.Controls
     }
     /// <summary>
     /// Marks the player as initialized before the call, so a failing initialize is not retried.
-    /// Availability is set true for any result code, and false only when an exception is thrown.
+    /// Availability is set true only for result code 0, and false for any other code or an exception.
     /// </summary>
     public void InitializeQTPlayer()
     {
@@ -64,7 +64,7 @@ namespace Ralviza.Controls
         if (result == 0)
           m_isQuickTimeAvailable = true;
         else
-          m_isQuickTimeAvailable = true; // to have a chance to show the timeout error when qt was not found after install        
+          m_isQuickTimeAvailable = false;
         m_quicktime.MovieControllerVisible = false; 
       }
       catch (Exception)
@@ -251,7 +251,7 @@ namespace Ralviza.Controls
       {
         bool hasVideo = false;
         if (m_quicktime.Movie!=null)
-          hasVideo = (m_quicktime.Movie.MIMEType.Substring(0, 5) == "video" ? true : false);
+          hasVideo = m_quicktime.Movie.MIMEType.StartsWith("video");
         return hasVideo;
       }
     }
@@ -263,8 +263,8 @@ namespace Ralviza.Controls
         // Without a movie, audio is assumed present.
         bool hasAudio = true;
         if (m_quicktime.Movie != null)
-          hasAudio = (m_quicktime.Movie.MIMEType.Substring(0, 5) == "video" ||
-                      m_quicktime.Movie.MIMEType.Substring(0, 5) == "audio" ? true : false);
+          hasAudio = (m_quicktime.Movie.MIMEType.StartsWith("video") ||
+                      m_quicktime.Movie.MIMEType.StartsWith("audio"));
         return hasAudio;
       }
     }
@@ -289,7 +289,7 @@ namespace Ralviza.Controls
              mimeType == "video/mpeg"      ||
              mimeType == "video/3gpp"      ||
              mimeType == "video/mp4"       ||
-             mimeType == "videox-m4v4"     ||
+             mimeType == "video/x-m4v"     ||
              mimeType == "video/m4v"       ||
              mimeType == "image/tiff"      ||
              mimeType == "video/quicktime");

@@ -32,10 +32,9 @@ namespace Ralviza.Themes.redgrey.converters
             if (maximum - minimum <= 0)
                 return 0.0;
 
-            // The value is not offset by the minimum. For example, 0 to 200 with current 50 and
-            // width 400 gives 100, but 100 to 200 with current 150 gives 600, which is wider than
-            // the track.
-            return currentValue / (maximum - minimum) * parentMaxWidth;
+            // The value is offset by the minimum. For example, 0 to 200 with current 50 and width
+            // 400 gives 100, and 100 to 200 with current 150 gives 200.
+            return (currentValue - minimum) / (maximum - minimum) * parentMaxWidth;
         }
 
         public object[] ConvertBack(object value, Type[] targetType, object parameter, System.Globalization.CultureInfo culture)
