@@ -435,11 +435,12 @@ namespace PVNetMedia
         }
 
         /// <summary>The media items an item stands for in a queue: itself, or a container's files and its subfolders' the
-        /// same way (not the special folders beside them), or a playlist's entries, in order.</summary>
+        /// same way (not the special folders beside them), or a playlist's entries, in the server's order (a sort that a
+        /// control point set on the container orders its own view only).</summary>
         private static IEnumerable<MediaItem> Playable(MediaItem item)
         {
             MediaContainer c = item as MediaContainer;
-            return c == null ? new[] { item } : c.Select(2).Concat(c.Select(1).Where(f => !f.Id.Contains("/*")).SelectMany(Playable));
+            return c == null ? new[] { item } : c.Select(0).Where(f => !(f is MediaContainer)).Concat(c.Select(1).Where(f => !f.Id.Contains("/*")).SelectMany(Playable));
         }
 
         /// <summary>Inserts items (each takes a reference; a container, the items it stands for) at index, -1 appends;
