@@ -45,7 +45,7 @@ namespace PVLocalRendererManagedLibrary
 		}
 
         //Information
-        public unsafe PLAY_CONTROL_COMMAND_M Command{ get { PVLocalRendererEvent* __ptr = m_pEvent; if (__ptr == null) { return PLAY_CONTROL_COMMAND_M.UNKNOWN; } else { return (PLAY_CONTROL_COMMAND_M)(*((Int32*)((int)__ptr + 12))); } } }
+        public unsafe PLAY_CONTROL_COMMAND_M Command{ get { PVLocalRendererEvent* pEvent = m_pEvent; if (pEvent == null) { return PLAY_CONTROL_COMMAND_M.UNKNOWN; } else { return (PLAY_CONTROL_COMMAND_M)(*((Int32*)((int)pEvent + 12))); } } }
 
     }
 }

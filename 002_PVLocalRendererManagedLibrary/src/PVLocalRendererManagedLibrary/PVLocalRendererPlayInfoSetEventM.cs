@@ -45,29 +45,29 @@ namespace PVLocalRendererManagedLibrary
 		}
 
         //Value to indicate special information
-        public unsafe bool HasURLAndMetadata{ [return: MarshalAs(UnmanagedType.U1)] get { PVLocalRendererEvent* __ptr = m_pEvent; if (__ptr == null) { return false; } else { return (*((byte*)((int)__ptr + 29)))!=0; } } }
+        public unsafe bool HasURLAndMetadata{ [return: MarshalAs(UnmanagedType.U1)] get { PVLocalRendererEvent* pEvent = m_pEvent; if (pEvent == null) { return false; } else { return (*((byte*)((int)pEvent + 29)))!=0; } } }
         /// <summary>
         /// The Has* flags say which of the value fields below were set; read a value only when its
         /// flag is non-zero.
         /// </summary>
-        public unsafe bool HasVolume{ [return: MarshalAs(UnmanagedType.U1)] get { PVLocalRendererEvent* __ptr = m_pEvent; if (__ptr == null) { return false; } else { return (*((byte*)((int)__ptr + 30)))!=0; } } }
-        public unsafe bool HasMute{ [return: MarshalAs(UnmanagedType.U1)] get { PVLocalRendererEvent* __ptr = m_pEvent; if (__ptr == null) { return false; } else { return (*((byte*)((int)__ptr + 31)))!=0; } } }
-        public unsafe bool HasSeek{ [return: MarshalAs(UnmanagedType.U1)] get { PVLocalRendererEvent* __ptr = m_pEvent; if (__ptr == null) { return false; } else { return (*((byte*)((int)__ptr + 32)))!=0; } } }
+        public unsafe bool HasVolume{ [return: MarshalAs(UnmanagedType.U1)] get { PVLocalRendererEvent* pEvent = m_pEvent; if (pEvent == null) { return false; } else { return (*((byte*)((int)pEvent + 30)))!=0; } } }
+        public unsafe bool HasMute{ [return: MarshalAs(UnmanagedType.U1)] get { PVLocalRendererEvent* pEvent = m_pEvent; if (pEvent == null) { return false; } else { return (*((byte*)((int)pEvent + 31)))!=0; } } }
+        public unsafe bool HasSeek{ [return: MarshalAs(UnmanagedType.U1)] get { PVLocalRendererEvent* pEvent = m_pEvent; if (pEvent == null) { return false; } else { return (*((byte*)((int)pEvent + 32)))!=0; } } }
 
         //Information
-        public unsafe string URL{ get { PVLocalRendererEvent* __ptr = m_pEvent; if (__ptr == null) { return ""; } else { return new string (*((char**)((int)__ptr + 12))); } } }
-        public unsafe string Metadata { get { PVLocalRendererEvent* __ptr = m_pEvent; if (__ptr == null) { return ""; } else { return new string (*((char**)((int)__ptr + 16))); } } }
+        public unsafe string URL{ get { PVLocalRendererEvent* pEvent = m_pEvent; if (pEvent == null) { return ""; } else { return new string (*((char**)((int)pEvent + 12))); } } }
+        public unsafe string Metadata { get { PVLocalRendererEvent* pEvent = m_pEvent; if (pEvent == null) { return ""; } else { return new string (*((char**)((int)pEvent + 16))); } } }
         /// <summary>
         /// With no native event every value property returns its zero default, which cannot be told
         /// apart from a real zero without the Has* flags.
         /// </summary>
-        public unsafe UInt32 Volume { get { PVLocalRendererEvent* __ptr = m_pEvent; if (__ptr == null) { return 0; } else { return *((UInt32*)((int)__ptr + 20)); } } }
-        public unsafe bool Mute { [return: MarshalAs(UnmanagedType.U1)] get { PVLocalRendererEvent* __ptr = m_pEvent; if (__ptr == null) { return false; } else { return (*((byte*)((int)__ptr + 28)))!=0; } } }
+        public unsafe UInt32 Volume { get { PVLocalRendererEvent* pEvent = m_pEvent; if (pEvent == null) { return 0; } else { return *((UInt32*)((int)pEvent + 20)); } } }
+        public unsafe bool Mute { [return: MarshalAs(UnmanagedType.U1)] get { PVLocalRendererEvent* pEvent = m_pEvent; if (pEvent == null) { return false; } else { return (*((byte*)((int)pEvent + 28)))!=0; } } }
         /// <summary>
         /// Seek is signed, unlike Volume; it sits at offset 24, between Volume at 20 and Mute at
         /// 28.
         /// </summary>
-        public unsafe Int32 Seek { get { PVLocalRendererEvent* __ptr = m_pEvent; if (__ptr == null) { return 0; } else { return *((Int32*)((int)__ptr + 24)); } } }
+        public unsafe Int32 Seek { get { PVLocalRendererEvent* pEvent = m_pEvent; if (pEvent == null) { return 0; } else { return *((Int32*)((int)pEvent + 24)); } } }
 
     }
 }
