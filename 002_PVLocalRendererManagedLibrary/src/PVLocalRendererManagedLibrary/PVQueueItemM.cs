@@ -50,8 +50,7 @@ namespace PVLocalRendererManagedLibrary
             {
                 if (inUTF8String == null)
                 {
-                    ret = "";
-                    return ret;
+                    return "";
                 }
 
                 // figure out length of null terminated string and use as encoding parameter to overload of
