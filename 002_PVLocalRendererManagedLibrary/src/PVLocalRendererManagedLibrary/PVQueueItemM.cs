@@ -55,12 +55,12 @@ namespace PVLocalRendererManagedLibrary
 
                 // figure out length of null terminated string and use as encoding parameter to overload of
                 // Encoding.GetString() method; see http://stackoverflow.com/questions/1513437/managed-wrapper-with-pointer-to-utf-8-c-char-string-how-to-marshal/12874264#12874264
-                sbyte* pTmp = inUTF8String;
+                sbyte* pEnd = inUTF8String;
                 // Counts bytes up to the terminator; e.g. "abc\0" gives numBytes 3, and multibyte
                 // UTF-8 sequences are counted in bytes, not characters.
-                while (*pTmp != '\0')
-                    pTmp++;
-		        int numBytes = (int) (pTmp - inUTF8String);
+                while (*pEnd != '\0')
+                    pEnd++;
+		        int numBytes = (int) (pEnd - inUTF8String);
                 ret = new String(inUTF8String, 0, numBytes, System.Text.Encoding.UTF8);
             }
             catch (System.Exception)
