@@ -11,7 +11,7 @@ namespace PVControlPointManagedLibrary
    {
       private unsafe PVContainerServerResult* m_pResult;
 
-      private unsafe PVContainerServerResultM() { m_pResult = (PVContainerServerResult*) 0; }
+      private unsafe PVContainerServerResultM() { m_pResult = null; }
 
       ~PVContainerServerResultM()
       {
@@ -36,7 +36,7 @@ namespace PVControlPointManagedLibrary
          if (null != pResult)
          {
             pResult->fq();
-            m_pResult = (PVContainerServerResult *)0;        
+            m_pResult = null;        
          }
       }
 
@@ -47,7 +47,7 @@ namespace PVControlPointManagedLibrary
          if (null != pResult)
          {
             pResult->fq();
-            m_pResult = (PVContainerServerResult *)0;
+            m_pResult = null;
          }
       }
 
@@ -141,7 +141,7 @@ namespace PVControlPointManagedLibrary
                if (null != pResult)
                {
                   pResult->fq();
-                  m_pResult = (PVContainerServerResult *)0;
+                  m_pResult = null;
                }
             }
          }

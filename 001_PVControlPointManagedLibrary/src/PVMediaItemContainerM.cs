@@ -259,14 +259,14 @@ namespace PVControlPointManagedLibrary
             unsafe
             {
                if (null == strSortCriteria)
-                  returnVal = ((PVMediaItemContainer*)m_pItem)->hb( (sbyte*)0 );
+                  returnVal = ((PVMediaItemContainer*)m_pItem)->hb(null);
                else
                {
                   // The string is copied to ANSI unmanaged memory and freed as soon as the native
                   // call returns, so the native side must not hold on to the pointer.
-                  sbyte* pSortCriteria = (sbyte *)(void *)Marshal.StringToHGlobalAnsi(strSortCriteria);
+                  sbyte* pSortCriteria = (sbyte *)Marshal.StringToHGlobalAnsi(strSortCriteria);
                   returnVal = ((PVMediaItemContainer*)m_pItem)->hb(pSortCriteria);
-                  Marshal.FreeHGlobal((IntPtr)(void *)pSortCriteria);
+                  Marshal.FreeHGlobal((IntPtr)pSortCriteria);
                }
             }
          }

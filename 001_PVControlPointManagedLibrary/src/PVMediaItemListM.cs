@@ -136,7 +136,7 @@ namespace PVControlPointManagedLibrary
 
         public virtual object SyncRoot
         {
-            get { return this as object; }
+            get { return this; }
         }
 
         public virtual bool IsSynchronized

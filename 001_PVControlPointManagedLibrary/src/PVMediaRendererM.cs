@@ -167,9 +167,9 @@ unsafe
                 sbyte * pCur = inUTF8String;
                 // Scans byte by byte for the terminator, so the buffer must be null-terminated or
                 // the scan runs past its end.
-                while( *pCur != (sbyte)0 )
+                while( *pCur != 0 )
                 {
-                    pCur = (sbyte *)((ulong)pCur + 1);
+                    pCur++;
                 }
                 // Byte count, not character count; for example a 5-byte buffer holding two 2-byte
                 // characters and one 1-byte character yields a 3-character string.
