@@ -46,8 +46,7 @@ namespace PVControlPointManagedLibrary
                 for (int i = 0; i < numItems; i++)
                 {
                     PVMediaItem *pItem = pList->GetItem(i);
-                    PVMediaItemM m = PVMediaItemM.CreateItem(pItem);
-                    m_itemList.Add(m);
+                    m_itemList.Add(PVMediaItemM.CreateItem(pItem));
 
                     // Deref this item
                     pItem->Release();
@@ -364,7 +363,7 @@ namespace PVControlPointManagedLibrary
                     index = m_itemList.Count;
                 //No dedicated Insert com API - inserting them as individual elements
                 for (int c = items.Count - 1; c >= 0; c--)
-                    Insert(index, items[c]); ;
+                    Insert(index, items[c]);
 
                 TotalSize = m_itemList.Count;
             }
@@ -470,8 +469,7 @@ namespace PVControlPointManagedLibrary
         {
             add
             {
-                Dispatcher dispatcher = Dispatcher.FromThread(Thread.CurrentThread);
-                m_collectionChangedHandlers.Add(value, dispatcher);
+                m_collectionChangedHandlers.Add(value, Dispatcher.FromThread(Thread.CurrentThread));
             }
             remove
             {

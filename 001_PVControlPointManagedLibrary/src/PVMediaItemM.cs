@@ -625,9 +625,7 @@ namespace PVControlPointManagedLibrary
         {
             if ((metadataFields & 0x10000u) != 0)
             {
-                String propertyName = ("Thumbnail");
-                
-                raise_PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+                raise_PropertyChanged(this, new PropertyChangedEventArgs("Thumbnail"));
             }
         }
         /// <summary>

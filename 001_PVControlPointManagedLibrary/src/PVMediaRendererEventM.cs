@@ -92,13 +92,7 @@ public unsafe class PVMediaRendererEventM : IDisposable
 
       if (pRenderer != null)
       {
-        PVControlPointM controlPoint =
-          PVControlPointM.GetInstance();
-
-        PVMediaRendererListM rendererList =
-          controlPoint.GetRendererList();
-
-        renderer = rendererList.FindRenderer(pRenderer);
+        renderer = PVControlPointM.GetInstance().GetRendererList().FindRenderer(pRenderer);
 
         PVControlPoint_Public.CP_ReleaseMediaRenderer(pRenderer);
       }

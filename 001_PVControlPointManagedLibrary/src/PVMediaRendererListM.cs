@@ -20,8 +20,7 @@ namespace PVControlPointManagedLibrary
                 for (int i = 0; i < numberOfRenderers; i++)
                 {
                     PVMediaRenderer * pRenderer = PVControlPoint_Public.MediaRendererList_GetRenderer(pRendererList, i);
-                    PVMediaRendererM rendererM = new PVMediaRendererM(pRenderer);
-                    Add(rendererM);
+                    Add(new PVMediaRendererM(pRenderer));
             			// Released right after wrapping; the wrapper keeps its own reference.
             			PVControlPoint_Public.CP_ReleaseMediaRenderer(pRenderer);
 				}
