@@ -623,7 +623,7 @@ namespace PVControlPointManagedLibrary
         /// </summary>
         public unsafe void MetadataUpdated(uint metadataFields)
         {
-            if ((metadataFields & 0x10000u) != 0)
+            if ((metadataFields & (uint)MEDIA_SERVER_FIELD_TYPE.ALBUM_ART_BYTES) != 0)
             {
                 raise_PropertyChanged(this, new PropertyChangedEventArgs("Thumbnail"));
             }
