@@ -137,18 +137,18 @@ public class PVLazyLoadedMediaItemListM : PVMediaItemListM
       // overlapping ones.
       for (Int32 i = 0; i < m_resultsList.Count; ++i)
       {
-        PVLazyLoadedResultsEntry rle = m_resultsList[i];
+        PVLazyLoadedResultsEntry entry = m_resultsList[i];
 
-        if (index >= rle.m_startIndex)
+        if (index >= entry.m_startIndex)
         {
-          PVMediaItemListM mediaItemList = rle.m_itemList;
+          PVMediaItemListM mediaItemList = entry.m_itemList;
 
           if (mediaItemList != null &&
-              index < mediaItemList.Count + rle.m_startIndex)
+              index < mediaItemList.Count + entry.m_startIndex)
           {
             // Maps the list index into the chunk. For example, with startIndex 40, index 45 reads
             // chunk element 5.
-            result = rle.m_itemList[index - (Int32)rle.m_startIndex];
+            result = entry.m_itemList[index - (Int32)entry.m_startIndex];
             break;
           }
         }

@@ -316,7 +316,7 @@ namespace PVControlPointManagedLibrary
       {
          m_server = null;
          
-         bool handlersAdded = false;
+         bool listsCreated = false;
          
          try
          {
@@ -326,13 +326,13 @@ namespace PVControlPointManagedLibrary
             m_containerChildrenList = new PVLazyLoadedMediaItemListM(m_server, -1);
             m_nonContainerChildrenList = new PVLazyLoadedMediaItemListM(m_server, -1);
       
-            handlersAdded = true;
+            listsCreated = true;
          }
          finally
          {
             // This runs only if building a list threw, so the base object is released rather than
             // left half made.
-            if (!handlersAdded)
+            if (!listsCreated)
                base.Dispose(true);
          }
       }

@@ -655,11 +655,11 @@ namespace PVControlPointManagedLibrary
                 if (inUTF8String == null)
                     return "";
                 // Get the length of the input string.
-                sbyte* cptr2 = inUTF8String;
-                while (*cptr2 != 0)
-                    cptr2++;
+                sbyte* pCur = inUTF8String;
+                while (*pCur != 0)
+                    pCur++;
 
-                int length = (int)(cptr2 - inUTF8String);
+                int length = (int)(pCur - inUTF8String);
                 return new string(inUTF8String, 0, length, utf8);
             }
             catch (System.Exception ex)

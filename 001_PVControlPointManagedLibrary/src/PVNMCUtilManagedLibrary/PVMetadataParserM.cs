@@ -109,12 +109,12 @@ namespace PVNMCUtilManagedLibrary
         {
             get
             {
-                string thumnailURI;
+                string thumbnailURI;
                 if (m_pMetadataParser == null)
-                    thumnailURI = "";
+                    thumbnailURI = "";
                 else
-                    thumnailURI = new string(GetThumbnailURI(m_pMetadataParser));
-                return thumnailURI;
+                    thumbnailURI = new string(GetThumbnailURI(m_pMetadataParser));
+                return thumbnailURI;
             }
         }
 
