@@ -136,7 +136,7 @@ public class PVMediaThumbnailListM : PVMediaItemListM
     }
   }
 
-  public void RefeshList() {
+  public void RefreshList() {
     OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
   }
 

@@ -352,7 +352,7 @@ namespace MediaManager.Views
                                                 gridControl.SelectedIndex = selectedIndex - 1;
                                                 SelectedIndex = selectedIndex;
 
-                                                m_flowItems.RefeshList();
+                                                m_flowItems.RefreshList();
                                             }
                                         }
 
