@@ -259,14 +259,14 @@ namespace PVControlPointManagedLibrary
             unsafe
             {
                if (null == strSortCriteria)
-                  returnVal = ((PVMediaItemContainer*)m_pItem)->hb( (sbyte*)0 );
+                  returnVal = ((PVMediaItemContainer*)m_pItem)->hb(null);
                else
                {
                   // The string is copied to ANSI unmanaged memory and freed as soon as the native
                   // call returns, so the native side must not hold on to the pointer.
-                  sbyte* pSortCriteria = (sbyte *)(void *)Marshal.StringToHGlobalAnsi(strSortCriteria);
+                  sbyte* pSortCriteria = (sbyte *)Marshal.StringToHGlobalAnsi(strSortCriteria);
                   returnVal = ((PVMediaItemContainer*)m_pItem)->hb(pSortCriteria);
-                  Marshal.FreeHGlobal((IntPtr)(void *)pSortCriteria);
+                  Marshal.FreeHGlobal((IntPtr)pSortCriteria);
                }
             }
          }
@@ -316,7 +316,7 @@ namespace PVControlPointManagedLibrary
       {
          m_server = null;
          
-         bool handlersAdded = false;
+         bool listsCreated = false;
          
          try
          {
@@ -326,13 +326,13 @@ namespace PVControlPointManagedLibrary
             m_containerChildrenList = new PVLazyLoadedMediaItemListM(m_server, -1);
             m_nonContainerChildrenList = new PVLazyLoadedMediaItemListM(m_server, -1);
       
-            handlersAdded = true;
+            listsCreated = true;
          }
          finally
          {
             // This runs only if building a list threw, so the base object is released rather than
             // left half made.
-            if (!handlersAdded)
+            if (!listsCreated)
                base.Dispose(true);
          }
       }

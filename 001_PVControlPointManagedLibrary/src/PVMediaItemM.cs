@@ -623,11 +623,9 @@ namespace PVControlPointManagedLibrary
         /// </summary>
         public unsafe void MetadataUpdated(uint metadataFields)
         {
-            if ((metadataFields & 0x10000u) != 0)
+            if ((metadataFields & (uint)MEDIA_SERVER_FIELD_TYPE.ALBUM_ART_BYTES) != 0)
             {
-                String propertyName = ("Thumbnail");
-                
-                raise_PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+                raise_PropertyChanged(this, new PropertyChangedEventArgs("Thumbnail"));
             }
         }
         /// <summary>
@@ -657,11 +655,11 @@ namespace PVControlPointManagedLibrary
                 if (inUTF8String == null)
                     return "";
                 // Get the length of the input string.
-                sbyte* cptr2 = inUTF8String;
-                while (*cptr2 != 0)
-                    cptr2++;
+                sbyte* pCur = inUTF8String;
+                while (*pCur != 0)
+                    pCur++;
 
-                int length = (int)(cptr2 - inUTF8String);
+                int length = (int)(pCur - inUTF8String);
                 return new string(inUTF8String, 0, length, utf8);
             }
             catch (System.Exception ex)
