@@ -15,6 +15,7 @@ using System.Reflection;
 using MethodInvoker = System.Windows.Forms.MethodInvoker;
 using System.IO;
 using Microsoft.Win32;
+using PVRenderer;
 
 namespace Renderer
 {
@@ -980,23 +981,23 @@ namespace Renderer
 		{
 			// These ids lie in the WM_APP range (0x8000 and up), so they reach this window only
 			// when another process or component posts them to its handle.
-			if (msg == 0x8002 /*CLOSE_RENDERER_MSG*/)
+			if (msg == (int)RendererMessages.MESSAGES.CLOSE_RENDERER_MSG)
 			{
 				PVLocalRendererM.WriteLogEntry(4, 1, "Got CLOSE_RENDERER_MSG");
 				this.ShowInTaskbar = true;			// otherwise, we kill the main shell
 				this.Close();
 			}
-			else if (msg == 0x8001 /*HIDE_RENDERER_MSG*/)
+			else if (msg == (int)RendererMessages.MESSAGES.HIDE_RENDERER_MSG)
 			{
 				PVLocalRendererM.WriteLogEntry(4, 1, "Got HIDE_RENDERER_MSG");
 				this.WindowState = System.Windows.WindowState.Minimized;
 			}
-			else if (msg == 0x8003 /*SHOW_RENDERER_MSG*/)
+			else if (msg == (int)RendererMessages.MESSAGES.SHOW_RENDERER_MSG)
 			{
 				PVLocalRendererM.WriteLogEntry(4, 1, "Got SHOW_RENDERER_MSG");
 				RestoreWindow();
 			}
-			else if (msg == 0x8004 /*SHOW_RENDERER_IF_NECESSARY_MSG*/)
+			else if (msg == (int)RendererMessages.MESSAGES.SHOW_RENDERER_IF_NECESSARY_MSG)
 			{
 				PVLocalRendererM.WriteLogEntry(4, 1, "Got SHOW_RENDERER_IF_NECESSARY_MSG");
 				RestoreWindowIfNecessary();
