@@ -371,20 +371,20 @@ namespace Renderer
 			}
 			else
 			{
-				PVLocalRendererM.WriteLogEntry(4, 1,
+				PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO,
 					"Choosing not to RESTORE window: " + m_renderer.CurrentlyPlayingIndexInQueue);
 			}
 		}
 		private void RestoreWindow()
 		{
-			PVLocalRendererM.WriteLogEntry(4, 1, "RESTORING WINDOW");
+			PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "RESTORING WINDOW");
 
 			if (WindowState == System.Windows.WindowState.Minimized)
 			{
 				WindowState = System.Windows.WindowState.Normal;
 			}
 			bool bActivate = Activate();
-			PVLocalRendererM.WriteLogEntry(4, 1, "ACTIVATE: " + bActivate.ToString());
+			PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "ACTIVATE: " + bActivate.ToString());
 		}
 
 		private void HandleQueueUpdated(PVLocalRendererManagedLibrary.PVLocalRendererEventM rendererEvent)
@@ -983,23 +983,23 @@ namespace Renderer
 			// when another process or component posts them to its handle.
 			if (msg == (int)RendererMessages.MESSAGES.CLOSE_RENDERER_MSG)
 			{
-				PVLocalRendererM.WriteLogEntry(4, 1, "Got CLOSE_RENDERER_MSG");
+				PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "Got CLOSE_RENDERER_MSG");
 				this.ShowInTaskbar = true;			// otherwise, we kill the main shell
 				this.Close();
 			}
 			else if (msg == (int)RendererMessages.MESSAGES.HIDE_RENDERER_MSG)
 			{
-				PVLocalRendererM.WriteLogEntry(4, 1, "Got HIDE_RENDERER_MSG");
+				PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "Got HIDE_RENDERER_MSG");
 				this.WindowState = System.Windows.WindowState.Minimized;
 			}
 			else if (msg == (int)RendererMessages.MESSAGES.SHOW_RENDERER_MSG)
 			{
-				PVLocalRendererM.WriteLogEntry(4, 1, "Got SHOW_RENDERER_MSG");
+				PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "Got SHOW_RENDERER_MSG");
 				RestoreWindow();
 			}
 			else if (msg == (int)RendererMessages.MESSAGES.SHOW_RENDERER_IF_NECESSARY_MSG)
 			{
-				PVLocalRendererM.WriteLogEntry(4, 1, "Got SHOW_RENDERER_IF_NECESSARY_MSG");
+				PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "Got SHOW_RENDERER_IF_NECESSARY_MSG");
 				RestoreWindowIfNecessary();
 			}
 
