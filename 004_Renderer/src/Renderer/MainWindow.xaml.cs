@@ -347,7 +347,7 @@ namespace Renderer
 					// every item template anew. This way the item that is now playing gets redrawn
 					// with its own template.
 					queueListbox.ClearValue(ItemsControl.ItemTemplateSelectorProperty);
-					queueListbox.SetValue(ItemsControl.ItemTemplateSelectorProperty, (DataTemplateSelector)FindResource("queueTemplateSelector"));
+					queueListbox.SetValue(ItemsControl.ItemTemplateSelectorProperty, FindResource("queueTemplateSelector"));
 				}));
 
 			}
@@ -463,8 +463,8 @@ namespace Renderer
                 {
                     // new video; stop the old first
                     Stop(false);
-                    m_currentURL = (string)localRendererPlayInfoSetEventM.URL;
-                    m_currentMetadata = (string)localRendererPlayInfoSetEventM.Metadata;
+                    m_currentURL = localRendererPlayInfoSetEventM.URL;
+                    m_currentMetadata = localRendererPlayInfoSetEventM.Metadata;
                     m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.NO_MEDIA_PRESENT;
 
                     if (m_renderer != null)
