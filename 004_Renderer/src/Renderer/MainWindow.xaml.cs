@@ -250,8 +250,7 @@ namespace Renderer
 					// gives 100, and 100 stays unchanged.
 					if (90 > playbackEngine.Volume)
 					{
-						uint newvol = playbackEngine.Volume + 10;
-						UpdateVolume(newvol);
+						UpdateVolume(playbackEngine.Volume + 10);
 					}
 					else if (100 != playbackEngine.Volume)
 					{
