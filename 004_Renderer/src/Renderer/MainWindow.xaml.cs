@@ -904,17 +904,17 @@ namespace Renderer
 
 		private void settingsButton_Click(object sender, RoutedEventArgs e)
 		{
-			SettingsWindow beh = new SettingsWindow(m_renderer.Name);
-			beh.Owner = this;
-			bool? ok = beh.ShowDialog();
+			SettingsWindow settingsWindow = new SettingsWindow(m_renderer.Name);
+			settingsWindow.Owner = this;
+			bool? ok = settingsWindow.ShowDialog();
 
 			// The new name is applied only when the dialog returns OK and the name differs from
 			// the saved one.
-			if ((ok.HasValue && ok.Value) && (beh.GetNewRendererName() != Properties.Settings.Default.RendererName))
+			if ((ok.HasValue && ok.Value) && (settingsWindow.GetNewRendererName() != Properties.Settings.Default.RendererName))
 			{
 				System.Windows.MessageBox.Show(Locale.UIStrings.PlayerNameAfterRestarting);
-				Properties.Settings.Default.RendererName = beh.GetNewRendererName();
-				m_renderer.Name = beh.GetNewRendererName();
+				Properties.Settings.Default.RendererName = settingsWindow.GetNewRendererName();
+				m_renderer.Name = settingsWindow.GetNewRendererName();
 			}
 		}
 
