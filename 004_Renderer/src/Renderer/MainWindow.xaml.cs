@@ -202,12 +202,12 @@ namespace Renderer
 					// Full-screen mode set the column to 0, so the width saved on entry is put
 					// back here.
 					queueColumn.Width = new GridLength(m_oldQueueWidth);
-					queGridSplitter.Visibility = Visibility.Visible;
+					queueGridSplitter.Visibility = Visibility.Visible;
 				}
 				else
 				{
 					queueColumn.Width = new GridLength(0);
-					queGridSplitter.Visibility = Visibility.Collapsed;
+					queueGridSplitter.Visibility = Visibility.Collapsed;
 				}
 
 				Grid.SetRowSpan(playbackGrid, 1);
@@ -877,7 +877,7 @@ namespace Renderer
 					// can restore it.
 					m_oldQueueWidth = queueColumn.Width.Value;
 					queueColumn.Width = new GridLength(0);
-					queGridSplitter.Visibility = Visibility.Collapsed;
+					queueGridSplitter.Visibility = Visibility.Collapsed;
 				}
 
 				showQueueButton.Visibility = Visibility.Collapsed;
@@ -925,13 +925,13 @@ namespace Renderer
 				if (showQueueButton.IsChecked.HasValue && showQueueButton.IsChecked.Value)
 				{
 					queueColumn.Width = new GridLength(m_oldQueueWidth);
-					queGridSplitter.Visibility = Visibility.Visible;
+					queueGridSplitter.Visibility = Visibility.Visible;
 				}
 				else
 				{
 					m_oldQueueWidth = queueColumn.Width.Value;
 					queueColumn.Width = new GridLength(0);
-					queGridSplitter.Visibility = Visibility.Collapsed;
+					queueGridSplitter.Visibility = Visibility.Collapsed;
 				}
 			}
 		}
