@@ -10,7 +10,7 @@ namespace Renderer.Locale
     /// <returns></returns>
     public static List<KeyValuePair<string, string>> LocaleList()
     {
-      var ListofStuff = new List<KeyValuePair<string, string>>
+      return new List<KeyValuePair<string, string>>
 			{
 				new KeyValuePair<string, string>("en-US", "English"),
         new KeyValuePair<string, string>("es-ES", "Español"),
@@ -21,7 +21,6 @@ namespace Renderer.Locale
         new KeyValuePair<string, string>("ru-RU", "Russe"),
         new KeyValuePair<string, string>("ja-JP", "Japonais"),
       };
-      return ListofStuff;
 
     }
   }
