@@ -448,13 +448,13 @@ namespace Ralviza.Controls
                     Uri srcUri;
                     if (Uri.TryCreate(src, UriKind.Absolute, out srcUri))
                     {
-                        BitmapImage srcPtr = new BitmapImage();
-                        srcPtr.BeginInit();
-                        srcPtr.UriSource = srcUri;
-                        srcPtr.EndInit();
+                        BitmapImage bmp = new BitmapImage();
+                        bmp.BeginInit();
+                        bmp.UriSource = srcUri;
+                        bmp.EndInit();
 
                         thumbnail.Visibility = Visibility.Visible;
-                        thumbnail.Source = srcPtr;
+                        thumbnail.Source = bmp;
                     }
                 }
             }
