@@ -100,7 +100,7 @@ namespace Ralviza.Controls
 
             if (m_metadataParser != null && m_metadata != null)
             {
-                ImageOrientation = (Int32)m_metadataParser.CurrentImageOrientation;
+                ImageOrientation = m_metadataParser.CurrentImageOrientation;
             }
             // Must come last, because the URL callback selects the engine using the parser created
             // above.
