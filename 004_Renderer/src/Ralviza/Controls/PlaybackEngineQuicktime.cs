@@ -364,7 +364,7 @@ namespace Ralviza.Controls
 
     public bool PlayerSeek(uint positionMS)
     {
-      ((IPlayer)this).PlayerPosition = positionMS;
+      PlayerPosition = positionMS;
       return true;
     }
     #region Events
@@ -407,7 +407,7 @@ namespace Ralviza.Controls
 
       m_sentMovieStarted = true;
 
-      if (((IPlayer)this).PlayerHasVideo)
+      if (PlayerHasVideo)
       {
         m_quicktime.Sizing = QTOControlLib.QTSizingModeEnum.qtMovieFitsControl;
       }
