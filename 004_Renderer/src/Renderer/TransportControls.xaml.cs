@@ -192,9 +192,9 @@ namespace Renderer
         /// dictionary lacks them; a key that resolves to a non-template gives null through the as
         /// cast.
         /// </summary>
-        public void SetPlayButtonToPause(bool flag)
+        public void SetPlayButtonToPause(bool isPlaying)
         {
-            if (flag)
+            if (isPlaying)
                 playButton.Template = this.FindResource("TransportControlPauseButtonTemplate") as ControlTemplate;
             else
                 playButton.Template = this.FindResource("TransportControlPlayButtonTemplate") as ControlTemplate;
