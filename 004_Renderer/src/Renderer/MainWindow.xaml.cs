@@ -15,6 +15,7 @@ using System.Reflection;
 using MethodInvoker = System.Windows.Forms.MethodInvoker;
 using System.IO;
 using Microsoft.Win32;
+using PVRenderer;
 
 namespace Renderer
 {
@@ -201,12 +202,12 @@ namespace Renderer
 					// Full-screen mode set the column to 0, so the width saved on entry is put
 					// back here.
 					queueColumn.Width = new GridLength(m_oldQueueWidth);
-					queGridSplitter.Visibility = Visibility.Visible;
+					queueGridSplitter.Visibility = Visibility.Visible;
 				}
 				else
 				{
 					queueColumn.Width = new GridLength(0);
-					queGridSplitter.Visibility = Visibility.Collapsed;
+					queueGridSplitter.Visibility = Visibility.Collapsed;
 				}
 
 				Grid.SetRowSpan(playbackGrid, 1);
@@ -249,8 +250,7 @@ namespace Renderer
 					// gives 100, and 100 stays unchanged.
 					if (90 > playbackEngine.Volume)
 					{
-						uint newvol = playbackEngine.Volume + 10;
-						UpdateVolume(newvol);
+						UpdateVolume(playbackEngine.Volume + 10);
 					}
 					else if (100 != playbackEngine.Volume)
 					{
@@ -346,7 +346,7 @@ namespace Renderer
 					// every item template anew. This way the item that is now playing gets redrawn
 					// with its own template.
 					queueListbox.ClearValue(ItemsControl.ItemTemplateSelectorProperty);
-					queueListbox.SetValue(ItemsControl.ItemTemplateSelectorProperty, (DataTemplateSelector)FindResource("queueTemplateSelector"));
+					queueListbox.SetValue(ItemsControl.ItemTemplateSelectorProperty, FindResource("queueTemplateSelector"));
 				}));
 
 			}
@@ -370,20 +370,20 @@ namespace Renderer
 			}
 			else
 			{
-				PVLocalRendererM.WriteLogEntry(4, 1,
+				PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO,
 					"Choosing not to RESTORE window: " + m_renderer.CurrentlyPlayingIndexInQueue);
 			}
 		}
 		private void RestoreWindow()
 		{
-			PVLocalRendererM.WriteLogEntry(4, 1, "RESTORING WINDOW");
+			PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "RESTORING WINDOW");
 
 			if (WindowState == System.Windows.WindowState.Minimized)
 			{
 				WindowState = System.Windows.WindowState.Normal;
 			}
 			bool bActivate = Activate();
-			PVLocalRendererM.WriteLogEntry(4, 1, "ACTIVATE: " + bActivate.ToString());
+			PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "ACTIVATE: " + bActivate.ToString());
 		}
 
 		private void HandleQueueUpdated(PVLocalRendererManagedLibrary.PVLocalRendererEventM rendererEvent)
@@ -462,8 +462,8 @@ namespace Renderer
                 {
                     // new video; stop the old first
                     Stop(false);
-                    m_currentURL = (string)localRendererPlayInfoSetEventM.URL;
-                    m_currentMetadata = (string)localRendererPlayInfoSetEventM.Metadata;
+                    m_currentURL = localRendererPlayInfoSetEventM.URL;
+                    m_currentMetadata = localRendererPlayInfoSetEventM.Metadata;
                     m_renderer.PlayState = PVLocalRendererManagedLibrary.PLAY_STATE_M.NO_MEDIA_PRESENT;
 
                     if (m_renderer != null)
@@ -877,7 +877,7 @@ namespace Renderer
 					// can restore it.
 					m_oldQueueWidth = queueColumn.Width.Value;
 					queueColumn.Width = new GridLength(0);
-					queGridSplitter.Visibility = Visibility.Collapsed;
+					queueGridSplitter.Visibility = Visibility.Collapsed;
 				}
 
 				showQueueButton.Visibility = Visibility.Collapsed;
@@ -904,17 +904,17 @@ namespace Renderer
 
 		private void settingsButton_Click(object sender, RoutedEventArgs e)
 		{
-			SettingsWindow beh = new SettingsWindow(m_renderer.Name);
-			beh.Owner = this;
-			bool? ok = beh.ShowDialog();
+			SettingsWindow settingsWindow = new SettingsWindow(m_renderer.Name);
+			settingsWindow.Owner = this;
+			bool? ok = settingsWindow.ShowDialog();
 
 			// The new name is applied only when the dialog returns OK and the name differs from
 			// the saved one.
-			if ((ok.HasValue && ok.Value) && (beh.GetNewRendererName() != Properties.Settings.Default.RendererName))
+			if ((ok.HasValue && ok.Value) && (settingsWindow.GetNewRendererName() != Properties.Settings.Default.RendererName))
 			{
 				System.Windows.MessageBox.Show(Locale.UIStrings.PlayerNameAfterRestarting);
-				Properties.Settings.Default.RendererName = beh.GetNewRendererName();
-				m_renderer.Name = beh.GetNewRendererName();
+				Properties.Settings.Default.RendererName = settingsWindow.GetNewRendererName();
+				m_renderer.Name = settingsWindow.GetNewRendererName();
 			}
 		}
 
@@ -925,13 +925,13 @@ namespace Renderer
 				if (showQueueButton.IsChecked.HasValue && showQueueButton.IsChecked.Value)
 				{
 					queueColumn.Width = new GridLength(m_oldQueueWidth);
-					queGridSplitter.Visibility = Visibility.Visible;
+					queueGridSplitter.Visibility = Visibility.Visible;
 				}
 				else
 				{
 					m_oldQueueWidth = queueColumn.Width.Value;
 					queueColumn.Width = new GridLength(0);
-					queGridSplitter.Visibility = Visibility.Collapsed;
+					queueGridSplitter.Visibility = Visibility.Collapsed;
 				}
 			}
 		}
@@ -980,25 +980,25 @@ namespace Renderer
 		{
 			// These ids lie in the WM_APP range (0x8000 and up), so they reach this window only
 			// when another process or component posts them to its handle.
-			if (msg == 0x8002 /*CLOSE_RENDERER_MSG*/)
+			if (msg == (int)RendererMessages.MESSAGES.CLOSE_RENDERER_MSG)
 			{
-				PVLocalRendererM.WriteLogEntry(4, 1, "Got CLOSE_RENDERER_MSG");
+				PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "Got CLOSE_RENDERER_MSG");
 				this.ShowInTaskbar = true;			// otherwise, we kill the main shell
 				this.Close();
 			}
-			else if (msg == 0x8001 /*HIDE_RENDERER_MSG*/)
+			else if (msg == (int)RendererMessages.MESSAGES.HIDE_RENDERER_MSG)
 			{
-				PVLocalRendererM.WriteLogEntry(4, 1, "Got HIDE_RENDERER_MSG");
+				PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "Got HIDE_RENDERER_MSG");
 				this.WindowState = System.Windows.WindowState.Minimized;
 			}
-			else if (msg == 0x8003 /*SHOW_RENDERER_MSG*/)
+			else if (msg == (int)RendererMessages.MESSAGES.SHOW_RENDERER_MSG)
 			{
-				PVLocalRendererM.WriteLogEntry(4, 1, "Got SHOW_RENDERER_MSG");
+				PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "Got SHOW_RENDERER_MSG");
 				RestoreWindow();
 			}
-			else if (msg == 0x8004 /*SHOW_RENDERER_IF_NECESSARY_MSG*/)
+			else if (msg == (int)RendererMessages.MESSAGES.SHOW_RENDERER_IF_NECESSARY_MSG)
 			{
-				PVLocalRendererM.WriteLogEntry(4, 1, "Got SHOW_RENDERER_IF_NECESSARY_MSG");
+				PVLocalRendererM.WriteLogEntry(PVLocalRendererM.LOG_FLAG_EVENTING, PVLocalRendererM.MESSAGE_LEVEL_INFO, "Got SHOW_RENDERER_IF_NECESSARY_MSG");
 				RestoreWindowIfNecessary();
 			}
 

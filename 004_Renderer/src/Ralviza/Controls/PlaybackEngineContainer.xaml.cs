@@ -100,7 +100,7 @@ namespace Ralviza.Controls
 
             if (m_metadataParser != null && m_metadata != null)
             {
-                ImageOrientation = (Int32)m_metadataParser.CurrentImageOrientation;
+                ImageOrientation = m_metadataParser.CurrentImageOrientation;
             }
             // Must come last, because the URL callback selects the engine using the parser created
             // above.
@@ -448,13 +448,13 @@ namespace Ralviza.Controls
                     Uri srcUri;
                     if (Uri.TryCreate(src, UriKind.Absolute, out srcUri))
                     {
-                        BitmapImage srcPtr = new BitmapImage();
-                        srcPtr.BeginInit();
-                        srcPtr.UriSource = srcUri;
-                        srcPtr.EndInit();
+                        BitmapImage bmp = new BitmapImage();
+                        bmp.BeginInit();
+                        bmp.UriSource = srcUri;
+                        bmp.EndInit();
 
                         thumbnail.Visibility = Visibility.Visible;
-                        thumbnail.Source = srcPtr;
+                        thumbnail.Source = bmp;
                     }
                 }
             }
