@@ -536,7 +536,6 @@ namespace PVNetMedia
 
         public void MediaEnded()
         {
-            Send("ENDED");
             int next;
             bool wasActive;
             lock (m_lock)
@@ -548,6 +547,8 @@ namespace PVNetMedia
                     m_queueActive = false;
                 }
             }
+            // Sent once the next index is taken, so a control point's answer (repeat, shuffle) cannot be stepped past.
+            Send("ENDED");
             if (next >= 0)
             {
                 PlayIndex(next);
