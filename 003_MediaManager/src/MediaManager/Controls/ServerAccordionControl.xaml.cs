@@ -218,7 +218,7 @@ namespace MediaManager.Controls
 
 		public object SelectedItem
 		{
-			get { return (object)GetValue(SelectedItemProperty); }
+			get { return GetValue(SelectedItemProperty); }
 			set { SetValue(SelectedItemProperty, value); }
 		}
 
@@ -313,7 +313,7 @@ namespace MediaManager.Controls
 			if (null != _prevContainer)
 			{
 				// no need to stay listening for collection changes to _prevContainer any longer
-				((PVMediaItemListM)_prevContainer).CollectionChanged -= OnContainerCollectionChanged;
+				_prevContainer.CollectionChanged -= OnContainerCollectionChanged;
 				_prevContainer = null;
 			}
 
@@ -338,7 +338,7 @@ namespace MediaManager.Controls
 			if (_appController.CurrentMediaTypeContainer.NumContainerChildren < 0)	// is the list loaded?
 			{
 				// the list isn't loaded yet, start listening for its collection to change
-				((PVMediaItemListM)_prevContainer).CollectionChanged += OnContainerCollectionChanged;
+				_prevContainer.CollectionChanged += OnContainerCollectionChanged;
 			}
 			else
 			{
@@ -1125,14 +1125,14 @@ namespace MediaManager.Controls
 			string mediaTypeString = node.SelectSingleNode ("MediaType").InnerText;
 			string itemName = node.SelectSingleNode ("Name").InnerText;
 
-			PVMediaServerM tmpserver = GetServerById (serverId);
+			PVMediaServerM favoriteServer = GetServerById (serverId);
 			// The server is gone: restore the old selection quietly, then offer to delete the
-			// favorite. tmpInt keeps the clicked row, since SelectedIndex changes before the
+			// favorite. clickedIndex keeps the clicked row, since SelectedIndex changes before the
 			// dialog. ShowDialog returns bool?, so only an explicit true deletes.
-			if (null == tmpserver)
+			if (null == favoriteServer)
 			{
 				// let's see if we want to delete the favorite
-				int tmpInt = favoritesListBox.SelectedIndex;
+				int clickedIndex = favoritesListBox.SelectedIndex;
 				m_ignoreSelectedItemChange = true;
 				favoritesListBox.SelectedIndex = selectedIndex;
 				m_ignoreSelectedItemChange = false;
@@ -1144,17 +1144,17 @@ namespace MediaManager.Controls
 				var deleteThisFavorite = dlg.ShowDialog ();
 				if (deleteThisFavorite == true)
 				{
-					RemoveFavoriteAt (tmpInt);
+					RemoveFavoriteAt (clickedIndex);
 				}
 				return;
 			}
 			// Switching server needs confirmation. Declining restores the previous selection
 			// without running this handler again.
-			if (tmpserver != _appController.CurrentServer)
+			if (favoriteServer != _appController.CurrentServer)
 			{
 				if (MessageBox.Show (UIStrings.ServerChangeConfirm, UIStrings.Confirmation, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
 				{
-					_appController.CurrentServer = tmpserver;
+					_appController.CurrentServer = favoriteServer;
 				} else {
 					m_ignoreSelectedItemChange = true;
 					favoritesListBox.SelectedIndex = selectedIndex;
@@ -1242,9 +1242,9 @@ namespace MediaManager.Controls
 		        SelectedItem == folderTreeListBox.SelectedItem &&
 		        SelectedItem != _appController.CurrentItem)
 		    {
-		        object _tmp = SelectedItem;
+		        object selection = SelectedItem;
 		        SelectedItem = null;
-		        SelectedItem = _tmp;
+		        SelectedItem = selection;
             }
 		    else if (SelectedItem == null)
 		    {
@@ -1264,14 +1264,14 @@ namespace MediaManager.Controls
 		/// </summary>
 		private void renameUserPlaylistItem_Click (object sender, RoutedEventArgs e)
 		{
-			ListBoxItem vlist = userPlaylistsListBox.ContainerFromElement (userPlaylistsListBox.ItemContainerGenerator.ContainerFromIndex (userPlaylistsListBox.SelectedIndex)) as ListBoxItem;
-			if (vlist != null)
+			ListBoxItem playlistItem = userPlaylistsListBox.ContainerFromElement (userPlaylistsListBox.ItemContainerGenerator.ContainerFromIndex (userPlaylistsListBox.SelectedIndex)) as ListBoxItem;
+			if (playlistItem != null)
 			{
-				Visual cb = (Visual)VisualTreeHelper.GetChild (vlist, 0);
-				if (cb != null)
+				Visual itemGrid = (Visual)VisualTreeHelper.GetChild (playlistItem, 0);
+				if (itemGrid != null)
 				{
-					_playlistStaticTextBox = VisualTreeHelper.GetChild (cb, 1) as TextBlock;
-					_playlistEditableTextBox = VisualTreeHelper.GetChild (cb, 2) as TextBox;
+					_playlistStaticTextBox = VisualTreeHelper.GetChild (itemGrid, 1) as TextBlock;
+					_playlistEditableTextBox = VisualTreeHelper.GetChild (itemGrid, 2) as TextBox;
 
 					if (_playlistEditableTextBox != null)
 					{
@@ -1432,12 +1432,12 @@ namespace MediaManager.Controls
                 return;
             }
 
-            PVMediaItemM items = SelectedItem as PVMediaItemM;
+            PVMediaItemM item = SelectedItem as PVMediaItemM;
 
-			if (items != null && _appController.CurrentRenderer != null)
+			if (item != null && _appController.CurrentRenderer != null)
 			{
 				_appController.CurrentRenderer.ClearQueue ();
-				_appController.CurrentRenderer.AddItemToQueue (items, -1, true);
+				_appController.CurrentRenderer.AddItemToQueue (item, -1, true);
 			}
 		}
 
@@ -1466,12 +1466,12 @@ namespace MediaManager.Controls
                 return;
             }
 
-            PVMediaItemPlaylistM items = smartlistsListBox.SelectedItem as PVMediaItemPlaylistM;			
+            PVMediaItemPlaylistM playlist = smartlistsListBox.SelectedItem as PVMediaItemPlaylistM;			
 
-			if (items != null && _appController.CurrentRenderer != null)
+			if (playlist != null && _appController.CurrentRenderer != null)
 			{
 				_appController.CurrentRenderer.ClearQueue ();
-				_appController.CurrentRenderer.AddItemToQueue (items, -1, true);
+				_appController.CurrentRenderer.AddItemToQueue (playlist, -1, true);
 			}
 		}
 		#endregion
@@ -1754,9 +1754,9 @@ namespace MediaManager.Controls
 							return;
 						}
 					}
-                    foreach (PVMediaItemContainerM cont in mediaItems)
+                    foreach (PVMediaItemContainerM container in mediaItems)
                     {
-                        AddFavorite (cont, _appController.CurrentMediaType);	
+                        AddFavorite (container, _appController.CurrentMediaType);	
                     }
 				}
 			}
@@ -1836,12 +1836,12 @@ namespace MediaManager.Controls
 
 			DragDropEffects effects = DragDropEffects.Copy | DragDropEffects.Move;
 
-			PVMediaItemM item1 = SelectedItem as PVMediaItemM;
-			if ( item1 != null )
+			PVMediaItemM selectedItem = SelectedItem as PVMediaItemM;
+			if ( selectedItem != null )
 			{
-				PVMediaItemListM difileList = new PVMediaItemListM ();
-				difileList.Add( item1 );
-				obj.SetData( "PVMediaItemList", difileList );
+				PVMediaItemListM itemList = new PVMediaItemListM ();
+				itemList.Add( selectedItem );
+				obj.SetData( "PVMediaItemList", itemList );
 			}
 
 			_draggingFavorite = true;
@@ -1920,8 +1920,8 @@ namespace MediaManager.Controls
 			// this code needs fancied up to handle all datatypes...currently built for just PVMediaItem types
 			if ( e.Data.GetDataPresent( "PVMediaItemList" ) )
 			{
-				PVMediaItemListM mediaItem = e.Data.GetData( "PVMediaItemList" ) as PVMediaItemListM;
-				if(null != mediaItem)
+				PVMediaItemListM mediaItems = e.Data.GetData( "PVMediaItemList" ) as PVMediaItemListM;
+				if(null != mediaItems)
 				{
 					retVal = true;
 				}
@@ -1958,7 +1958,7 @@ namespace MediaManager.Controls
 					ListBoxItem testItem = userPlaylistsListBox.ContainerFromElement( e.OriginalSource as DependencyObject ) as ListBoxItem;
 					if (null != testItem)
 					{
-						int targetIndex = userPlaylistsListBox.ItemContainerGenerator.IndexFromContainer ((DependencyObject) testItem);
+						int targetIndex = userPlaylistsListBox.ItemContainerGenerator.IndexFromContainer (testItem);
 						_targetUserPlaylist = UserPlaylistsList [targetIndex] as PVMediaItemPlaylistM;
 						if (_targetUserPlaylist.NumChildren <= 0)
 							e.Effects = DragDropEffects.None;
@@ -1996,11 +1996,11 @@ namespace MediaManager.Controls
 				// PVMediaItemList including PVMediaItemM types 
 				if (e.Data.GetDataPresent ("PVMediaItemList"))
 				{
-					PVMediaItemListM mediaItem = e.Data.GetData ("PVMediaItemList") as PVMediaItemListM;
-					if (null != mediaItem)
+					PVMediaItemListM mediaItems = e.Data.GetData ("PVMediaItemList") as PVMediaItemListM;
+					if (null != mediaItems)
 					{
 						bool atLeastOne = false;
-						foreach (PVMediaItemM item in mediaItem)
+						foreach (PVMediaItemM item in mediaItems)
 						{
 							if (item.IsContainer && (item as PVMediaItemContainerM).NonContainerChildren.Count > 0)
 							{
