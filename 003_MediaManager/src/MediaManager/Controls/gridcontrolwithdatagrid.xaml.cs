@@ -257,8 +257,7 @@ namespace MediaManager.Controls
 
         private void GridTypeChanged(DependencyPropertyChangedEventArgs e)
         {
-            int v = (int) e.NewValue;
-            m_gridType = v;
+            m_gridType = (int) e.NewValue;
             SetColumnOrder();
         }
 
@@ -1699,13 +1698,13 @@ namespace MediaManager.Controls
 
         /// <summary>
         /// A column is visible only if its SortMemberPath is in the media type's list and not on
-        /// that type's hidden list. bHidden ends true exactly when the column should be shown.
+        /// that type's hidden list. bVisible ends true exactly when the column should be shown.
         /// </summary>
         private void SetupDataGridColumns()
         {
             string[] hiddenColumns = Properties.Settings.Default.HiddenGridColumnsMusic.Split(',');
             string[] columns = s_musicColumnsBySortPath;
-            bool bHidden;
+            bool bVisible;
 
             switch (m_mediaType)
             {
@@ -1721,23 +1720,23 @@ namespace MediaManager.Controls
 
             foreach (DataGridColumn dataGridColumn in _dataGrid.Columns)
             {
-                bHidden = false;
+                bVisible = false;
                 foreach (string c in columns)
                 {
                     if (dataGridColumn.SortMemberPath == c)
                     {
-                        bHidden = true;
+                        bVisible = true;
                         break;
                     }
                 }
-                if (bHidden)
+                if (bVisible)
                 {
                     // Make sure it's not on the hidden list.
                     foreach (string hc in hiddenColumns)
                     {
                         if (dataGridColumn.SortMemberPath == hc)
                         {
-                            bHidden = false;
+                            bVisible = false;
                             break;
                         }
                     }
@@ -1745,7 +1744,7 @@ namespace MediaManager.Controls
 
                 // Hidden rather than Collapsed. If the sorted column becomes hidden, the sort
                 // falls back through ResetSort.
-                dataGridColumn.Visibility = bHidden ? Visibility.Visible : Visibility.Hidden;
+                dataGridColumn.Visibility = bVisible ? Visibility.Visible : Visibility.Hidden;
                 if (Visibility.Visible != dataGridColumn.Visibility && m_lastSortColumn == dataGridColumn)
                 {
                     ResetSort();
