@@ -103,7 +103,7 @@ namespace MediaManager
 		/// handled or not. If the mouse lifted event was triggered within the button, then ignore
 		/// the click event.
 		/// </summary>
-		private bool m_userIntitiatedViewChange = false;
+		private bool m_userInitiatedViewChange = false;
 
 		/// <summary>
 		/// Stores the position in the queue where the renderer is playing. This is used when 
@@ -160,7 +160,7 @@ namespace MediaManager
 			uint logFlags = Settings.Default.LogFlags;
 			uint logLevel = Settings.Default.LogMessageLevel;
 			if (string.IsNullOrEmpty(logFile))
-				logFlags = (uint)0;
+				logFlags = 0;
 
 			if (logFlags != 0)
 				PVControlPointM.StartLogging(logFile, logFlags, logLevel);
@@ -193,7 +193,7 @@ namespace MediaManager
 			logFlags = Settings.Default.NMCLogFlags;
 			logLevel = Settings.Default.NMCLogMessageLevel;
 			if (string.IsNullOrEmpty(logFile))
-				logFlags = (uint)0;
+				logFlags = 0;
 			if (logFlags != 0)
 				m_cpm.StartNMCLogging(logFile, logFlags, logLevel);
 
@@ -684,7 +684,7 @@ namespace MediaManager
 		{
 			// This flag tells viewButton_Checked that a check came from the mouse; mouse-up clears
 			// it.
-			m_userIntitiatedViewChange = true;
+			m_userInitiatedViewChange = true;
 
 			if (sender == this.folderViewRadioButton)
 			{
@@ -694,14 +694,14 @@ namespace MediaManager
 
 		private void viewButton_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
 		{
-			m_userIntitiatedViewChange = false;
+			m_userInitiatedViewChange = false;
 		}
 
 		private void viewButton_Checked(object sender, RoutedEventArgs e)
 		{
 			// when the we're resetting the state of the button to the saved state, then simulate user
 			// behavior to send a fake click messages to the button
-			if (!m_userIntitiatedViewChange)
+			if (!m_userInitiatedViewChange)
 			{
 				// The null mouse args are never read by that handler.
 				this.viewButton_PreviewMouseLeftButtonDown(sender, null);
@@ -1437,7 +1437,7 @@ namespace MediaManager
 				// Playback restarts at the saved index. Seeking happens only for non-picture items
 				// with a non-zero saved position.
 				renderer.Play(m_postTransferStartIndex);
-				var item = renderer.Queue[(int)m_postTransferStartIndex] as PVMediaItemM;
+				var item = renderer.Queue[m_postTransferStartIndex] as PVMediaItemM;
 				if (item != null && item.Type != MEDIA_ITEM_M_TYPE.PHOTO && m_postTransferPlaybackPosition != 0)
 				{
 					renderer.Seek(m_postTransferPlaybackPosition);
