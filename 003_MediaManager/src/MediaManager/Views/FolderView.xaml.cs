@@ -351,9 +351,9 @@ namespace MediaManager.Views
                 // so it lands after the grid has taken the new rows.
                 if (gridControl.SelectedIndex == -1)
                 {
-                    PVLazyLoadedMediaItemListM firstListM = (PVLazyLoadedMediaItemListM)sender;
+                    PVLazyLoadedMediaItemListM itemList = (PVLazyLoadedMediaItemListM)sender;
 
-                    PVMediaItemM item = firstListM!= null ? firstListM.GetItem(0): null;
+                    PVMediaItemM item = itemList!= null ? itemList.GetItem(0): null;
                     if (item != PVMediaServerM.LoadingItem)
                     {
                         this.Dispatcher.BeginInvoke(new System.Windows.Forms.MethodInvoker(() =>
@@ -631,7 +631,7 @@ namespace MediaManager.Views
                 else
                 {
                     m_retryOnLocalQueueCount = 0;
-                    PVMediaItemListM ml = new PVMediaItemListM();
+                    PVMediaItemListM itemList = new PVMediaItemListM();
                     // An unsupported media type refuses the whole selection. The per-item check
                     // runs only when exactly one item is selected.
                     if ((!controller.CurrentRenderer.IsMediaTypeSupported(controller.CurrentMediaType)) ||
@@ -644,14 +644,14 @@ namespace MediaManager.Views
                     {
                         if (null != item)
                         {
-                            ml.Add(item);
+                            itemList.Add(item);
                         }
                     }
 
-                    if (ml.Count > 0)
+                    if (itemList.Count > 0)
                     {
                         controller.CurrentRenderer.ClearQueue();
-                        controller.CurrentRenderer.AddItemsToQueue(ml, -1, true);
+                        controller.CurrentRenderer.AddItemsToQueue(itemList, -1, true);
                     }
                 }
             }
@@ -879,13 +879,13 @@ namespace MediaManager.Views
                 Grid grid = new Grid();
 
                 grid.Tag = container;
-                RowDefinition row1 = new RowDefinition();
-                row1.Height = new GridLength(0, GridUnitType.Auto);
-                grid.RowDefinitions.Add(row1);
+                RowDefinition row = new RowDefinition();
+                row.Height = new GridLength(0, GridUnitType.Auto);
+                grid.RowDefinitions.Add(row);
 
-                row1 = new RowDefinition();
-                row1.Height = new GridLength(1, GridUnitType.Star);
-                grid.RowDefinitions.Add(row1);
+                row = new RowDefinition();
+                row.Height = new GridLength(1, GridUnitType.Star);
+                grid.RowDefinitions.Add(row);
 
                 if (folderViewStackPanel.Children.Count == 0)
                 {
@@ -904,7 +904,7 @@ namespace MediaManager.Views
 
 
                 Label label = new Label();
-                label.Content = (container as PVMediaItemM).Name;
+                label.Content = container.Name;
                 label.HorizontalAlignment = HorizontalAlignment.Center;
                 label.Style = (Style)this.FindResource("containerLabelStyle");
 
