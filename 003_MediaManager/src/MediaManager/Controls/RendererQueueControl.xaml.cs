@@ -228,11 +228,11 @@ namespace MediaManager.Controls
                     {
                         if (m_currentRenderer != null)
                         {
-                            MMAppController gController = (Application.Current as IMMAppController).Controller;
+                            MMAppController controller = (Application.Current as IMMAppController).Controller;
 
                             // A single dropped item is also checked for playability. Multi-item
                             // drops are checked only for media type.
-                            if (!m_currentRenderer.IsMediaTypeSupported(gController.CurrentMediaType)
+                            if (!m_currentRenderer.IsMediaTypeSupported(controller.CurrentMediaType)
                                 || (items.Count == 1 && !m_currentRenderer.CanPlayItem(items.GetItem(0))) )
                             {
                                 MessageBox.Show(Locale.UIStrings.CannotPlayItem,
@@ -459,21 +459,21 @@ namespace MediaManager.Controls
             	// If I don't force an item to be selected, if someone selects multiple items and then Shift+clicks on just
             	// one other item, it would just select the Shift+clicked item before doing the multiple selection.
             	// We want to make sure that the Shift+click affects the last selected item as well.
-            	int lastSelectedItem = index;
+            	int lastSelectedIndex = index;
 				// The range runs from the index of SelectedItem to the clicked index. If
 				// SelectedItem is at 2 and the user Shift+clicks 6, the selection is cleared and
 				// items 2 through 6 are selected.
 				if (playQueueListbox.SelectedItem != null)
 				{
 					var lastSelectedContainer = (ListBoxItem)playQueueListbox.ItemContainerGenerator.ContainerFromItem(playQueueListbox.SelectedItem);
-					lastSelectedItem = playQueueListbox.ItemContainerGenerator.IndexFromContainer(lastSelectedContainer);
+					lastSelectedIndex = playQueueListbox.ItemContainerGenerator.IndexFromContainer(lastSelectedContainer);
 					
 					// Mimic Windows explorer shift selection behavior, which only selects the range of all the items
                 	// selected in the shift range.
 					playQueueListbox.SelectedItems.Clear();
 				}
 				
-				for (int i = Math.Min(index, lastSelectedItem); i <= Math.Max(index, lastSelectedItem); i++)
+				for (int i = Math.Min(index, lastSelectedIndex); i <= Math.Max(index, lastSelectedIndex); i++)
 				{
             		// Indices without a generated container are left unselected.
             		var containerForSelection = (ListBoxItem)playQueueListbox.ItemContainerGenerator.ContainerFromIndex(i);
