@@ -347,7 +347,7 @@ namespace MediaManager.Controls
             DoubleAnimation scaleXAnim = null;
             DoubleAnimation scaleYAnim = null;
 
-            var childIndex = itemIndex;
+            var zIndex = itemIndex;
 
             // update item skew
             if (itemIndex < SelectedIndex)
@@ -358,14 +358,14 @@ namespace MediaManager.Controls
             }
             else if (itemIndex == SelectedIndex)
             {
-                childIndex = ItemCount;
+                zIndex = ItemCount;
                 skewAnim = new DoubleAnimation(0, _animDuration);
                 scaleXAnim = new DoubleAnimation(1.0, _animDuration);
                 scaleYAnim = new DoubleAnimation(1.0, _animDuration);
             }
             else
             {
-                childIndex = ItemCount - itemIndex;
+                zIndex = ItemCount - itemIndex;
                 skewAnim = new DoubleAnimation(TiltAngle, _animDuration);
                 scaleXAnim = new DoubleAnimation(0.65, _animDuration);
                 scaleYAnim = new DoubleAnimation(0.8, _animDuration);
@@ -376,7 +376,7 @@ namespace MediaManager.Controls
             // Z-order rises towards the selection from both sides and puts the selected item on
             // top. With 10 items and selection 4, items 0..3 get 0..3, item 4 gets 10 and items
             // 5..9 get 5..1.
-            Panel.SetZIndex(child, childIndex);
+            Panel.SetZIndex(child, zIndex);
             var tg = PrepareTransform(itemIndex, child);
             if (tg != null)
             {
