@@ -74,8 +74,8 @@ namespace MediaManager.Views
 
         private static void TopContainerChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            ThumbnailView thiz = (ThumbnailView)d;
-            thiz.TopContainerChanged(e);
+            ThumbnailView thumbnailView = (ThumbnailView)d;
+            thumbnailView.TopContainerChanged(e);
         }
 
 
@@ -499,20 +499,20 @@ namespace MediaManager.Views
                         return;
                     }
 
-                    PVMediaItemListM copyItemsList = new PVMediaItemListM();
+                    PVMediaItemListM enqueueList = new PVMediaItemListM();
                     foreach (PVMediaItemM mediaItem in thumbnailListBox.SelectedItems)
                     {
                         if (mediaItem != null)
                         {
-                            copyItemsList.Add(mediaItem);
+                            enqueueList.Add(mediaItem);
                         }
                     }
                     // The queue is cleared and refilled only if at least one non-null item was
                     // selected. Otherwise the existing queue is left as it was.
-                    if (copyItemsList.Count > 0)
+                    if (enqueueList.Count > 0)
                     {
                         m_controller.CurrentRenderer.ClearQueue();
-                        m_controller.CurrentRenderer.AddItemsToQueue(copyItemsList, -1, true);
+                        m_controller.CurrentRenderer.AddItemsToQueue(enqueueList, -1, true);
                     }
                 }
             }
