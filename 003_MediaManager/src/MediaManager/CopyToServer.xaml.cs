@@ -378,12 +378,12 @@ namespace MediaManager
 
 				if (m_uploadList != null)
 				{
-					foreach (PVMediaItemM item2 in m_uploadList)
+					foreach (PVMediaItemM queuedItem in m_uploadList)
 					{
-						if (item2.Type == MEDIA_ITEM_M_TYPE.MUSIC &&
-							item2.Artist == item.Artist &&
-							item2.Album == item.Album &&
-							item2.Name == item.Name)
+						if (queuedItem.Type == MEDIA_ITEM_M_TYPE.MUSIC &&
+							queuedItem.Artist == item.Artist &&
+							queuedItem.Album == item.Album &&
+							queuedItem.Name == item.Name)
 						{
 							duplicate = true;
 							break;
@@ -408,11 +408,11 @@ namespace MediaManager
 
 				if (m_uploadList != null)
 				{
-					foreach (PVMediaItemM item2 in m_uploadList)
+					foreach (PVMediaItemM queuedItem in m_uploadList)
 					{
-						if (item2.Type != MEDIA_ITEM_M_TYPE.MUSIC &&
-							item2.Name == item.Name &&
-							item2.Folder == item.Folder)
+						if (queuedItem.Type != MEDIA_ITEM_M_TYPE.MUSIC &&
+							queuedItem.Name == item.Name &&
+							queuedItem.Folder == item.Folder)
 						{
 							duplicate = true;
 							break;
