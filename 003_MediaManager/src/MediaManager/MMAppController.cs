@@ -221,7 +221,7 @@ namespace MediaManager
 
             if (newContainer != null)
             {
-                Properties.Settings.Default.LastSelectedBookmarkId = ((PVMediaItemM)newContainer).UniqueID;
+                Properties.Settings.Default.LastSelectedBookmarkId = newContainer.UniqueID;
             }
             else
             {
@@ -286,7 +286,7 @@ namespace MediaManager
 
             if (newContainer != null)
             {
-                Properties.Settings.Default.LastSelectedMediaTypeContainerId = ((PVMediaItemM)newContainer).UniqueID;
+                Properties.Settings.Default.LastSelectedMediaTypeContainerId = newContainer.UniqueID;
             }
             else
             {
@@ -357,8 +357,7 @@ namespace MediaManager
             if (newServer != null)
             {
                 // Save last selected
-                string newUniqueId = newServer.UniqueId;
-                Properties.Settings.Default.LastSelectedServerId = newUniqueId;
+                Properties.Settings.Default.LastSelectedServerId = newServer.UniqueId;
 
                 if (CurrentServerChanged != null)
                 {
@@ -498,9 +497,9 @@ namespace MediaManager
                 // Containers are matched by their exact Name: "Music" for audio, "Photo" for
                 // image, "Video" for video. The first match wins. Any other media type never
                 // matches, so the container ends up null.
-                if ((((PVMediaItemM)container).Name == "Music" && CurrentMediaType == MEDIA_ITEM_M_TYPE.MUSIC)
-                 || (((PVMediaItemM)container).Name == "Photo" && CurrentMediaType == MEDIA_ITEM_M_TYPE.PHOTO)
-                 || (((PVMediaItemM)container).Name == "Video" && CurrentMediaType == MEDIA_ITEM_M_TYPE.VIDEO))
+                if ((container.Name == "Music" && CurrentMediaType == MEDIA_ITEM_M_TYPE.MUSIC)
+                 || (container.Name == "Photo" && CurrentMediaType == MEDIA_ITEM_M_TYPE.PHOTO)
+                 || (container.Name == "Video" && CurrentMediaType == MEDIA_ITEM_M_TYPE.VIDEO))
                 {
                     // Assigning the same container again would not fire the callback anyway; this
                     // guard just skips the call.
