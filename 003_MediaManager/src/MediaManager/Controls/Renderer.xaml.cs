@@ -357,10 +357,10 @@ namespace MediaManager.Controls
         private void updateProgressString(double progressInSeconds)
         {
             //progress in seconds, double for milliseconds
-            double progressInSecondsDouble = progressInSeconds * 1000;
+            double progressInMilliseconds = progressInSeconds * 1000;
 
             // Show HH:MM:SS if hours>0
-            TimeSpan progressTime = TimeSpan.FromMilliseconds(progressInSecondsDouble);
+            TimeSpan progressTime = TimeSpan.FromMilliseconds(progressInMilliseconds);
             if ( progressTime.Hours > 0 )
             {
                playbackProgressString.Content = progressTime.Hours.ToString() + ":" + progressTime.Minutes.ToString("d2") + ":" + progressTime.Seconds.ToString("d2");
