@@ -330,8 +330,8 @@ namespace MediaManager.Controls
 
             if (star != null)
             {
-                int vvalue = (int)star.Tag;
-                HighlightStars(this, vvalue);
+                int rating = (int)star.Tag;
+                HighlightStars(this, rating);
 
             }
         }
@@ -346,9 +346,9 @@ namespace MediaManager.Controls
 
             if (star != null)
             {
-                int vvalue = (int)star.Tag;
+                int rating = (int)star.Tag;
 
-                (DataContext as PVControlPointManagedLibrary.PVMediaItemM).Rating = vvalue;
+                (DataContext as PVControlPointManagedLibrary.PVMediaItemM).Rating = rating;
 
                 // Marking the tunnelling event handled keeps the matching bubbling
                 // MouseLeftButtonDown from being raised for this click.
