@@ -315,8 +315,8 @@ namespace MediaManager.Controls
                 playbackProgress.Value = previewCtrl.Position / 1000;
 
                 // update labels
-                long time = (long)previewCtrl.Position;
-                long duration = (long)previewCtrl.Duration;
+                long time = previewCtrl.Position;
+                long duration = previewCtrl.Duration;
 
                 // a timespan object is used to format the times
                 TimeSpan ts = TimeSpan.FromMilliseconds(time);
