@@ -39,11 +39,11 @@ namespace Ralviza.Controls
                 // check WMP version. If version 12, AAC files are supported
                 //
                 string version;
-                RegistryKey myparam = Microsoft.Win32.Registry.LocalMachine;
+                RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine;
                 // If the key is absent, OpenSubKey returns null, and the next call throws into the
                 // catch. AAC and MOV support then stays off.
-                myparam = myparam.OpenSubKey( "SOFTWARE\\Microsoft\\Active Setup\\Installed Components\\{22d6f312-b0f6-11d0-94ab-0080c74c7e95}");
-                version = (string)myparam.GetValue("Version");
+                registryKey = registryKey.OpenSubKey( "SOFTWARE\\Microsoft\\Active Setup\\Installed Components\\{22d6f312-b0f6-11d0-94ab-0080c74c7e95}");
+                version = (string)registryKey.GetValue("Version");
                 // Takes the first two characters, e.g. "12,0,..." gives 12. A single-digit version
                 // such as "9,0" gives "9,", which fails to convert, so support stays off.
                 version = version.Substring(0, 2);
@@ -98,7 +98,7 @@ namespace Ralviza.Controls
             }
             set
             {
-                this.Volume = ((double)value/100.0);
+                this.Volume = (value/100.0);
             }
         }
 
