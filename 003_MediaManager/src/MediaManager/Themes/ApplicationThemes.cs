@@ -133,17 +133,17 @@ namespace MediaManager.Themes
 		{
 			get
 			{
-				string aboutURL = null;
+				string supportURL = null;
 
 				switch (version)
 				{
                             default:
                                 // The URL is same for all rebranded versions
-                                aboutURL = "http://www.ralviza.example/support/index.aspx";
+                                supportURL = "http://www.ralviza.example/support/index.aspx";
                                 break;
 				}
 
-				return aboutURL;
+				return supportURL;
 			}
 		}
 
@@ -217,8 +217,7 @@ namespace MediaManager.Themes
                 /// </summary>
                 public static string GetString(string key)
 		{
-			string idx = GetStringID(key);
-			return Locale.UIStrings.ResourceManager.GetString(idx, 
+			return Locale.UIStrings.ResourceManager.GetString(GetStringID(key), 
 					System.Globalization.CultureInfo.CurrentCulture);
 		}
 

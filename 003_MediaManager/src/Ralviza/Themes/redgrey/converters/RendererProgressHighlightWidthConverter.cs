@@ -32,7 +32,7 @@ namespace Ralviza.Themes.redgrey.converters
             }
 
             // Example: min 0, max 200, cur 50, width 400 gives 100.
-            return ((double)(cur - min) / (max - min) * width);
+            return ((cur - min) / (max - min) * width);
         }
 
         public object[] ConvertBack(object value, Type[] targetType, object parameter, System.Globalization.CultureInfo culture)
