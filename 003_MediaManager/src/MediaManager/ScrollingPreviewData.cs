@@ -89,10 +89,10 @@ namespace MediaManager
                         // 12 to 21, with 16 in the middle.
                         int sIndex = (int)Offset;
                         int eIndex = (int)Offset + (int)Viewport - 1;
-                        var cp = itemsControl.Items.SourceCollection as PVControlPointManagedLibrary.PVMediaItemListM;
-                        if (cp != null)
+                        var itemList = itemsControl.Items.SourceCollection as PVControlPointManagedLibrary.PVMediaItemListM;
+                        if (itemList != null)
                         {
-                            ClosestItem = cp.FindClosestLoadedItemToIndex(sIndex + (eIndex - sIndex) / 2);
+                            ClosestItem = itemList.FindClosestLoadedItemToIndex(sIndex + (eIndex - sIndex) / 2);
                         }
 
                         // An index outside the list, such as when the viewport is larger than the
@@ -189,10 +189,10 @@ namespace MediaManager
             v = System.Windows.Media.VisualTreeHelper.GetParent(v) as System.Windows.Media.Visual;
             while (v != null)
             {
-                var v2 = v as T;
-                if (v2 != null)
+                var parent = v as T;
+                if (parent != null)
                 {
-                    return v2;
+                    return parent;
                 }
                 v = System.Windows.Media.VisualTreeHelper.GetParent(v) as System.Windows.Media.Visual;
             }

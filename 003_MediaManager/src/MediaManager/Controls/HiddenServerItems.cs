@@ -101,23 +101,23 @@ namespace MediaManager.Controls
 
         public static void Remove(string itemId, string serverId, MEDIA_ITEM_M_TYPE mediaType)
         {
-            List<string> hiddenForSend = null;
+            List<string> hiddenIds = null;
             if (itemsDictionary.ContainsKey(serverId))
             {
                 if (itemsDictionary[serverId].ContainsKey(mediaType.ToString()))
                 {
-                    hiddenForSend = itemsDictionary[serverId][mediaType.ToString()];
+                    hiddenIds = itemsDictionary[serverId][mediaType.ToString()];
                 }
             }
-            if (hiddenForSend != null)
+            if (hiddenIds != null)
             {
                 // Stepping i back after RemoveAt re-checks the element that shifted into slot i.
                 // This way every copy of the id is removed, not just the first.
-                for (int i = 0; i < hiddenForSend.Count; i++)
+                for (int i = 0; i < hiddenIds.Count; i++)
                 {
-                    if (hiddenForSend[i] == itemId)
+                    if (hiddenIds[i] == itemId)
                     {
-                        hiddenForSend.RemoveAt(i);
+                        hiddenIds.RemoveAt(i);
                         i--;
                     }
                 }
@@ -174,7 +174,7 @@ namespace MediaManager.Controls
                     string mediaTypeAndMediaIds = "";
                     foreach (KeyValuePair<string, List<string>> MediaTypeAndList in idAndDict.Value)
                     {
-                        foreach (string MediaTypeAndId in MediaTypeAndList.Value)
+                        foreach (string itemId in MediaTypeAndList.Value)
                         {
                             if (mediaTypeAndMediaIds != "")
                             {
@@ -182,7 +182,7 @@ namespace MediaManager.Controls
                             }
                             // All types are flattened into one '!'-separated run, for example
                             // "srv1^MEDIA_ITEM_M_AUDIO#a1!MEDIA_ITEM_M_VIDEO#v7".
-                            mediaTypeAndMediaIds += MediaTypeAndList.Key + "#" + MediaTypeAndId;
+                            mediaTypeAndMediaIds += MediaTypeAndList.Key + "#" + itemId;
                         }
                     }
                     combinedString += mediaTypeAndMediaIds;
