@@ -54,7 +54,7 @@ namespace MediaManager.Controls
 			DependencyProperty.Register("SelectedMediaType",
 										typeof(MEDIA_ITEM_M_TYPE),
 										typeof(MediaTypeSelector),
-										new PropertyMetadata((MEDIA_ITEM_M_TYPE)0,
+										new PropertyMetadata(MEDIA_ITEM_M_TYPE.MUSIC,
 											new PropertyChangedCallback(OnSelectedMediaTypeChanged)));
 
 		public MEDIA_ITEM_M_TYPE SelectedMediaType
