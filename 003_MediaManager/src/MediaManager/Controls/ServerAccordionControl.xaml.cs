@@ -255,9 +255,9 @@ namespace MediaManager.Controls
 		{
 			if ( SmartlistsList != null &&
 				SmartlistsList.Count > 0 )
-				smarlistsGroupLabel.Visibility = Visibility.Visible;
+				smartlistsGroupLabel.Visibility = Visibility.Visible;
 			else
-				smarlistsGroupLabel.Visibility = Visibility.Collapsed;
+				smartlistsGroupLabel.Visibility = Visibility.Collapsed;
 		}
 
 		static void OnUserPlaylistsListChanged( DependencyObject sender, DependencyPropertyChangedEventArgs e )
