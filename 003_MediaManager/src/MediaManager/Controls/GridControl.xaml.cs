@@ -425,11 +425,11 @@ namespace MediaManager.Controls
 
 			// determine if we need to see if item is up or down, and scroll this way.
 			// it appears that the listview starts at 1 in height, and there are 1/2 items showing
-			bool last_item_visible_is_equal_to_previous_item_selected = (scrollViewer.VerticalOffset - newIndex) > 0;
+			bool bScrollUp = (scrollViewer.VerticalOffset - newIndex) > 0;
 			// An item above the viewport is scrolled to the top. An item below it is scrolled to
 			// the bottom. For example, index 20 with a viewport of 5 scrolls to 16. Both are
 			// capped at ScrollableHeight.
-			if (last_item_visible_is_equal_to_previous_item_selected)
+			if (bScrollUp)
 				scrollViewer.ScrollToVerticalOffset(Math.Min(scrollViewer.ScrollableHeight, newIndex));
 			else
 				scrollViewer.ScrollToVerticalOffset(Math.Min(scrollViewer.ScrollableHeight, newIndex - scrollViewer.ViewportHeight + 1));
@@ -846,8 +846,8 @@ namespace MediaManager.Controls
 					if (_musicGridView == null)
 					{
 						_musicGridView = DuplicateGridView(_musicGridViewFull);
-						string[] hmc = Settings.Default.HiddenGridColumnsMusic.Split(',');
-						CreateContextMenuAndHideColumns(_musicGridView, hmc);
+						string[] hiddenColumns = Settings.Default.HiddenGridColumnsMusic.Split(',');
+						CreateContextMenuAndHideColumns(_musicGridView, hiddenColumns);
 					}
 					_listView.View = _musicGridView;
 					break;
@@ -855,8 +855,8 @@ namespace MediaManager.Controls
 					if (_photoGridView == null)
 					{
 						_photoGridView = DuplicateGridView(_photoGridViewFull);
-						string[] hmc = Settings.Default.HiddenGridColumnsPhoto.Split(',');
-						CreateContextMenuAndHideColumns(_photoGridView, hmc);
+						string[] hiddenColumns = Settings.Default.HiddenGridColumnsPhoto.Split(',');
+						CreateContextMenuAndHideColumns(_photoGridView, hiddenColumns);
 					}
 					_listView.View = _photoGridView;
 					break;
@@ -864,8 +864,8 @@ namespace MediaManager.Controls
 					if (_videoGridView == null)
 					{
 						_videoGridView = DuplicateGridView(_videoGridViewFull);
-						string[] hmc = Settings.Default.HiddenGridColumnsVideo.Split(',');
-						CreateContextMenuAndHideColumns(_videoGridView, hmc);
+						string[] hiddenColumns = Settings.Default.HiddenGridColumnsVideo.Split(',');
+						CreateContextMenuAndHideColumns(_videoGridView, hiddenColumns);
 					}
 					_listView.View = _videoGridView;
 					break;

@@ -170,7 +170,7 @@ namespace MediaManager.Views
 
         public object SelectedItem
         {
-            get { return (object)this.GetValue(SelectedItemProperty); }
+            get { return this.GetValue(SelectedItemProperty); }
             set { this.SetValue(SelectedItemProperty, value); }
         }
 
