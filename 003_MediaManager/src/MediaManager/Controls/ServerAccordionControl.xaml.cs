@@ -2146,8 +2146,7 @@ namespace MediaManager.Controls
 				PVMediaItemM mediaItem = item as PVMediaItemM;
 				if (null != mediaItem)
 				{
-					string nameOfItemToDelete = "descendant::Item[UniqueID=" + ToXPathLiteral (mediaItem.UniqueID) + "]";
-					XmlNode node = m_favoritesXmlDoc.DocumentElement.SelectSingleNode(nameOfItemToDelete);
+					XmlNode node = m_favoritesXmlDoc.DocumentElement.SelectSingleNode("descendant::Item[UniqueID=" + ToXPathLiteral (mediaItem.UniqueID) + "]");
 					if(null != node)
 					{
 						m_favoritesXmlDoc.DocumentElement.RemoveChild (node);
@@ -2234,8 +2233,7 @@ namespace MediaManager.Controls
 
 		private void QueueFavoritesForServer(string serverId)
 		{
-			string serverIDAttribute = "descendant::Item[ServerID=" + ToXPathLiteral (serverId) + "]";
-			XmlNodeList items = m_favoritesXmlDoc.DocumentElement.SelectNodes(serverIDAttribute);
+			XmlNodeList items = m_favoritesXmlDoc.DocumentElement.SelectNodes("descendant::Item[ServerID=" + ToXPathLiteral (serverId) + "]");
 			foreach (XmlElement item in items)
 			{
 				m_favoritesLoadQueue.Enqueue (item);
@@ -2245,8 +2243,7 @@ namespace MediaManager.Controls
 
 		private void MarkFavoritesForServerAsUnloaded (string serverId)
 		{
-			string serverIDAttribute = "descendant::Item[ServerID=" + ToXPathLiteral (serverId) + "]";
-			XmlNodeList items = m_favoritesXmlDoc.DocumentElement.SelectNodes(serverIDAttribute);
+			XmlNodeList items = m_favoritesXmlDoc.DocumentElement.SelectNodes("descendant::Item[ServerID=" + ToXPathLiteral (serverId) + "]");
             foreach (XmlElement item in items)
             {
                 item.SetAttribute ("IsLoaded", "False");
@@ -2373,8 +2370,7 @@ namespace MediaManager.Controls
 					}
 				}
 			}
-			string nameOfItemToMark = "descendant::Item[UniqueID=" + ToXPathLiteral (mediaItem.UniqueID) + "]";
-			XmlNodeList items = m_favoritesXmlDoc.DocumentElement.SelectNodes (nameOfItemToMark);
+			XmlNodeList items = m_favoritesXmlDoc.DocumentElement.SelectNodes ("descendant::Item[UniqueID=" + ToXPathLiteral (mediaItem.UniqueID) + "]");
 			foreach (XmlElement item in items)
 			{
 				item.SetAttribute ("IsLoaded", "True");
